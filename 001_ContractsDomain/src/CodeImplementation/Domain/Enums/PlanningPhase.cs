@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums
+{
+    public enum PlanningPhase
+    {
+        NotStarted,
+        Comprehension,
+        TaskBreakdown,
+        Complete
+    }
+}

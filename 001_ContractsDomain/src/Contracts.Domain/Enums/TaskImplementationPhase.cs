@@ -1,0 +1,11 @@
+using System.Text.Json;
+
+namespace Contracts.Domain.Enums
+{
+    public enum TaskImplementationPhase
+    {
+        DataModelProposal,
+        ArtifactMapping,
+        Complete
+    }
+}

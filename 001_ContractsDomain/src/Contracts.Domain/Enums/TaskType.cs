@@ -1,0 +1,9 @@
+namespace Contracts.Domain.Enums;
+
+public enum TaskType
+{
+    Development,
+    BugFix,
+    Refactor,
+    Ui
+}

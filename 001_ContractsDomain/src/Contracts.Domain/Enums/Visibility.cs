@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums;
+
+public enum Visibility
+{
+    Unknown,
+    Public,
+    Protected,
+    Private,
+    InternalOrPackage
+}

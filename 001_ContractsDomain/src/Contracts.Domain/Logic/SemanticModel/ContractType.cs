@@ -1,0 +1,9 @@
+namespace Contracts.Domain.Logic.SemanticModel;
+
+public enum ContractType
+{
+    Database,
+    Logic,
+    Dto,
+    Enum
+}

@@ -1,0 +1,6 @@
+namespace Contracts.Domain.Logic.SemanticModel;
+
+public enum PrimitiveType
+{
+    None, String, Int, Bool, Double, DateTime,  Guid
+}

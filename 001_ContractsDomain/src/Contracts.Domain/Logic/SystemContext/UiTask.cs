@@ -1,0 +1,11 @@
+using Contracts.Domain.Enums;
+
+namespace Contracts.Domain.Logic.SystemContext
+{
+    public class UiTask : PlanningTaskBase
+    {
+        public override TaskType TaskType => TaskType.Ui;
+    }
+
+
+}

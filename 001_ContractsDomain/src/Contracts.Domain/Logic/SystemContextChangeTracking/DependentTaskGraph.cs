@@ -1,0 +1,5 @@
+namespace Contracts.Domain.Logic.SystemContextChangeTracking
+{
+    public record DependentTaskGraph(Guid TaskId, int Depth);
+
+}

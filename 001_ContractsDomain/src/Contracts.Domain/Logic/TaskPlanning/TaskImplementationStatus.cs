@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Logic.TaskPlanning;
+
+public enum TaskImplementationStatus
+{
+    NotStarted,
+    InProgress,
+    ClarificationRequested,
+    Completed,
+    Error
+}

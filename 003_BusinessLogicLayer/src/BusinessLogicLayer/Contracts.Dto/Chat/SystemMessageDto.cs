@@ -1,0 +1,27 @@
+using Contracts.Domain.Database.ChatMessages;
+using System.Text.Json.Serialization;
+
+namespace Contracts.Dto
+{
+    /// <summary>
+    /// DTO for system messages that contains the essential information for polymorphic serialization
+    /// </summary>
+    public class SystemMessageDto
+    {
+        public string Type { get; }
+        public string Content { get; }
+
+        [JsonConstructor]
+        public SystemMessageDto(string content)
+        {
+            Type = "SystemMessageDto";
+            Content = content;
+        }
+
+        public SystemMessageDto(SystemMessage message)
+        {
+            Type = "SystemMessageDto";
+            Content = message.Content;
+        }
+    }
+}

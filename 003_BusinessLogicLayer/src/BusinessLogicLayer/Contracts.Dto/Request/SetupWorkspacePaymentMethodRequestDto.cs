@@ -1,0 +1,9 @@
+using System;
+
+namespace Contracts.Dto
+{
+    public class SetupWorkspacePaymentMethodRequestDto
+    {
+        public Guid WorkspaceId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Contracts.Dto
+{
+    public class ResourceDto
+    {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+    }
+}

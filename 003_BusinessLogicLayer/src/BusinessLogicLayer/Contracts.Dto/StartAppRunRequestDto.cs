@@ -1,0 +1,7 @@
+namespace Contracts.Dto
+{
+    public class StartAppRunRequestDto
+    {
+        public string? ProjectName { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Contracts.Dto;
+
+public class AddUserTypesRequestDto
+{
+    public Guid ProjectId { get; set; }
+
+    public List<UserTypeDto> UserTypes { get; set; } = [];
+}

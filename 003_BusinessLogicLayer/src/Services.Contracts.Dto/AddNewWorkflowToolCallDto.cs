@@ -1,0 +1,7 @@
+namespace Contracts.Dto;
+
+public class AddNewWorkflowToolCallDto
+{
+    public string Name { get; set; }
+    public string Description { get; set; }
+}
