@@ -186,7 +186,7 @@ public class SemanticDatabaseEntityDto
 {
     public string Name { get; set; }
     public string Description { get; set; }
-    public global::Contracts.Domain.Enums.EntityKind Kind { get; set; }
+    public EntityKind Kind { get; set; }
     public List<SemanticDatabasePropertyDto> Properties { get; set; } = new();
     public List<DatabaseEntityRelationshipDto> Relationships { get; set; } = new();
 }

@@ -11,6 +11,6 @@ namespace Contracts.Domain.Logic.TaskPlanning
 
         public SemanticArchitectureModel? SemanticModel { get; set; }
 
-        public ImplementationPhase CurrentPhase { get; set; }
+        public TaskImplementationPhase CurrentPhase { get; set; }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using Contracts.Domain;
-using Contracts.Domain.Logic.Building;
 
 namespace Contracts.Dto
 {

@@ -1,5 +1,4 @@
 using System;
-using Contracts.Domain.Database.Repos;
 
 namespace Contracts.Dto
 {

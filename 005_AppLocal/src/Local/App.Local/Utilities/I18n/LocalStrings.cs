@@ -5,6 +5,8 @@ namespace App.Local.Utilities.I18n;
 
 public static class LocalStrings
 {
+    public static string Get(LocalStringKey key) => GetEn(key);
+
     public static string Get(LocalStringKey key, LanguagePreference language) =>
         language switch
         {
@@ -157,6 +159,18 @@ public static class LocalStrings
             LocalStringKey.Project_ProjectAlreadyDeleted => "Project already deleted.",
             LocalStringKey.Project_ProjectDeleted => "Project deleted.",
             LocalStringKey.Project_CloudDeletionEncounteredError => "Cloud deletion encountered an error.",
+            LocalStringKey.Project_DesktopAppSkippedNotFoundReason => "The desktop app build was skipped and no desktop executable was found.",
+            LocalStringKey.Project_NoArtifactsFoundStep3 => "No prebuilt frontend artifacts were found to deploy.",
+            LocalStringKey.Project_SkippingBuildDesktopEnv => "Static site: skipping build, reusing the desktop build artifacts for this environment.",
+            LocalStringKey.Project_ArtifactsCopiedSuccessfully => "Artifacts copied successfully.",
+            LocalStringKey.Project_BuildDidNotComplete => "The build did not complete.",
+            LocalStringKey.Project_SupabaseCreatedNoReference => "The Supabase project was created, but no project reference was returned.",
+            LocalStringKey.Project_SupabaseCreatedButCannotExtractKeys => "The Supabase project was created, but its service role key could not be extracted.",
+            LocalStringKey.Project_SupabaseCreatedNoAnonKey => "The Supabase project was created, but no anon (publishable) key was returned.",
+            LocalStringKey.Project_SupabaseSavedConfigValues => "Supabase connection values saved to the environment configuration.",
+            LocalStringKey.Project_Environment => "Environment",
+            LocalStringKey.Project_NoAppServerNameInDeployment => "No App Server name is configured for this environment.",
+            LocalStringKey.Project_NoStaticSiteNameInDeployment => "No Static Site name is configured for this environment.",
             LocalStringKey.Project_StepPreflightChecks => "Preflight Checks",
             LocalStringKey.Project_StepEnsuringAzureResourceGroup => "Ensuring Azure Resource Group",
             LocalStringKey.Project_StepCreatingSupabaseProject => "Creating Supabase Project",
@@ -170,6 +184,27 @@ public static class LocalStrings
             LocalStringKey.Project_StepEnvironmentDeletionComplete => "Environment deletion complete",
             LocalStringKey.Project_FailedToStartDeployment => "Failed to start deployment.",
             LocalStringKey.Project_FailedToBuildDesktopArtifact => "Failed to build desktop app artifact.",
+            LocalStringKey.Stream_StepRadiantDesktopE => "Desktop app (Electron)",
+            LocalStringKey.Stream_StepDatabaseMigrations => "Database migrations",
+            LocalStringKey.Stream_StepStaticSite => "Static site",
+            LocalStringKey.Stream_StepApplicationServer => "Application server",
+            LocalStringKey.Stream_StepDesktopStartupScript => "Desktop startup script",
+            LocalStringKey.Stream_StepDone => "Done",
+            LocalStringKey.Stream_StepFetchProject => "Fetch project",
+            LocalStringKey.Stream_StepSupabaseDb => "Create Supabase database",
+            LocalStringKey.Stream_StepSupabaseFailed => "Supabase step failed",
+            LocalStringKey.Stream_StepSupabaseCreatedNoRef => "Supabase project created without a project reference",
+            LocalStringKey.Stream_StepSupabaseCreatedKeys => "Reading Supabase API keys",
+            LocalStringKey.Stream_StepSupabaseCreated => "Supabase project created",
+            LocalStringKey.Stream_StepCreateAppServicePlan => "Create App Service Plan",
+            LocalStringKey.Stream_StepCreateAppServer => "Create App Server",
+            LocalStringKey.Stream_StepCreateStaticSite => "Create Static Site",
+            LocalStringKey.Stream_StepCreatedSuccessfully => "Environment created successfully",
+            LocalStringKey.Stream_StepFetchEnvironment => "Fetch environment",
+            LocalStringKey.Stream_StepSupabaseAlreadyRemoved => "The Supabase project was already removed.",
+            LocalStringKey.Stream_StepRemovedSuccessfully => "Removed successfully",
+            LocalStringKey.Stream_StepAppServerFailed => "Remove App Server failed",
+            LocalStringKey.Stream_StepStaticSiteFailed => "Remove Static Site failed",
             LocalStringKey.Process_NoFreePortsFound => "No free ports found between {0} and {1}",
             LocalStringKey.Merge_ChoiceRequired => "Choice is required.",
             LocalStringKey.Merge_UnsupportedChoice => "Unsupported choice '{0}'.",
@@ -775,7 +810,7 @@ public static class LocalStrings
             LocalStringKey.AppRun_ChecklistBuildErrorsFrontend => "前端构建错误",
             LocalStringKey.AppRun_ChecklistBuildErrorsBackend => "后端构建错误",
             LocalStringKey.WindowsJob_WindowsOnly => "WindowsJob 仅在 Windows 上受支持。",
-            _ => key.ToString(),
+            _ => GetEn(key),
         };
 
     private static string GetEs(LocalStringKey key) =>
@@ -1147,6 +1182,6 @@ public static class LocalStrings
             LocalStringKey.AppRun_ChecklistBuildErrorsFrontend => "Errores de compilación en el frontend",
             LocalStringKey.AppRun_ChecklistBuildErrorsBackend => "Errores de compilación en el backend",
             LocalStringKey.WindowsJob_WindowsOnly => "WindowsJob solo es compatible con Windows.",
-            _ => key.ToString(),
+            _ => GetEn(key),
         };
 }

@@ -1,0 +1,10 @@
+namespace Contracts.Domain.Enums
+{
+    public enum PendingChangeStatus
+    {
+        None,
+        Added,
+        Modified,
+        Deleted
+    }
+}

@@ -1,0 +1,19 @@
+namespace Contracts.Dto.Tasks;
+
+/// <summary>
+/// A planned task as the cloud's TaskManager hands it out.
+/// </summary>
+public class PlannedTaskDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string BranchName { get; set; } = string.Empty;
+    public Guid? AssignedToUserId { get; set; }
+    public List<TaskThreadDto> ImplementationThreads { get; set; } = new();
+}
+
+public class TaskThreadDto
+{
+    public Guid ThreadId { get; set; }
+    public DateTime LastUpdated { get; set; }
+}

@@ -1,0 +1,41 @@
+using App.Local;
+using App.Local.Accessors;
+using App.Local.Auth;
+using App.Local.Managers;
+using App.Local.Utilities;
+using App.Local.Utilities.I18n;
+using App.ServiceInvoker;
+using App.ServiceInvoker.Interfaces;
+using Serilog;
+
+Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddSerilog();
+
+var configuration = builder.Configuration.GetSection(nameof(LocalAppConfiguration)).Get<LocalAppConfiguration>() ?? new LocalAppConfiguration();
+var outsideHosts = builder.Configuration.GetSection("OutsideHosts").Get<Dictionary<string, string>>() ?? new();
+builder.Services.AddSingleton(configuration);
+
+builder.Services.AddHttpContextAccessor();
+builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler(() => new OutsideHostRedirectHandler(outsideHosts)));
+builder.Services.AddHttpClient();
+builder.Services.AddHttpClient("LongRunning", c => c.Timeout = TimeSpan.FromMinutes(30));
+builder.Services.AddHttpClient("Arm");
+
+// One user's desktop backend: the request's token and user are shared with the managers it calls.
+builder.Services.AddSingleton<TokenStoreService>();
+builder.Services.AddSingleton<LocalUserContextService>();
+builder.Services.AddSingleton<LocalizerFactory>();
+builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
+
+builder.Services.AddSingleton<CloudServiceAccessor>();
+
+builder.Services.AddSingleton<LocalInsightsManager>();
+builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
+
+var app = builder.Build();
+app.MapServiceInvoker();
+app.Run();
+
+public partial class Program;
