@@ -46,7 +46,7 @@ public class CloudServiceAccessor
     public async Task<T> InvokeCloudMethodAsync<T>(
         string managerName,
         string methodName,
-        object requestPayload,
+        object request,
         bool longRunning   = false,
         bool markInternal  = false,
         bool skipLogging   = false)
@@ -69,7 +69,7 @@ public class CloudServiceAccessor
         {
             ManagerName = managerName,
             MethodName  = methodName,
-            Parameters  = new object[] { requestPayload }
+            Parameters  = new object[] { request }
         };
 
         var jsonPayload = JsonSerializer.Serialize(serviceRequest, _json);
