@@ -46,7 +46,7 @@ public class CloudServiceAccessor
     public async Task<T> InvokeCloudMethodAsync<T>(
         string managerName,
         string methodName,
-        object request,
+        object requestPayload,
         bool longRunning   = false,
         bool markInternal  = false,
         bool skipLogging   = false)
@@ -69,7 +69,7 @@ public class CloudServiceAccessor
         {
             ManagerName = managerName,
             MethodName  = methodName,
-            Parameters  = new object[] { request }
+            Parameters  = new object[] { requestPayload }
         };
 
         var jsonPayload = JsonSerializer.Serialize(serviceRequest, _json);
