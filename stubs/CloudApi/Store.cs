@@ -1,4 +1,5 @@
 // Stand-in for the product's cloud API, for local runs and tests: the in-memory state (seeded from seed.json) and JSON helpers.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -17,7 +18,10 @@ public delegate JsonNode Handler(JsonObject payload, Caller caller);
 public static class Store
 {
     public static readonly object Gate = new();
-    public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null, Converters = { new JsonStringEnumConverter() } };
+    public static readonly JsonSerializerOptions Json = new()
+    {
+        PropertyNamingPolicy = null, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new JsonStringEnumConverter() },
+    };
     public static JsonObject Root = new();
 
     public static JsonArray Users => Root.A("Users");
