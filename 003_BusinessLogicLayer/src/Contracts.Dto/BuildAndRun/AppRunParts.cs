@@ -38,6 +38,7 @@ public class NextStepDto
     public string Label { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
     public string Action { get; set; } = string.Empty;
+    public Dictionary<string, string>? Args { get; set; }
 }
 
 public class ProblemDto

@@ -316,7 +316,7 @@ namespace App.Local.Accessors
 
             var nodeExe = GetToolsNodeExe(localizer);
             if (string.IsNullOrWhiteSpace(nodeExe))
-                return (false, null, string.Empty, string.Empty, localizerInstance.T(LocalStringKey.Node_NodeExecutableNotFound));
+                return (false, null, string.Empty, string.Empty, string.Format(localizerInstance.T(LocalStringKey.Node_NodeExecutableNotFound), nodeExe));
             if (!File.Exists(nodeExe))
                 return (false, null, string.Empty, string.Empty,
                         string.Format(localizerInstance.T(LocalStringKey.Node_NodeExecutableNotFound), nodeExe));

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using App.Local.Accessors;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.BuildRun;
 using Contracts.Dto;

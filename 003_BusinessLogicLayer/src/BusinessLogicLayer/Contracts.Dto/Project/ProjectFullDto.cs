@@ -16,6 +16,7 @@ namespace Contracts.Dto
         public string AzureResourceGroupName { get; set; } = string.Empty;
         public List<ConfigValueDto> ConfigValues { get; set; } = new();
         public List<ProjectEnvironmentDto> Environments { get; set; } = new();
+        public ProjectFlavorDto? Flavor { get; set; }
     }
 
     public class ProjectEnvironmentDto
