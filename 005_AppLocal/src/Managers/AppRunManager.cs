@@ -7,6 +7,7 @@ using Contracts.Dto.Tasks;
 using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
@@ -129,7 +130,7 @@ public class AppRunManager : IManagerService, IAsyncDisposable
 
         _frontendInstallTasksByDir.GetOrAdd(
             key,
-            _ =>
+            dirKey =>
             {
                 var t = Task.Run(async () =>
                 {
@@ -219,8 +220,7 @@ public class AppRunManager : IManagerService, IAsyncDisposable
                     {
                         ProjectId = request.ProjectId.Value,
                         TaskId = request.TaskId ?? Guid.Empty
-                    },
-                    addAuthenticationToken: false);
+                    });
             }
             catch
             {
@@ -234,13 +234,12 @@ public class AppRunManager : IManagerService, IAsyncDisposable
             try
             {
                 var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>(
-                    serviceName: "ProjectManager",
-                    operationName: nameof(IProjectManagerInvoker.GetProjectFull),
-                    request: new ProjectIdDto
+                    "ProjectManager",
+                    "GetProjectFull",
+                    new ProjectIdDto
                     {
                         ProjectId = request.ProjectId.Value,
                     },
-                    addAuthenticationToken: false,
                     false,
                     false);
 
