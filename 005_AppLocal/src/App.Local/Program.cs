@@ -6,6 +6,8 @@ using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
+using Jering.Javascript.NodeJS;
+using Services.App.Local.Engines;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
@@ -30,6 +32,13 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+
+// The semantic model of a user's code; TypeScriptAnalysisInvoker runs ../../Javascript/analyze.js from src/App.Local.
+StaticNodeJSService.Configure<NodeJSProcessOptions>(o => o.ProjectPath = Path.Combine(builder.Environment.ContentRootPath, "src", "App.Local"));
+builder.Services.AddSingleton<CSharpParsingAccessor>();
+builder.Services.AddSingleton<TypeScriptParsingEngine>();
+builder.Services.AddSingleton<SemanticCompositionEngine>();
+builder.Services.AddSingleton<CallStackEngine>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());

@@ -25,8 +25,8 @@ namespace App.Local.Accessors
             await ParseContractsFolder_CollectNames(Path.Combine(contractsDomainPath, "Logic"), validLogicNames);
 
             // Parse contracts with filtering
-            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Database"), ContractType.DomainDatabase, output.Contracts, output, validEntityNames, validLogicNames);
-            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Logic"), ContractType.DomainLogic, output.Contracts, output, validEntityNames, validLogicNames);
+            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Database"), ContractType.Database, output.Contracts, output, validEntityNames, validLogicNames);
+            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Logic"), ContractType.Logic, output.Contracts, output, validEntityNames, validLogicNames);
             await ParseContractsFolder_Filtered(contractsDtoPath, ContractType.Dto, output.Contracts, output, null, null);
 
             // Parse Enums
@@ -92,7 +92,7 @@ namespace App.Local.Accessors
                 typeString == "double" ? PrimitiveType.Double :
                 typeString is "DateTime" or "System.DateTime" ? PrimitiveType.DateTime :
                 typeString is "Guid" or "System.Guid" ? PrimitiveType.Guid :
-                PrimitiveType.Unknown;
+                PrimitiveType.None;
 
             var prop = new SemanticProperty
             {
@@ -101,7 +101,7 @@ namespace App.Local.Accessors
                 Type = new SemanticTypeDescriptor
                 {
                     PrimitiveType = primitive,
-                    CustomTypeName = primitive == PrimitiveType.Unknown ? typeString : null,
+                    CustomTypeName = primitive == PrimitiveType.None ? typeString : null,
                     IsCollection = typeString.EndsWith("[]") || typeString.StartsWith("List<"),
                     IsNullable = typeString.EndsWith("?") || typeString.StartsWith("Nullable<")
                 }
@@ -564,7 +564,7 @@ namespace App.Local.Accessors
                     contracts.Add(contract);
 
                     // Only for DomainDatabase, filter entities and relationships
-                    if (contractType == ContractType.DomainDatabase && validEntityNames != null && validLogicNames != null)
+                    if (contractType == ContractType.Database && validEntityNames != null && validLogicNames != null)
                     {
                         var dbEntity = ParseSemanticDatabaseEntity_Filtered(classNode, file, validEntityNames, validLogicNames);
                         if (dbEntity != null)
@@ -584,7 +584,7 @@ namespace App.Local.Accessors
                 FilePath = filePath,
                 Properties = new List<SemanticDatabaseProperty>(),
                 Relationships = new List<DatabaseEntityRelationship>(),
-                Kind = filePath.Contains("\\Database\\") ? EntityKind.Database : EntityKind.Logic
+                Kind = filePath.Replace('\\', '/').Contains("/Database/") ? EntityKind.DatabaseEntity : EntityKind.LogicEntity
             };
 
             var props = classNode.Members.OfType<PropertyDeclarationSyntax>();
