@@ -1,6 +1,7 @@
 using App.Local;
 using App.Local.Accessors;
 using App.Local.Auth;
+using App.Local.Engines;
 using App.Local.Managers;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;

@@ -4,14 +4,15 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Contracts.Domain.Logic;
+using Contracts.Domain.Logic.CodeSystemContext;
 
-namespace App.Local.Accessors
+namespace App.Local.Engines
 {
     /// <summary>
     /// Parses React (TSX) files in the frontend folder. 
     /// The returned tuple is (Nombre, Description, CodeTsx).
     /// </summary>
-    public class ReactParsingAccessor
+    public class ReactParsingEngine
     {
         /// <summary>
         /// Reads a .tsx (or .ts) file, extracting file name for Description,
