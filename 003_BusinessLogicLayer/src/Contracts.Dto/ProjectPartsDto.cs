@@ -1,12 +1,49 @@
+using Contracts.Domain.Database;
+using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.SystemContext;
 
 namespace Contracts.Dto;
 
 public class ConfigValueDto
 {
+    public ConfigValueDto() { }
+
+    public ConfigValueDto(string name, ConfigType type, string? value, bool isSecret, Guid? secretId, string? description)
+    {
+        Name = name;
+        Type = type;
+        Value = value;
+        IsSecret = isSecret;
+        SecretId = secretId;
+        Description = description;
+    }
+
     public string Name { get; set; } = string.Empty;
+    public ConfigType Type { get; set; }
     public string? Value { get; set; }
     public bool IsSecret { get; set; }
+    public Guid? SecretId { get; set; }
+    public string? Description { get; set; }
+
+    public static ConfigValueDto FromEntity(ConfigValue c) => new(c.Name, c.Type, c.Value, c.IsSecret, c.SecretId, c.Description);
+
+    public ConfigValue ToEntity() => new(Name, Type, Value, IsSecret, SecretId, Description);
+}
+
+public class ConfigDiffDto
+{
+    public ConfigDiffOperation Operation { get; set; }
+    public ConfigValueDto Value { get; set; } = new();
+}
+
+public class ConfigItemDto
+{
+    public string Name { get; set; } = string.Empty;
+    public string? Value { get; set; }
+    public ConfigType Type { get; set; }
+    public bool IsSecret { get; set; }
+    public Guid? SecretId { get; set; }
+    public string? Description { get; set; }
 }
 
 public class FileContentDto

@@ -1,14 +1,19 @@
 using App.Local;
 using App.Local.Accessors;
 using App.Local.Auth;
+using App.Local.Engines;
 using App.Local.Managers;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
+using Microsoft.Build.Locator;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+
+// RoslynProjectAccessor opens user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
+if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSerilog();
@@ -30,6 +35,16 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+
+// A user's project on disk: files, git, its C# solution and the code generated from it.
+builder.Services.AddSingleton<FileSystemAccessor>();
+builder.Services.AddSingleton<LocalGitRepositoryAccessor>();
+builder.Services.AddSingleton<RoslynProjectAccessor>();
+builder.Services.AddSingleton<DirectoryEngine>();
+builder.Services.AddSingleton<FileTextEngine>();
+builder.Services.AddSingleton<UnifiedDiffEngine>();
+builder.Services.AddSingleton<CodeGenEngine>();
+builder.Services.AddSingleton<ArchitectureEngine>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());

@@ -265,7 +265,7 @@ public class RoslynProjectAccessor : IDisposable
         if (modifiers.Any(m => m.IsKind(SyntaxKind.PrivateKeyword)))
             return AccessibilityEnum.Private;
 
-        return AccessibilityEnum.None;
+        return AccessibilityEnum.Unknown;
     }
 
     private void ClassifyClass(CSharpClass csharpClass, ArchitectureModel model, string serviceName)

@@ -583,7 +583,7 @@ namespace App.Local.Engines
             if (modifiers.Any(m => m.IsKind(SyntaxKind.PublicKeyword))) return Contracts.Domain.Enums.Visibility.Public;
             if (modifiers.Any(m => m.IsKind(SyntaxKind.PrivateKeyword))) return Contracts.Domain.Enums.Visibility.Private;
             if (modifiers.Any(m => m.IsKind(SyntaxKind.ProtectedKeyword))) return Contracts.Domain.Enums.Visibility.Protected;
-            return Contracts.Domain.Enums.Visibility.Internal;
+            return Contracts.Domain.Enums.Visibility.InternalOrPackage;
         }
 
         /// <summary>

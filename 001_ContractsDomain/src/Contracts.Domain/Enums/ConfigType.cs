@@ -1,0 +1,17 @@
+namespace Contracts.Domain.Enums;
+
+/// <summary>
+/// Where a project's configuration value lives: react-app/.env or Services/App.Api/appsettings.json.
+/// </summary>
+public enum ConfigType
+{
+    EnvSettings,
+    AppSettings
+}
+
+public enum ConfigDiffOperation
+{
+    AddConfig,
+    EditConfig,
+    DeleteConfig
+}

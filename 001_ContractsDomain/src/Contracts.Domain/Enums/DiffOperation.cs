@@ -1,0 +1,8 @@
+namespace Contracts.Domain.Enums;
+
+public enum DiffOperation
+{
+    Context,
+    Add,
+    Delete
+}

@@ -1,0 +1,11 @@
+namespace Contracts.Domain.Enums;
+
+public enum DiffType
+{
+    None,
+    Unchanged,
+    Added,
+    Modified,
+    Deleted,
+    Renamed
+}
