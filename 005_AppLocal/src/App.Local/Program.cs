@@ -8,10 +8,14 @@ using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
 using Jering.Javascript.NodeJS;
+using Microsoft.Build.Locator;
 using Services.App.Local.Engines;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+
+// RoslynProjectAccessor opens user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
+if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSerilog();
@@ -33,6 +37,16 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+
+// A user's project on disk: files, git, its C# solution and the code generated from it.
+builder.Services.AddSingleton<FileSystemAccessor>();
+builder.Services.AddSingleton<LocalGitRepositoryAccessor>();
+builder.Services.AddSingleton<RoslynProjectAccessor>();
+builder.Services.AddSingleton<DirectoryEngine>();
+builder.Services.AddSingleton<FileTextEngine>();
+builder.Services.AddSingleton<UnifiedDiffEngine>();
+builder.Services.AddSingleton<CodeGenEngine>();
+builder.Services.AddSingleton<ArchitectureEngine>();
 
 // The semantic model of a user's code; TypeScriptAnalysisInvoker runs ../../Javascript/analyze.js from src/App.Local.
 StaticNodeJSService.Configure<NodeJSProcessOptions>(o => o.ProjectPath = Path.Combine(builder.Environment.ContentRootPath, "src", "App.Local"));
