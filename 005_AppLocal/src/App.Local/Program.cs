@@ -10,6 +10,7 @@ using App.ServiceInvoker.Interfaces;
 using Jering.Javascript.NodeJS;
 using Microsoft.Build.Locator;
 using Services.App.Local.Engines;
+using Services.App.Local.Managers;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
@@ -54,6 +55,7 @@ builder.Services.AddSingleton<CSharpParsingAccessor>();
 builder.Services.AddSingleton<TypeScriptParsingEngine>();
 builder.Services.AddSingleton<SemanticCompositionEngine>();
 builder.Services.AddSingleton<CallStackEngine>();
+builder.Services.AddSingleton<SemanticModelManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
