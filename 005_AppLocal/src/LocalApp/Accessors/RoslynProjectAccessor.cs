@@ -9,7 +9,7 @@ using Class = Contracts.Domain.Logic.Class;
 
 namespace App.Local.Accessors;
 
-public class RoslynProjectAccessor : IDisposable
+public partial class RoslynProjectAccessor : IDisposable
 {
     private MSBuildWorkspace? _workspace;
     private Solution? _solution;

@@ -1,22 +1,13 @@
 using App.Local.Accessors;
 using App.Local.Engines;
-using App.Local.Hubs;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using Azure.Core;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic;
 using Contracts.Domain.Logic.CodeSystemContext;
-using Contracts.Domain.Logic.HubContext;
-using Contracts.Domain.Logic.HubContext.Helpers;
 using Contracts.Dto;
-using Contracts.Dto.CodeHelpersContext;
-using Contracts.Dto.DevopsContext;
-using Contracts.Dto.HubContext;
-using Contracts.Dto.TestingContext;
-using Contracts.Dto.TransfersContext;
-using Contracts.Dto.VersionContext;
 using LibGit2Sharp;
 using System;
 using System.Collections.Concurrent;
@@ -54,23 +45,23 @@ namespace App.Local.Managers
             _localUserContextService = localUserContextService;
             _global = new GlobalSystemContext("")
             {
-                SolutionRelative = @"Services\Services.sln",
-                ContractsDomainProjRelative = @"Services\Contracts.Domain\Contracts.Domain.csproj",
-                ContractsDtoProjRelative = @"Services\Contracts.Dto\Contracts.Dto.csproj",
-                EnumsDirRelative = @"Contracts.Domain\Enums",
+                SolutionRelative = @"Services/Services.sln",
+                ContractsDomainProjRelative = @"Services/Contracts.Domain/Contracts.Domain.csproj",
+                ContractsDtoProjRelative = @"Services/Contracts.Dto/Contracts.Dto.csproj",
+                EnumsDirRelative = @"Contracts.Domain/Enums",
                 DtosDirRelative = @"Contracts.Dto",
                 ReactRootRelative = @"react-app",
-                TsOutputRelative = @"react-app\src\api",
-                ReactViewsRelative = @"react-app\src\views",
-                ReactStoresRelative = @"react-app\src\stores"
+                TsOutputRelative = @"react-app/src/api",
+                ReactViewsRelative = @"react-app/src/views",
+                ReactStoresRelative = @"react-app/src/stores"
             };
 
-            _global.Services.Add(new ServiceContext("Api", @"Services\App.Api\App.Api.csproj")
+            _global.Services.Add(new ServiceContext("Api", @"Services/App.Api/App.Api.csproj")
             {
-                ManagersRelative = @"Services\App.Api\Managers",
-                EnginesRelative = @"Services\App.Api\Engines",
-                AccessorsRelative = @"Services\App.Api\Accessors",
-                UtilitiesRelative = @"Services\App.Api\Utilities"
+                ManagersRelative = @"Services/App.Api/Managers",
+                EnginesRelative = @"Services/App.Api/Engines",
+                AccessorsRelative = @"Services/App.Api/Accessors",
+                UtilitiesRelative = @"Services/App.Api/Utilities"
             });
 
         }
@@ -158,7 +149,7 @@ namespace App.Local.Managers
         private void AddOptionalLocalProjectIfExists(GlobalSystemContext global)
         {
             // relative path relative to RootDir
-            var localProjRelative = @"Services\App.Local\App.Local.csproj";
+            var localProjRelative = @"Services/App.Local/App.Local.csproj";
             var localAbsolute = Path.Combine(global.RootDir, localProjRelative);
             if (File.Exists(localAbsolute))
             {
@@ -167,10 +158,10 @@ namespace App.Local.Managers
                 {
                     var svcCtx = new ServiceContext("Local", localProjRelative)
                     {
-                        ManagersRelative = @"Services\App.Local\Managers",
-                        EnginesRelative = @"Services\App.Local\Engines",
-                        AccessorsRelative = @"Services\App.Local\Accessors",
-                        UtilitiesRelative = @"Services\App.Local\Utilities"
+                        ManagersRelative = @"Services/App.Local/Managers",
+                        EnginesRelative = @"Services/App.Local/Engines",
+                        AccessorsRelative = @"Services/App.Local/Accessors",
+                        UtilitiesRelative = @"Services/App.Local/Utilities"
                     };
                     global.Services.Add(svcCtx);
                 }
