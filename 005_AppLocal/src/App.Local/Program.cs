@@ -1,11 +1,14 @@
 using App.Local;
 using App.Local.Accessors;
 using App.Local.Auth;
+using App.Local.Engines;
 using App.Local.Managers;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
+using Azure.Core.Pipeline;
+using Azure.ResourceManager;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
@@ -22,6 +25,8 @@ builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler(
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient("LongRunning", c => c.Timeout = TimeSpan.FromMinutes(30));
 builder.Services.AddHttpClient("Arm");
+// The ARM pipeline keeps https (its bearer-token policy needs it); the "Arm" client's handler points the host at its stand-in below it.
+builder.Services.AddSingleton(sp => new ArmClientOptions { Transport = new HttpClientTransport(sp.GetRequiredService<IHttpClientFactory>().CreateClient("Arm")) });
 
 // One user's desktop backend: the request's token and user are shared with the managers it calls.
 builder.Services.AddSingleton<TokenStoreService>();
@@ -30,9 +35,14 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+builder.Services.AddSingleton<AzureSdkAccessor>();
+builder.Services.AddSingleton<LocalSupabaseApiAccessor>();
+builder.Services.AddSingleton<TokenEngine>();
+builder.Services.AddSingleton<SupabaseEngine>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
+builder.Services.AddSingleton<LocalUserManager>();
 
 var app = builder.Build();
 app.MapServiceInvoker();

@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using App.Local.Accessors;
-using App.ServiceInvoker.Exceptions;
-using Contracts.Domain.Base;
-using Contracts.Domain.Entities;
 using Contracts.Domain.Logic.ApplicationResources;
 using Contracts.Dto;
 using Microsoft.Extensions.Logging;

@@ -53,6 +53,8 @@ public static class SecureLocalStorage
             return new MacFileSecretBackend();
         }
 
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) return new MacFileSecretBackend();
+
         throw new PlatformNotSupportedException(T(LocalStringKey.SecureStorage_PlatformNotSupported));
     }
 

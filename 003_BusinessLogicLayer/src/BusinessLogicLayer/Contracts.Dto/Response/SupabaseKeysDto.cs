@@ -19,5 +19,9 @@ namespace Contracts.Dto
         /// The JWT token used for authentication
         /// </summary>
         public string? JwtKey { get; set; }
+
+        public string? PublishableKey { get; set; }
+
+        public string? SecretKey { get; set; }
     }
 }

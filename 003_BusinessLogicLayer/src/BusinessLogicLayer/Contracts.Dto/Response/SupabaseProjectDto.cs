@@ -34,5 +34,9 @@ namespace Contracts.Dto
         /// Supabase JWT secret
         /// </summary>
         public string JwtKey { get; set; } = string.Empty;
+
+        public string PublishableKey { get; set; } = string.Empty;
+
+        public string SecretKey { get; set; } = string.Empty;
     }
 }
