@@ -32,6 +32,8 @@ app.MapPost("/api/invoke", async (HttpRequest request) =>
     catch (StubException e) { return Results.Text($"{key}: {e.Message}", statusCode: e.Status); }
 });
 
+app.MapAzureRoutes();
+app.MapSupabaseRoutes();
 app.MapGet("/stub/insights", () => { lock (Store.Gate) return Results.Text(Store.Insights.ToJsonString(Store.Json), "application/json"); });
 
 app.Run();
