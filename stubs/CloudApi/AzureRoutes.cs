@@ -178,7 +178,7 @@ public static class AzureRoutes
             props["defaultHostName"] = seg.Length == 9 ? $"{seg[6]}-{name}.azurewebsites.net".ToLowerInvariant() : $"{name}.azurewebsites.net".ToLowerInvariant();
         if (Is(type, "Microsoft.Web/staticSites"))
         {
-            props["defaultHostname"] = $"{name}-{Math.Abs(name.GetHashCode()) % 1000}.azurestaticapps.net".ToLowerInvariant();
+            props["defaultHostname"] = $"{name}-{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(id)))[..6]}.azurestaticapps.net".ToLowerInvariant();
             props["apiKey"] = Resources.TryGetValue(id, out var old) ? old["properties"]?["apiKey"]?.DeepClone() : "swa_" + Guid.NewGuid().ToString("N");
         }
         body["id"] = id;

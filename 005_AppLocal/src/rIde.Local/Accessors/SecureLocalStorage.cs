@@ -53,7 +53,11 @@ public static class SecureLocalStorage
             return new MacFileSecretBackend();
         }
 
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) return new MacFileSecretBackend();
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+        {
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create); // ~/.config may not exist yet
+            return new MacFileSecretBackend();
+        }
 
         throw new PlatformNotSupportedException(T(LocalStringKey.SecureStorage_PlatformNotSupported));
     }
