@@ -9,9 +9,13 @@ using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
 using Azure.Core.Pipeline;
 using Azure.ResourceManager;
+using Microsoft.Build.Locator;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+
+// RoslynProjectAccessor opens user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
+if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSerilog();
@@ -39,6 +43,16 @@ builder.Services.AddSingleton<AzureSdkAccessor>();
 builder.Services.AddSingleton<LocalSupabaseApiAccessor>();
 builder.Services.AddSingleton<TokenEngine>();
 builder.Services.AddSingleton<SupabaseEngine>();
+
+// A user's project on disk: files, git, its C# solution and the code generated from it.
+builder.Services.AddSingleton<FileSystemAccessor>();
+builder.Services.AddSingleton<LocalGitRepositoryAccessor>();
+builder.Services.AddSingleton<RoslynProjectAccessor>();
+builder.Services.AddSingleton<DirectoryEngine>();
+builder.Services.AddSingleton<FileTextEngine>();
+builder.Services.AddSingleton<UnifiedDiffEngine>();
+builder.Services.AddSingleton<CodeGenEngine>();
+builder.Services.AddSingleton<ArchitectureEngine>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
