@@ -53,12 +53,20 @@ builder.Services.AddSingleton<FileTextEngine>();
 builder.Services.AddSingleton<UnifiedDiffEngine>();
 builder.Services.AddSingleton<CodeGenEngine>();
 builder.Services.AddSingleton<ArchitectureEngine>();
+builder.Services.AddSingleton<NodeProcessAccessor>();
+builder.Services.AddSingleton<DotnetProcessAccessor>();
+builder.Services.AddSingleton<ProcessExecutorAccessor>();
+builder.Services.AddSingleton<SolutionEngine>();
+builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<SideEffectJobWorker>();
+builder.Services.AddHostedService<ProcessCleanupService>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();
 
 var app = builder.Build();
+app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
 app.MapServiceInvoker();
 app.Run();
 
