@@ -7,6 +7,8 @@ using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
+using Azure.Core.Pipeline;
+using Azure.ResourceManager;
 using Jering.Javascript.NodeJS;
 using Microsoft.Build.Locator;
 using Services.App.Local.Engines;
@@ -30,6 +32,8 @@ builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler(
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient("LongRunning", c => c.Timeout = TimeSpan.FromMinutes(30));
 builder.Services.AddHttpClient("Arm");
+// The ARM pipeline keeps https (its bearer-token policy needs it); the "Arm" client's handler points the host at its stand-in below it.
+builder.Services.AddSingleton(sp => new ArmClientOptions { Transport = new HttpClientTransport(sp.GetRequiredService<IHttpClientFactory>().CreateClient("Arm")) });
 
 // One user's desktop backend: the request's token and user are shared with the managers it calls.
 builder.Services.AddSingleton<TokenStoreService>();
@@ -38,6 +42,10 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+builder.Services.AddSingleton<AzureSdkAccessor>();
+builder.Services.AddSingleton<LocalSupabaseApiAccessor>();
+builder.Services.AddSingleton<TokenEngine>();
+builder.Services.AddSingleton<SupabaseEngine>();
 
 // A user's project on disk: files, git, its C# solution and the code generated from it.
 builder.Services.AddSingleton<FileSystemAccessor>();
@@ -48,6 +56,13 @@ builder.Services.AddSingleton<FileTextEngine>();
 builder.Services.AddSingleton<UnifiedDiffEngine>();
 builder.Services.AddSingleton<CodeGenEngine>();
 builder.Services.AddSingleton<ArchitectureEngine>();
+builder.Services.AddSingleton<NodeProcessAccessor>();
+builder.Services.AddSingleton<DotnetProcessAccessor>();
+builder.Services.AddSingleton<ProcessExecutorAccessor>();
+builder.Services.AddSingleton<SolutionEngine>();
+builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<SideEffectJobWorker>();
+builder.Services.AddHostedService<ProcessCleanupService>();
 
 // The semantic model of a user's code; TypeScriptAnalysisInvoker runs ../../Javascript/analyze.js from src/App.Local.
 StaticNodeJSService.Configure<NodeJSProcessOptions>(o => o.ProjectPath = Path.Combine(builder.Environment.ContentRootPath, "src", "App.Local"));
@@ -59,8 +74,10 @@ builder.Services.AddSingleton<SemanticModelManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
+builder.Services.AddSingleton<LocalUserManager>();
 
 var app = builder.Build();
+app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
 app.MapServiceInvoker();
 app.Run();
 
