@@ -56,6 +56,7 @@ public class FileContentDto
     public int TotalLineCount { get; set; }
     public bool IsTruncated { get; set; }
     public bool FileExists { get; set; }
+    public string? ErrorMessage { get; set; }
 }
 
 public class AzureTenantDto

@@ -15,3 +15,8 @@ public enum ConfigDiffOperation
     EditConfig,
     DeleteConfig
 }
+
+public enum AgentType
+{
+    Coding
+}

@@ -14,6 +14,7 @@ public class LocalGitOperationResultDto
     public LocalGitFailureDto? Failure { get; set; }
     public LocalGitConflictReportDto? Conflict { get; set; }
     public GitCheckoutBlockedCtaKind CtaKind { get; set; }
+    public string? RelatedTaskId { get; set; }
 }
 
 public class LocalGitFailureDto

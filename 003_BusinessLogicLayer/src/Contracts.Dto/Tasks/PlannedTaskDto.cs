@@ -10,6 +10,8 @@ public class PlannedTaskDto
     public string BranchName { get; set; } = string.Empty;
     public Guid? AssignedToUserId { get; set; }
     public List<TaskThreadDto> ImplementationThreads { get; set; } = new();
+    public Contracts.Domain.Enums.TaskStatus Status { get; set; }
+    public List<ConfigDiffDto>? ConfigDiffs { get; set; } = new();
 }
 
 public class TaskThreadDto

@@ -2,7 +2,6 @@ using Contracts.Domain.Database;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic;
 using Contracts.Dto;
-using Contracts.Dto.Requests;
 using App.Local.Accessors;
 using App.Local.Utilities.Helpers;
 using System.Text.Json;
@@ -151,7 +150,7 @@ namespace App.Local.Engines
                         Description = taskConfig.Value.Description
                     };
 
-                    if (taskConfig.Operation != ConfigDiffOperation.Delete)
+                    if (taskConfig.Operation != ConfigDiffOperation.DeleteConfig)
                     {
                         string? value = config.IsSecret ? null : taskConfig.Value.Value;
                         if (!config.IsSecret && value == null)

@@ -71,16 +71,13 @@ namespace App.Local.Engines
             try
             {
                 await _cloudServiceAccessor.InvokeCloudMethodAsync<AddSystemMessageToThreadResponseDto>(
-                    serviceName: "ChatManager",
+                    managerName: "ChatManager",
                     methodName: "AddSystemMessageToThread",
-                    requestDto: new AddSystemMessageToThreadRequestDto
+                    requestPayload: new AddSystemMessageToThreadRequestDto
                     {
                         ThreadId = threadId.ToString(),
                         Content = content
-                    },
-                    isRepositoryService: false,
-                    reportAsWorkPerforming: false,
-                    isNetworkRequest: false);
+                    });
             }
             catch
             {
@@ -188,24 +185,20 @@ namespace App.Local.Engines
             try
             {
                 var taskByBranch = await _cloudServiceAccessor.InvokeCloudMethodAsync<GetTaskByBranchNameResponseDto>(
-                    serviceName: "TaskManager",
+                    managerName: "TaskManager",
                     methodName: "GetTaskByBranchName",
-                    requestDto: new GetTaskByBranchNameRequestDto
+                    requestPayload: new GetTaskByBranchNameRequestDto
                     {
                         ProjectId = projectId,
                         BranchName = gitResult.Conflict.BranchName
-                    },
-                    isRepositoryService: false,
-                    reportAsWorkPerforming: false,
-                    isNetworkRequest: false);
+                    });
 
                 if (taskByBranch?.Task == null) return;
 
                 gitResult.RelatedTaskId = taskByBranch.Task.Id.ToString();
                 gitResult.CtaKind = taskByBranch.Task.Status switch
                 {
-                    Contracts.Domain.Enums.TaskStatus.Done => GitCheckoutBlockedCtaKind.OpenTask,
-                    Contracts.Domain.Enums.TaskStatus.Completed => GitCheckoutBlockedCtaKind.OpenTask,
+                    Contracts.Domain.Enums.TaskStatus.Complete => GitCheckoutBlockedCtaKind.OpenTask,
                     _ => gitResult.CtaKind
                 };
             }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using Contracts.Domain.Logic.CodeSystemContext;
 using App.ServiceInvoker.Attributes;
 using Contracts.Domain.Database;
@@ -111,26 +112,24 @@ namespace App.Local.Managers
             var response = await _cloudServiceAccessor.InvokeCloudMethodAsync<InitiateChatResponseDto>(
                 managerName: "ChatManager",
                 methodName: "InitiateChat",
-                request: new InitiateChatRequestDto
+                requestPayload: new InitiateChatRequestDto
                 {
                     ProjectId = request.ProjectId,
                     AgentType = AgentType.Coding,
                     TaskId = request.TaskId
-                },
-                useAuth: false);
+                });
 
             if (request.TaskId.HasValue)
             {
                 await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                     managerName: "TaskManager",
                     methodName: "AddThreadToTask",
-                    request: new Contracts.Dto.AddThreadToTaskRequestDto
+                    requestPayload: new Contracts.Dto.AddThreadToTaskRequestDto
                     {
                         ProjectId = request.ProjectId,
                         ThreadId = Guid.Parse(response.ThreadId),
                         TaskId = request.TaskId.Value
-                    },
-                    useAuth: false);
+                    });
             }
 
             return response;
@@ -146,11 +145,10 @@ namespace App.Local.Managers
             var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>(
                managerName: "ProjectManager",
                methodName: "GetProjectFull",
-               request: new ProjectIdDto
+               requestPayload: new ProjectIdDto
                {
                    ProjectId = request.ProjectId
-               },
-               useAuth: false);
+               });
 
             var configMap = project.ConfigValues
                 .ToDictionary(
@@ -170,12 +168,11 @@ namespace App.Local.Managers
                 var task = await _cloudServiceAccessor.InvokeCloudMethodAsync<PlannedTaskDto>(
                     managerName: "TaskManager",
                     methodName: "GetTask",
-                    request: new TaskRequestDto
+                    requestPayload: new TaskRequestDto
                     {
                         ProjectId = request.ProjectId,
                         TaskId = Guid.Parse(request.TaskId)
-                    },
-                    useAuth: false);
+                    });
 
                 if (task.ConfigDiffs != null)
                 {
@@ -219,11 +216,10 @@ namespace App.Local.Managers
             var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<Contracts.Domain.Database.Project>(
                 managerName: "ProjectManager",
                 methodName: "GetProjectFull",
-                request: new ProjectIdDto
+                requestPayload: new ProjectIdDto
                 {
                     ProjectId = request.ProjectId
-                },
-                useAuth: false);
+                });
 
             var projectRoot = ProjectPathHelper.GetProjectRoot(project.Name);
 
@@ -240,7 +236,7 @@ namespace App.Local.Managers
 
             var secretValue = request.IsSecret ? request.Value : null;
             var updatedValue = request.Value;
-            if (request.Type == ConfigType.EnvStr)
+            if (request.Type == ConfigType.EnvSettings)
             {
                 updatedValue = Local.Utilities.EnvStringConverter.ToEnvSafeString(updatedValue);
             }
@@ -282,8 +278,7 @@ namespace App.Local.Managers
                     var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                         managerName: "TaskManager",
                         methodName: "AddConfigDiffToTask",
-                        request: diffRequest,
-                        useAuth: false);
+                        requestPayload: diffRequest);
                 }
                 catch(Exception)
                 {
@@ -322,14 +317,13 @@ namespace App.Local.Managers
                 var user = await _cloudServiceAccessor.InvokeCloudMethodAsync<UserDto>(
                     managerName: "UserManager",
                     methodName: "GetUserByIdAsync",
-                    request: new UserIdDto
+                    requestPayload: new UserIdDto
                     {
                         UserId = _userContext.UserId.ToString()
-                    },
-                    useAuth: false);
+                    });
 
                 string? password = null;
-                var fetchedPassword = await _sourceControlEngine.GetUserGitPassword(_userContext.UserId.Value, saveToAppSettings: false);
+                var fetchedPassword = await _sourceControlEngine.GetUserGitPassword(_userContext.UserId.Value);
                 password = fetchedPassword;
 
                 _gitAccessor.StageAll(basePath);
@@ -494,11 +488,10 @@ namespace App.Local.Managers
                 var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>(
                     managerName: "ProjectManager",
                     methodName: "GetProjectFull",
-                    request: new ProjectIdDto
+                    requestPayload: new ProjectIdDto
                     {
                         ProjectId = projectId.Value
-                    },
-                    useAuth: false);
+                    });
 
                 if (!string.IsNullOrWhiteSpace(project?.Name))
                 {
@@ -522,12 +515,11 @@ namespace App.Local.Managers
                 var task = await _cloudServiceAccessor.InvokeCloudMethodAsync<PlannedTaskDto>(
                     managerName: "TaskManager",
                     methodName: "GetTask",
-                    request: new TaskRequestDto
+                    requestPayload: new TaskRequestDto
                     {
                         ProjectId = projectId.Value,
                         TaskId = taskId.Value
-                    },
-                    useAuth: false);
+                    });
 
                 return task?.ConfigDiffs?.ToList() ?? new List<ConfigDiffDto>();
             }
@@ -2631,12 +2623,11 @@ namespace App.Local.Managers
                         var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                             managerName: "TaskManager",
                             methodName: "ClearTaskConfigDiffs",
-                            request: new Contracts.Dto.Tasks.ClearTaskConfigDiffsRequestDto
+                            requestPayload: new Contracts.Dto.Tasks.ClearTaskConfigDiffsRequestDto
                             {
                                 ProjectId = request.ProjectId,
                                 TaskId = request.TaskId
-                            },
-                            useAuth: false);
+                            });
 
                         configReset = result.Success;
                     }
