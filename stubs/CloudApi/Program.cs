@@ -32,6 +32,7 @@ app.MapPost("/api/invoke", async (HttpRequest request) =>
     catch (StubException e) { return Results.Text($"{key}: {e.Message}", statusCode: e.Status); }
 });
 
+Packages.Map(app);
 app.MapGet("/stub/insights", () => { lock (Store.Gate) return Results.Text(Store.Insights.ToJsonString(Store.Json), "application/json"); });
 
 app.Run();

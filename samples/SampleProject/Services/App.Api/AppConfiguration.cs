@@ -1,0 +1,6 @@
+namespace App.Api;
+
+public class AppConfiguration
+{
+    public string ApiKey { get; set; } = string.Empty;
+}
