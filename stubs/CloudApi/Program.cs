@@ -33,6 +33,8 @@ app.MapPost("/api/invoke", async (HttpRequest request) =>
 });
 
 Packages.Map(app);
+app.MapAzureRoutes();
+app.MapSupabaseRoutes();
 app.MapGet("/stub/insights", () => { lock (Store.Gate) return Results.Text(Store.Insights.ToJsonString(Store.Json), "application/json"); });
 
 app.Run();
