@@ -53,6 +53,11 @@ builder.Services.AddSingleton<FileTextEngine>();
 builder.Services.AddSingleton<UnifiedDiffEngine>();
 builder.Services.AddSingleton<CodeGenEngine>();
 builder.Services.AddSingleton<ArchitectureEngine>();
+builder.Services.AddSingleton<SourceControlEngine>();
+builder.Services.AddSingleton<ConfigEngine>();
+builder.Services.AddSingleton<PackageManagementEngine>();
+// CodingManager keeps the project it is working on (its GlobalSystemContext) in its fields: one per call.
+builder.Services.AddTransient<CodingManager>();
 builder.Services.AddSingleton<NodeProcessAccessor>();
 builder.Services.AddSingleton<DotnetProcessAccessor>();
 builder.Services.AddSingleton<ProcessExecutorAccessor>();
