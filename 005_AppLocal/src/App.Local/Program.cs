@@ -76,6 +76,8 @@ builder.Services.AddSingleton<TypeScriptParsingEngine>();
 builder.Services.AddSingleton<SemanticCompositionEngine>();
 builder.Services.AddSingleton<CallStackEngine>();
 builder.Services.AddSingleton<SemanticModelManager>();
+builder.Services.AddSingleton<ReactParsingEngine>();
+builder.Services.AddSingleton<OperationsManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());

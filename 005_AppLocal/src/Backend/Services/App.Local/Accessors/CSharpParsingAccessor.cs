@@ -278,8 +278,9 @@ namespace App.Local.Accessors
         private SemanticManager ParseManager(ClassDeclarationSyntax classNode, string filePath, SemanticModel semanticModel, HashSet<string> contractTypeNames)
         {
             var ctor = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault();
-            var depInitializers = ctor != null
-                ? ctor.ParameterList.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList()
+            var ctorParams = ctor?.ParameterList ?? classNode.ParameterList; // or the primary constructor's
+            var depInitializers = ctorParams != null
+                ? ctorParams.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList()
                 : new List<string>();
             return new SemanticManager
             {
@@ -301,8 +302,8 @@ namespace App.Local.Accessors
                 Name = classNode.Identifier.Text,
                 Description = ExtractSummaryFromClass(classNode),
                 FilePath = filePath,
-                Dependencies = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?
-                    .ParameterList.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
+                Dependencies = (classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?.ParameterList ?? classNode.ParameterList)?
+                    .Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
                 Properties = classNode.Members.OfType<PropertyDeclarationSyntax>().Select(p => p.Identifier.Text).ToList(),
                 Methods = classNode.Members.OfType<MethodDeclarationSyntax>()
                     .Select(m => ParseSemanticMethod(m, classNode, filePath, semanticModel, contractTypeNames))
@@ -317,8 +318,8 @@ namespace App.Local.Accessors
                 Name = classNode.Identifier.Text,
                 Description = ExtractSummaryFromClass(classNode),
                 FilePath = filePath,
-                Dependencies = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?
-                    .ParameterList.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
+                Dependencies = (classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?.ParameterList ?? classNode.ParameterList)?
+                    .Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
                 Properties = classNode.Members.OfType<PropertyDeclarationSyntax>().Select(p => p.Identifier.Text).ToList(),
                 Methods = classNode.Members.OfType<MethodDeclarationSyntax>()
                     .Select(m => ParseSemanticMethod(m, classNode, filePath, semanticModel, contractTypeNames))
@@ -492,7 +493,8 @@ namespace App.Local.Accessors
                         var prop = ownerClass.Members.OfType<PropertyDeclarationSyntax>()
                             .FirstOrDefault(p => p.Identifier.Text == memberId);
                         ownerName = prop != null ? (prop.Type is IdentifierNameSyntax pins ? pins.Identifier.Text : prop.Type.ToString())
-                            : ownerClass.Identifier.Text;
+                            : ownerClass.ParameterList?.Parameters.FirstOrDefault(p => p.Identifier.Text == memberId)?.Type?.ToString()
+                              ?? ownerClass.Identifier.Text;
                     }
                     ownerType = "Unknown";
                 }

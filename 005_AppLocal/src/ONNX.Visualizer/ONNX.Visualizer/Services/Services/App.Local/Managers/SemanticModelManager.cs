@@ -326,8 +326,9 @@ public class SemanticModelManager : IManagerService
             }
         }
 
-        var inputType = rootGroups.FirstOrDefault()?.Methods?.FirstOrDefault()?.Inputs?.FirstOrDefault()?.Type;
-        var outputType = rootGroups.FirstOrDefault()?.Methods?.FirstOrDefault()?.Outputs?.FirstOrDefault()?.Type;
+        var entryGroup = rootGroups.FirstOrDefault(g => g.ArtifactType == "Manager" && g.ArtifactName == stack.EntryPointManager);
+        var inputType = entryGroup?.Methods?.FirstOrDefault(m => m.MethodName == stack.EntryPointMethod)?.Inputs?.FirstOrDefault()?.Type;
+        var outputType = entryGroup?.Methods?.FirstOrDefault(m => m.MethodName == stack.EntryPointMethod)?.Outputs?.FirstOrDefault()?.Type;
 
         var inputContract = !string.IsNullOrEmpty(inputType)
              ? model.Contracts.FirstOrDefault(c => c.Name == inputType)
