@@ -6,9 +6,16 @@ using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
+using Microsoft.Build.Locator;
 using Serilog;
+using Services.App.Local.Accessors;
+using Services.App.Local.Engines.ArtifactEditing;
+using Services.App.Local.Managers;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+
+// Roslyn's MSBuildWorkspace opens the user's solutions with this machine's .NET SDK.
+if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSerilog();
@@ -33,6 +40,22 @@ builder.Services.AddSingleton<CloudServiceAccessor>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
+
+// Artifacts: the accessor holds the open solution, so everything here is one per app.
+builder.Services.AddSingleton<CSharpSolutionAccessor>();
+builder.Services.AddSingleton<ManagerEditingEngine>();
+builder.Services.AddSingleton<EngineEditingEngine>();
+builder.Services.AddSingleton<AccessorEditingEngine>();
+builder.Services.AddSingleton<BackendUtilityEditingEngine>();
+builder.Services.AddSingleton<EnumEditingEngine>();
+builder.Services.AddSingleton<DtoEditingEngine>();
+builder.Services.AddSingleton<DatabaseContractEditingEngine>();
+builder.Services.AddSingleton<LogicContractEditingEngine>();
+builder.Services.AddSingleton<ViewEditingEngine>();
+builder.Services.AddSingleton<ComponentEditingEngine>();
+builder.Services.AddSingleton<StoreEditingEngine>();
+builder.Services.AddSingleton<FrontendUtilityEditingEngine>();
+builder.Services.AddSingleton<ArtifactManager>();
 
 var app = builder.Build();
 app.MapServiceInvoker();

@@ -6,7 +6,7 @@ using Microsoft.CodeAnalysis.MSBuild;
 
 namespace Services.App.Local.Accessors;
 
-public class CSharpSolutionAccessor
+public partial class CSharpSolutionAccessor
 {
     private MSBuildWorkspace _workspace;
     private Solution _solution;
@@ -27,7 +27,7 @@ public class CSharpSolutionAccessor
             _solution = null;
         }
 
-        var solutionPath = global::App.Local.Utilities.ProjectPathHelper.GetSolutionFilePath(projectName, solutionFileName);
+        var solutionPath = global::App.Local.Utilities.Helpers.ProjectPathHelper.GetSolutionFilePath(projectName, solutionFileName);
         
         _workspace = MSBuildWorkspace.Create();
         var openned = await _workspace.OpenSolutionAsync(solutionPath);
@@ -74,7 +74,7 @@ public class CSharpSolutionAccessor
 
     public IEnumerable<string> GetDocumentPaths(string projectName, string serviceName, ArtifactType artifactType)
     {
-        var folder = global::App.Local.Utilities.ProjectPathHelper.GetArtifactFolder(projectName, serviceName, artifactType);
+        var folder = global::App.Local.Utilities.Helpers.ProjectPathHelper.GetArtifactFolder(projectName, serviceName, artifactType);
         var project = _solution?.Projects.FirstOrDefault(p => p.Name == serviceName);
         return project?.Documents
             .Where(d => d.FilePath != null && d.FilePath.StartsWith(folder))
@@ -145,7 +145,7 @@ public class CSharpSolutionAccessor
 
         // 2) Determine where the new document should live
         //    e.g. projectName/serviceName/artifactType
-        string folderPath = global::App.Local.Utilities.ProjectPathHelper.GetArtifactFolder(projectName, serviceName, artifactType);
+        string folderPath = global::App.Local.Utilities.Helpers.ProjectPathHelper.GetArtifactFolder(projectName, serviceName, artifactType);
 
         Directory.CreateDirectory(folderPath);
 

@@ -1,5 +1,6 @@
 using App.Local.Engines.ArtifactEditing;
 using App.ServiceInvoker.Attributes;
+using App.ServiceInvoker.Interfaces;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Services.App.Local.Engines.ArtifactEditing;
@@ -7,7 +8,7 @@ using Services.Contracts.Dto;
 
 namespace Services.App.Local.Managers;
 
-public class ArtifactManager
+public class ArtifactManager : IManagerService
 {
     private readonly ManagerEditingEngine _managerEngine;
     private readonly EngineEditingEngine _engineEngine;

@@ -1,4 +1,4 @@
-using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;

@@ -1,6 +1,6 @@
 using Services.App.Local.Accessors;
 using Services.App.Local.Engines.ArtifactEditing;
-using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using Contracts.Domain.Enums;
 using Services.Contracts.Dto;
 using Microsoft.CodeAnalysis;       
@@ -12,7 +12,7 @@ namespace App.Local.Engines.ArtifactEditing;
 /// Base engine that performs Roslyn-based syntax-aware edits for backend C# artifacts.
 /// Subclasses only need to specify which <see cref="ArtifactType"/> they handle.
 /// </summary>
-public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBase, IBackendArtifactEditingEngine
+public abstract partial class BackendArtifactEditingEngineBase : ArtifactEditingEngineBase, IBackendArtifactEditingEngine
 {
     protected readonly CSharpSolutionAccessor _solutionAccessor;
 
@@ -34,6 +34,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<ReadArtifactResultDto> ReadArtifact(ReadArtifactRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         var filePath = ProjectPathHelper.GetArtifactFilePath(
           request.ProjectName,
           request.ServiceName,
@@ -73,6 +75,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
     /// </summary>
     public virtual async Task<EditArtifactResultDto> EditArtifact(EditArtifactRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         // 1) Determine the .cs file path for this artifact
         string filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
@@ -107,6 +111,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
     /// </summary>
     public virtual async Task<CreateArtifactResultDto> CreateArtifact(CreateArtifactRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         // 1) Build the “.cs” file path exactly as EditArtifact does:
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
@@ -124,14 +130,15 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
             request.ArtifactName,
             request.InitialSourceText
         );
+        await _solutionAccessor.SaveChangesAsync();
 
         // 3) Register it in Program.cs as scoped so the DI container can resolve it:
         await RegisterInProgramAsync(
             projectName: request.ProjectName,
             serviceName: request.ServiceName,
-            classFullName: request.ArtifactName,
-            artifactName: request.ArtifactName,
-            artifactFolderName: request.ServiceName + "." + ProjectPathHelper.ArtifactFolderName(ArtifactType),
+            interfaceName: request.ArtifactName,
+            implementationName: request.ArtifactName,
+            artifactNamespace: request.ServiceName + "." + ProjectPathHelper.ArtifactFolderName(ArtifactType),
             kind: DiRegistrationKind.Scoped
         );
 
@@ -146,6 +153,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<EditMethodResultDto> EditMethod(EditMethodRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         // build the file path
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
@@ -180,6 +189,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<AddMethodResultDto> AddMethod(AddMethodRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         // build the on-disk path
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
@@ -213,6 +224,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<DeleteMethodResultDto> DeleteMethod(DeleteMethodRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         // build the on-disk path
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
@@ -246,6 +259,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<AddDependencyResultDto> AddDependency(AddDependencyRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
             request.ServiceName,
@@ -273,6 +288,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<AddFieldResultDto> AddField(AddFieldRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
             request.ServiceName,
@@ -300,6 +317,8 @@ public abstract class BackendArtifactEditingEngineBase : ArtifactEditingEngineBa
 
     public virtual async Task<AddPropertyResultDto> AddProperty(AddPropertyRequestDto request)
     {
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
+
         var filePath = ProjectPathHelper.GetArtifactFilePath(
             request.ProjectName,
             request.ServiceName,

@@ -1,0 +1,19 @@
+using App.Local.Engines.ArtifactEditing;
+using Contracts.Domain.Enums;
+using Services.App.Local.Accessors;
+using Services.Contracts.Dto;
+
+namespace Services.App.Local.Engines.ArtifactEditing;
+
+public class DtoEditingEngine : BackendArtifactEditingEngineBase
+{
+    protected override ArtifactType ArtifactType => ArtifactType.Dto;
+
+    public DtoEditingEngine(CSharpSolutionAccessor accessor) : base(accessor) { }
+
+    /// <summary>
+    /// A DTO is not a service: it is created without a DI registration.
+    /// </summary>
+    public override Task<CreateArtifactResultDto> CreateArtifact(CreateArtifactRequestDto request)
+        => CreateUnregisteredArtifact(request);
+}
