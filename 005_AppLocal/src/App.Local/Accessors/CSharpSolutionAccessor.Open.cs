@@ -1,5 +1,3 @@
-using Microsoft.CodeAnalysis;
-
 namespace Services.App.Local.Accessors;
 
 public partial class CSharpSolutionAccessor
@@ -7,15 +5,17 @@ public partial class CSharpSolutionAccessor
     private readonly SemaphoreSlim _openLock = new(1, 1);
 
     /// <summary>
-    /// Opens the user project's Services.sln unless it is the solution already open.
+    /// Opens the user project's Services.sln unless it is the solution already open, or again when <paramref name="reopen"/>.
+    /// Files added or deleted on disk join or leave the solution by reopening it, through the projects' own globs:
+    /// applying an added or removed document through MSBuildWorkspace writes Compile items into an SDK-style csproj.
     /// </summary>
-    public async Task EnsureSolutionOpenAsync(string projectName)
+    public async Task EnsureSolutionOpenAsync(string projectName, bool reopen = false)
     {
         var solutionPath = global::App.Local.Utilities.Helpers.ProjectPathHelper.GetSolutionFilePath(projectName);
         await _openLock.WaitAsync();
         try
         {
-            if (!IsSolutionLoaded || SolutionPath != solutionPath)
+            if (reopen || !IsSolutionLoaded || SolutionPath != solutionPath)
                 await OpenSolutionAsync(projectName);
         }
         finally
@@ -25,17 +25,15 @@ public partial class CSharpSolutionAccessor
     }
 
     /// <summary>
-    /// Removes the document at <paramref name="filePath"/> from its project and its file from disk.
+    /// Deletes the file of the solution's document at <paramref name="filePath"/> and reopens the solution without it.
     /// False when no document of the solution has that path.
     /// </summary>
-    public bool DeleteClass(string filePath)
+    public async Task<bool> DeleteClassAsync(string projectName, string filePath)
     {
-        var document = GetDocumentByPath(filePath);
-        if (document is null) return false;
+        if (GetDocumentByPath(filePath) is null) return false;
 
-        ApplySolutionWithCheck(document.Project.RemoveDocument(document.Id).Solution, $"DeleteClass on '{filePath}'");
-        if (File.Exists(filePath))
-            File.Delete(filePath);
+        File.Delete(filePath);
+        await EnsureSolutionOpenAsync(projectName, reopen: true);
         return true;
     }
 }

@@ -352,7 +352,8 @@ public partial class CSharpSolutionAccessor
                     SyntaxFactory.Block(
                         SyntaxFactory.ParseStatement($"this.{fieldName} = {fieldName};")
                     )
-                );
+                )
+                .NormalizeWhitespace();
 
             newClass = newClass.AddMembers(ctor);
         }
@@ -361,7 +362,8 @@ public partial class CSharpSolutionAccessor
             // We have an existing constructor, so add the dependency as a param + assignment
             var existingParams = ctor.ParameterList.Parameters.ToList();
             var newParam = SyntaxFactory.Parameter(SyntaxFactory.Identifier(fieldName))
-                                       .WithType(SyntaxFactory.ParseTypeName(dependencyTypeName));
+                                       .WithType(SyntaxFactory.ParseTypeName(dependencyTypeName))
+                                       .NormalizeWhitespace();
 
             if (!existingParams.Any(p => p.Identifier.Text == fieldName))
             {

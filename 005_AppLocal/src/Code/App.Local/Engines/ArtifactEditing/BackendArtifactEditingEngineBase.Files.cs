@@ -14,7 +14,7 @@ public abstract partial class BackendArtifactEditingEngineBase
         await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName);
 
         var filePath = ProjectPathHelper.GetArtifactFilePath(request.ProjectName, request.ServiceName, ArtifactType, request.ArtifactName);
-        if (!_solutionAccessor.DeleteClass(filePath))
+        if (!await _solutionAccessor.DeleteClassAsync(request.ProjectName, filePath))
             return new DeleteArtifactResultDto { Success = false, Message = $"{ArtifactType} {request.ArtifactName} not found.", FilePath = filePath };
 
         var programFilePath = ProjectPathHelper.GetProgramCsPath(request.ProjectName, request.ServiceName);
@@ -34,7 +34,7 @@ public abstract partial class BackendArtifactEditingEngineBase
 
         var filePath = await _solutionAccessor.AddClassAsync(
             request.ProjectName, request.ServiceName, ArtifactType, request.ArtifactName, request.InitialSourceText);
-        await _solutionAccessor.SaveChangesAsync();
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName, reopen: true);
 
         return new CreateArtifactResultDto { Success = true, Message = $"{ArtifactType} {request.ArtifactName} created via Roslyn.", FilePath = filePath };
     }

@@ -130,7 +130,7 @@ public abstract partial class BackendArtifactEditingEngineBase : ArtifactEditing
             request.ArtifactName,
             request.InitialSourceText
         );
-        await _solutionAccessor.SaveChangesAsync();
+        await _solutionAccessor.EnsureSolutionOpenAsync(request.ProjectName, reopen: true);
 
         // 3) Register it in Program.cs as scoped so the DI container can resolve it:
         await RegisterInProgramAsync(
