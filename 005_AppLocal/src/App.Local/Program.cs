@@ -1,11 +1,14 @@
 using App.Local;
 using App.Local.Accessors;
 using App.Local.Auth;
+using App.Local.Engines;
 using App.Local.Managers;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
+using Azure.Core.Pipeline;
+using Azure.ResourceManager;
 using Microsoft.Build.Locator;
 using Serilog;
 using Services.App.Local.Accessors;
@@ -14,7 +17,7 @@ using Services.App.Local.Managers;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
 
-// Roslyn's MSBuildWorkspace opens the user's solutions with this machine's .NET SDK.
+// RoslynProjectAccessor and CSharpSolutionAccessor open user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
 if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
@@ -29,6 +32,8 @@ builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler(
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient("LongRunning", c => c.Timeout = TimeSpan.FromMinutes(30));
 builder.Services.AddHttpClient("Arm");
+// The ARM pipeline keeps https (its bearer-token policy needs it); the "Arm" client's handler points the host at its stand-in below it.
+builder.Services.AddSingleton(sp => new ArmClientOptions { Transport = new HttpClientTransport(sp.GetRequiredService<IHttpClientFactory>().CreateClient("Arm")) });
 
 // One user's desktop backend: the request's token and user are shared with the managers it calls.
 builder.Services.AddSingleton<TokenStoreService>();
@@ -37,9 +42,24 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+builder.Services.AddSingleton<AzureSdkAccessor>();
+builder.Services.AddSingleton<LocalSupabaseApiAccessor>();
+builder.Services.AddSingleton<TokenEngine>();
+builder.Services.AddSingleton<SupabaseEngine>();
+
+// A user's project on disk: files, git, its C# solution and the code generated from it.
+builder.Services.AddSingleton<FileSystemAccessor>();
+builder.Services.AddSingleton<LocalGitRepositoryAccessor>();
+builder.Services.AddSingleton<RoslynProjectAccessor>();
+builder.Services.AddSingleton<DirectoryEngine>();
+builder.Services.AddSingleton<FileTextEngine>();
+builder.Services.AddSingleton<UnifiedDiffEngine>();
+builder.Services.AddSingleton<CodeGenEngine>();
+builder.Services.AddSingleton<ArchitectureEngine>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
+builder.Services.AddSingleton<LocalUserManager>();
 
 // Artifacts: the accessor holds the open solution, so everything here is one per app.
 builder.Services.AddSingleton<CSharpSolutionAccessor>();
