@@ -14,10 +14,13 @@ using Microsoft.Build.Locator;
 using Services.App.Local.Engines;
 using Services.App.Local.Managers;
 using Serilog;
+using Services.App.Local.Accessors;
+using Services.App.Local.Engines.ArtifactEditing;
+using Services.App.Local.Managers;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
 
-// RoslynProjectAccessor opens user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
+// RoslynProjectAccessor and CSharpSolutionAccessor open user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
 if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
@@ -82,6 +85,22 @@ builder.Services.AddSingleton<OperationsManager>();
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();
+
+// Artifacts: the accessor holds the open solution, so everything here is one per app.
+builder.Services.AddSingleton<CSharpSolutionAccessor>();
+builder.Services.AddSingleton<ManagerEditingEngine>();
+builder.Services.AddSingleton<EngineEditingEngine>();
+builder.Services.AddSingleton<AccessorEditingEngine>();
+builder.Services.AddSingleton<BackendUtilityEditingEngine>();
+builder.Services.AddSingleton<EnumEditingEngine>();
+builder.Services.AddSingleton<DtoEditingEngine>();
+builder.Services.AddSingleton<DatabaseContractEditingEngine>();
+builder.Services.AddSingleton<LogicContractEditingEngine>();
+builder.Services.AddSingleton<ViewEditingEngine>();
+builder.Services.AddSingleton<ComponentEditingEngine>();
+builder.Services.AddSingleton<StoreEditingEngine>();
+builder.Services.AddSingleton<FrontendUtilityEditingEngine>();
+builder.Services.AddSingleton<ArtifactManager>();
 
 var app = builder.Build();
 app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
