@@ -28,9 +28,9 @@ mkdir -p "$(dirname "$dest")"
 git clone -q "$bare" "$dest" 2>/dev/null
 cd "$dest"
 git checkout -q -B main
+git rm -rq --ignore-unmatch .
 cp -r "$here/SampleProject/." .
 git add -A
-git commit -q -m "Sample project"
-git push -q origin main
+git diff --cached --quiet || { git commit -q -m "Sample project"; git push -q origin main; }
 dotnet restore Services/Services.sln >/dev/null
 echo "$dest (origin $bare)"
