@@ -3,8 +3,7 @@
 #   ~/RideProjects/SampleProject, a git work tree on main whose origin is the stand-in's bare repo
 #   <gitea root>/sample-org/SampleProject.git (the owner and name in stubs/CloudApi/seed.json), with the sample's files
 #   committed and pushed, and its .NET solution restored (no packages: it restores offline).
-# Also links this machine's node and npm where Ride.DependencyBootstrapper puts them (~/Tools/node/node-v<version>/bin),
-# which is where App.Local looks for them.
+# Also runs node-tools.sh (this machine's node and npm where App.Local looks for them).
 # Usage: samples/setup.sh [gitea root]   (default: stubs/.gitea, the stand-in's default)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -12,14 +11,7 @@ gitea=$(realpath -m "${1:-$here/../stubs/.gitea}")
 dest="$HOME/RideProjects/SampleProject"
 bare="$gitea/sample-org/SampleProject.git"
 
-if command -v node >/dev/null && ! ls "$HOME"/Tools/node/node-v*/bin/node >/dev/null 2>&1; then
-  tools="$HOME/Tools/node/node-$(node --version)-linux-x64"
-  mkdir -p "$tools/bin" "$tools/lib"
-  ln -sf "$(command -v node)" "$tools/bin/node"
-  ln -sf "$(command -v npm)" "$tools/bin/npm"
-  npm_root=$(npm root -g 2>/dev/null || true)
-  [ -d "$npm_root" ] && ln -sfn "$npm_root" "$tools/lib/node_modules"
-fi
+bash "$here/node-tools.sh"
 
 export GIT_AUTHOR_NAME="rIDE sample" GIT_AUTHOR_EMAIL="sample@ride.example" GIT_COMMITTER_NAME="rIDE sample" GIT_COMMITTER_EMAIL="sample@ride.example"
 [ -d "$bare" ] || git init -q --bare -b main "$bare"

@@ -273,6 +273,57 @@ public class CodingManagerTests
         Assert.True(File.Exists(Path.Combine(root, "react-app/node_modules/semver/package.json")));
     }
 
+    // The rules the jobs rest on.
+
+    [Fact]
+    public async Task Diffs_AddToAnEmptyFileInsertWithoutContextAndRefuseStaleHunks()
+    {
+        File.WriteAllText(Path.Combine(root, "react-app/src/stores/empty.ts"), "");
+        var intoEmpty = await Call<UpdateFileResponseDto>("UpdateFile", new UpdateFileRequestDto { ProjectName = P, RelativeFilePath = "react-app/src/stores/empty.ts", UnifiedDiff = "@@ -0,0 +1,2 @@\n+export const a = 1;\n+export const b = 2;\n" });
+        var insertOnly = await Call<UpdateFileResponseDto>("UpdateFile", new UpdateFileRequestDto { ProjectName = P, RelativeFilePath = "react-app/src/stores/empty.ts", UnifiedDiff = "@@ -1,0 +2,1 @@\n+export const between = 0;\n" });
+        var before = Read("react-app/src/views/HomeView.tsx");
+        var stale = await Call<UpdateFileResponseDto>("UpdateFile", new UpdateFileRequestDto { ProjectName = P, RelativeFilePath = "react-app/src/views/HomeView.tsx", UnifiedDiff = "@@ -1,1 +1,1 @@\n-import { nothing } from \"nowhere\";\n+x\n" });
+
+        Assert.True(intoEmpty.Success && insertOnly.Success, $"{intoEmpty.Message} {insertOnly.Message}");
+        Assert.Equal("export const a = 1;\nexport const between = 0;\nexport const b = 2;\n", Read("react-app/src/stores/empty.ts"));
+        Assert.False(stale.Success);
+        Assert.Equal(before, Read("react-app/src/views/HomeView.tsx"));
+    }
+
+    [Fact]
+    public async Task PathsOutsideTheProject_AreRefused()
+    {
+        var batch = await Call<BatchedRepoFsResponseDto>("BatchedRepoFs", new BatchedRepoFsRequestDto
+        {
+            ProjectName = P,
+            Operations = [new() { Operation = BatchedRepoFsOperation.AddFile, Args = new() { FilePath = "../../escaped.txt", NewContent = "x" } }]
+        });
+        var upload = await Call<OperationResultDto>("UploadAttachments", new UploadAttachmentsRequestDto { ProjectName = P, TargetDirectory = "../..", Files = [new() { FileName = "escaped.txt", Base64Content = "eA==" }] });
+        var tree = await Call<FileTreeDirectoryDto>("GetProjectFileTreeAtAsync", new GetProjectFileTreeAtRequestDto { ProjectName = P, BaseDirectory = "../.." });
+
+        Assert.False(batch.Success);
+        Assert.False(upload.Success);
+        Assert.False(File.Exists(Path.Combine(app.Home, "escaped.txt")));
+        Assert.Contains(Files(tree), f => f.Name == "Services.sln");
+    }
+
+    [Fact]
+    public async Task Search_SkipsBuildOutputDependenciesAndOtherFileKinds_AndPackagesNeedEveryWord()
+    {
+        foreach (var path in new[] { "react-app/node_modules/lib/index.js", "Services/App.Api/obj/Generated.cs", "react-app/src/notes.md" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path))!);
+            File.WriteAllText(Path.Combine(root, path), "const zebraMarker = 1;\n");
+        }
+        File.WriteAllText(Path.Combine(root, "react-app/src/zebra.ts"), "const ZEBRAMARKER = 2;\n");
+
+        var found = await Call<FullTextSearchResponseDto>("FullTextSearch", new FullTextSearchRequestDto { ProjectName = P, Query = "zebramarker" });
+        var packages = await Call<NugetPackageSearchResultDto>("SearchNugetPackages", new NugetPackageSearchRequestDto { Query = "coverlet nosuchword" });
+
+        Assert.Equal("react-app/src/zebra.ts", Assert.Single(found.Results).FilePath.Replace('\\', '/'));
+        Assert.Empty(packages.Results);
+    }
+
     private async Task<JsonObject> Cloud(string manager, string method, object payload)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "/api/invoke") { Content = System.Net.Http.Json.JsonContent.Create(new { ManagerName = manager, MethodName = method, Parameters = new[] { payload } }, options: new System.Text.Json.JsonSerializerOptions()) };

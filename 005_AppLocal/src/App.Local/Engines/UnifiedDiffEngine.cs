@@ -68,7 +68,7 @@ namespace App.Local.Engines
 
                foreach (var hunk in hunks)
                {
-                    var expectedIndex = Math.Max(hunk.OriginalStart - 1, 0);
+                    var expectedIndex = Math.Max(hunk.OriginalLength == 0 ? hunk.OriginalStart : hunk.OriginalStart - 1, 0);
                     var hunkStart = LocateHunkStart(originalLines, hunk, expectedIndex, searchIndex);
 
                     if (hunkStart < searchIndex)
@@ -495,7 +495,7 @@ namespace App.Local.Engines
 
                if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number))
                {
-                    return Math.Max(1, number);
+                    return Math.Max(0, number);
                }
 
                if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var longNumber))
