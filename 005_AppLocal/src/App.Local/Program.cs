@@ -56,6 +56,18 @@ builder.Services.AddSingleton<FileTextEngine>();
 builder.Services.AddSingleton<UnifiedDiffEngine>();
 builder.Services.AddSingleton<CodeGenEngine>();
 builder.Services.AddSingleton<ArchitectureEngine>();
+builder.Services.AddSingleton<SourceControlEngine>();
+builder.Services.AddSingleton<ConfigEngine>();
+builder.Services.AddSingleton<PackageManagementEngine>();
+// CodingManager keeps the project it is working on (its GlobalSystemContext) in its fields: one per call.
+builder.Services.AddTransient<CodingManager>();
+builder.Services.AddSingleton<NodeProcessAccessor>();
+builder.Services.AddSingleton<DotnetProcessAccessor>();
+builder.Services.AddSingleton<ProcessExecutorAccessor>();
+builder.Services.AddSingleton<SolutionEngine>();
+builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<SideEffectJobWorker>();
+builder.Services.AddHostedService<ProcessCleanupService>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
@@ -78,6 +90,7 @@ builder.Services.AddSingleton<FrontendUtilityEditingEngine>();
 builder.Services.AddSingleton<ArtifactManager>();
 
 var app = builder.Build();
+app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
 app.MapServiceInvoker();
 app.Run();
 
