@@ -9,7 +9,10 @@ using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
 using Azure.Core.Pipeline;
 using Azure.ResourceManager;
+using Jering.Javascript.NodeJS;
 using Microsoft.Build.Locator;
+using Services.App.Local.Engines;
+using Services.App.Local.Managers;
 using Serilog;
 using Services.App.Local.Accessors;
 using Services.App.Local.Engines.ArtifactEditing;
@@ -68,6 +71,14 @@ builder.Services.AddSingleton<SolutionEngine>();
 builder.Services.AddSingleton<LocalSolutionManager>();
 builder.Services.AddSingleton<SideEffectJobWorker>();
 builder.Services.AddHostedService<ProcessCleanupService>();
+
+// The semantic model of a user's code; TypeScriptAnalysisInvoker runs ../../Javascript/analyze.js from src/App.Local.
+StaticNodeJSService.Configure<NodeJSProcessOptions>(o => o.ProjectPath = Path.Combine(builder.Environment.ContentRootPath, "src", "App.Local"));
+builder.Services.AddSingleton<CSharpParsingAccessor>();
+builder.Services.AddSingleton<TypeScriptParsingEngine>();
+builder.Services.AddSingleton<SemanticCompositionEngine>();
+builder.Services.AddSingleton<CallStackEngine>();
+builder.Services.AddSingleton<SemanticModelManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
