@@ -18,8 +18,7 @@ public class ArtifactManagerTests
     {
         this.app = app;
         root = Path.Combine(app.Home, "RideProjects", Project);
-        lock (typeof(ArtifactManagerTests))
-            if (!Directory.Exists(root)) CopyDirectory(Path.Combine(AppFixture.RepoRoot, "samples", "SampleProject"), root);
+        if (!Directory.Exists(root)) CopyDirectory(Path.Combine(AppFixture.RepoRoot, "samples", "SampleProject"), root);
     }
 
     private string ProgramCs => File.ReadAllText(Path.Combine(root, "Services", "App.Api", "Program.cs"));
