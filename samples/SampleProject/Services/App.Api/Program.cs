@@ -6,10 +6,18 @@ using Contracts.Dto;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton(builder.Configuration.GetSection(nameof(AppConfiguration)).Get<AppConfiguration>() ?? new AppConfiguration());
-builder.Services.AddSingleton<ProjectAccessor>();
-builder.Services.AddSingleton<ProjectEngine>();
-builder.Services.AddSingleton<ProjectManager>();
+Program.GetScopedServices(builder.Services);
 
 var app = builder.Build();
 app.MapPost("/api/ProjectManager/ListProjects", (ListProjectsRequestDto request, ProjectManager manager) => manager.ListProjects(request));
 app.Run();
+
+public partial class Program
+{
+    public static void GetScopedServices(IServiceCollection services)
+    {
+        services.AddScoped<ProjectAccessor>();
+        services.AddScoped<ProjectEngine>();
+        services.AddScoped<ProjectManager>();
+    }
+}
