@@ -9,7 +9,7 @@ using Class = Contracts.Domain.Logic.Class;
 
 namespace App.Local.Accessors;
 
-public class RoslynProjectAccessor : IDisposable
+public partial class RoslynProjectAccessor : IDisposable
 {
     private MSBuildWorkspace? _workspace;
     private Solution? _solution;
@@ -265,7 +265,7 @@ public class RoslynProjectAccessor : IDisposable
         if (modifiers.Any(m => m.IsKind(SyntaxKind.PrivateKeyword)))
             return AccessibilityEnum.Private;
 
-        return AccessibilityEnum.None;
+        return AccessibilityEnum.Unknown;
     }
 
     private void ClassifyClass(CSharpClass csharpClass, ArchitectureModel model, string serviceName)

@@ -53,6 +53,12 @@ public static class SecureLocalStorage
             return new MacFileSecretBackend();
         }
 
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+        {
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create); // ~/.config may not exist yet
+            return new MacFileSecretBackend();
+        }
+
         throw new PlatformNotSupportedException(T(LocalStringKey.SecureStorage_PlatformNotSupported));
     }
 

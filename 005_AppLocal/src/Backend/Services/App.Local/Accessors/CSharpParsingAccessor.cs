@@ -25,8 +25,8 @@ namespace App.Local.Accessors
             await ParseContractsFolder_CollectNames(Path.Combine(contractsDomainPath, "Logic"), validLogicNames);
 
             // Parse contracts with filtering
-            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Database"), ContractType.DomainDatabase, output.Contracts, output, validEntityNames, validLogicNames);
-            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Logic"), ContractType.DomainLogic, output.Contracts, output, validEntityNames, validLogicNames);
+            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Database"), ContractType.Database, output.Contracts, output, validEntityNames, validLogicNames);
+            await ParseContractsFolder_Filtered(Path.Combine(contractsDomainPath, "Logic"), ContractType.Logic, output.Contracts, output, validEntityNames, validLogicNames);
             await ParseContractsFolder_Filtered(contractsDtoPath, ContractType.Dto, output.Contracts, output, null, null);
 
             // Parse Enums
@@ -92,7 +92,7 @@ namespace App.Local.Accessors
                 typeString == "double" ? PrimitiveType.Double :
                 typeString is "DateTime" or "System.DateTime" ? PrimitiveType.DateTime :
                 typeString is "Guid" or "System.Guid" ? PrimitiveType.Guid :
-                PrimitiveType.Unknown;
+                PrimitiveType.None;
 
             var prop = new SemanticProperty
             {
@@ -101,7 +101,7 @@ namespace App.Local.Accessors
                 Type = new SemanticTypeDescriptor
                 {
                     PrimitiveType = primitive,
-                    CustomTypeName = primitive == PrimitiveType.Unknown ? typeString : null,
+                    CustomTypeName = primitive == PrimitiveType.None ? typeString : null,
                     IsCollection = typeString.EndsWith("[]") || typeString.StartsWith("List<"),
                     IsNullable = typeString.EndsWith("?") || typeString.StartsWith("Nullable<")
                 }
@@ -278,8 +278,9 @@ namespace App.Local.Accessors
         private SemanticManager ParseManager(ClassDeclarationSyntax classNode, string filePath, SemanticModel semanticModel, HashSet<string> contractTypeNames)
         {
             var ctor = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault();
-            var depInitializers = ctor != null
-                ? ctor.ParameterList.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList()
+            var ctorParams = ctor?.ParameterList ?? classNode.ParameterList; // or the primary constructor's
+            var depInitializers = ctorParams != null
+                ? ctorParams.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList()
                 : new List<string>();
             return new SemanticManager
             {
@@ -301,8 +302,8 @@ namespace App.Local.Accessors
                 Name = classNode.Identifier.Text,
                 Description = ExtractSummaryFromClass(classNode),
                 FilePath = filePath,
-                Dependencies = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?
-                    .ParameterList.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
+                Dependencies = (classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?.ParameterList ?? classNode.ParameterList)?
+                    .Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
                 Properties = classNode.Members.OfType<PropertyDeclarationSyntax>().Select(p => p.Identifier.Text).ToList(),
                 Methods = classNode.Members.OfType<MethodDeclarationSyntax>()
                     .Select(m => ParseSemanticMethod(m, classNode, filePath, semanticModel, contractTypeNames))
@@ -317,8 +318,8 @@ namespace App.Local.Accessors
                 Name = classNode.Identifier.Text,
                 Description = ExtractSummaryFromClass(classNode),
                 FilePath = filePath,
-                Dependencies = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?
-                    .ParameterList.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
+                Dependencies = (classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault()?.ParameterList ?? classNode.ParameterList)?
+                    .Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList() ?? new List<string>(),
                 Properties = classNode.Members.OfType<PropertyDeclarationSyntax>().Select(p => p.Identifier.Text).ToList(),
                 Methods = classNode.Members.OfType<MethodDeclarationSyntax>()
                     .Select(m => ParseSemanticMethod(m, classNode, filePath, semanticModel, contractTypeNames))
@@ -492,7 +493,8 @@ namespace App.Local.Accessors
                         var prop = ownerClass.Members.OfType<PropertyDeclarationSyntax>()
                             .FirstOrDefault(p => p.Identifier.Text == memberId);
                         ownerName = prop != null ? (prop.Type is IdentifierNameSyntax pins ? pins.Identifier.Text : prop.Type.ToString())
-                            : ownerClass.Identifier.Text;
+                            : ownerClass.ParameterList?.Parameters.FirstOrDefault(p => p.Identifier.Text == memberId)?.Type?.ToString()
+                              ?? ownerClass.Identifier.Text;
                     }
                     ownerType = "Unknown";
                 }
@@ -564,7 +566,7 @@ namespace App.Local.Accessors
                     contracts.Add(contract);
 
                     // Only for DomainDatabase, filter entities and relationships
-                    if (contractType == ContractType.DomainDatabase && validEntityNames != null && validLogicNames != null)
+                    if (contractType == ContractType.Database && validEntityNames != null && validLogicNames != null)
                     {
                         var dbEntity = ParseSemanticDatabaseEntity_Filtered(classNode, file, validEntityNames, validLogicNames);
                         if (dbEntity != null)
@@ -584,7 +586,7 @@ namespace App.Local.Accessors
                 FilePath = filePath,
                 Properties = new List<SemanticDatabaseProperty>(),
                 Relationships = new List<DatabaseEntityRelationship>(),
-                Kind = filePath.Contains("\\Database\\") ? EntityKind.Database : EntityKind.Logic
+                Kind = filePath.Replace('\\', '/').Contains("/Database/") ? EntityKind.DatabaseEntity : EntityKind.LogicEntity
             };
 
             var props = classNode.Members.OfType<PropertyDeclarationSyntax>();
