@@ -3,7 +3,7 @@
 #   ~/RideProjects/SampleProject, a git work tree on main whose origin is the stand-in's bare repo
 #   <gitea root>/sample-org/SampleProject.git (the owner and name in stubs/CloudApi/seed.json), with the sample's files
 #   committed and pushed, and its .NET solution restored (no packages: it restores offline).
-# Also runs node-tools.sh (this machine's node and npm where App.Local looks for them).
+# Also runs node-tools.sh and dotnet-tools.sh (this machine's node, npm and dotnet where App.Local looks for them).
 # Usage: samples/setup.sh [gitea root]   (default: stubs/.gitea, the stand-in's default)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -12,6 +12,7 @@ dest="$HOME/RideProjects/SampleProject"
 bare="$gitea/sample-org/SampleProject.git"
 
 bash "$here/node-tools.sh"
+bash "$here/dotnet-tools.sh"
 
 export GIT_AUTHOR_NAME="rIDE sample" GIT_AUTHOR_EMAIL="sample@ride.example" GIT_COMMITTER_NAME="rIDE sample" GIT_COMMITTER_EMAIL="sample@ride.example"
 [ -d "$bare" ] || git init -q --bare -b main "$bare"

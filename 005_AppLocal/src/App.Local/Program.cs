@@ -69,6 +69,7 @@ builder.Services.AddSingleton<DotnetProcessAccessor>();
 builder.Services.AddSingleton<ProcessExecutorAccessor>();
 builder.Services.AddSingleton<SolutionEngine>();
 builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<AppRunManager>();
 builder.Services.AddSingleton<SideEffectJobWorker>();
 builder.Services.AddHostedService<ProcessCleanupService>();
 
