@@ -1,30 +1,14 @@
-using App.Local.BizManagers;
-using App.Local.DataAccessors.Interfaces;
-using App.Local.Managers.Interfaces;
-using App.Local.RuntimeCore.Interfaces;
-using App.Local.ServiceInvokers.Interfaces;
-using App.Local.ServiceInvokers.Meta;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
-using App.Local.Utilities.Runner;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.LocalGit;
 using Contracts.Dto.Projects;
 using Contracts.Dto.Tasks;
-using Contracts.Dto.ProjectConfiguration;
-using Contracts.Dto.LocalCloudSync;
-using Contracts.Dto.ProjectBuildRuns;
-using Contracts.Dto.ProjectOperations;
-using ProjectCodeChangeDto = Contracts.Dto.ProjectCodeChangeDto;
-using SourceControl.ApiClient;
-using SourceControl.ApiClient.Interfaces;
 using SystemProcess = System.Diagnostics.Process;
 using SystemProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using App.ServiceInvoker.Interfaces;
-using LocalEventHandler = App.Local.Utilities.EventPublisher.EventHandler;
-using App.Local.DataAccessors;
-using KestrelWebSocketException = App.Local.Utilities.Runner.KestrelWebSocketException;
 
 namespace App.Local.Managers
 {
@@ -64,7 +48,7 @@ namespace App.Local.Managers
                                 blocked.RelatedTaskId = taskByBranch.Task.Id.ToString();
                                 blocked.CtaKind = taskByBranch.Task.Status switch
                                 {
-                                    Contracts.Domain.Enums.TaskStatus.Assigned => Contracts.Domain.Enums.GitCheckoutBlockedCtaKind.AbortTask,
+                                    Contracts.Domain.Enums.TaskStatus.InProgress => Contracts.Domain.Enums.GitCheckoutBlockedCtaKind.AbortTask,
                                     Contracts.Domain.Enums.TaskStatus.InReview => Contracts.Domain.Enums.GitCheckoutBlockedCtaKind.AbortTask,
                                     _ => null,
                                 };

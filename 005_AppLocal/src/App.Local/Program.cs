@@ -66,6 +66,13 @@ builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();
 
+// Projects and their cloud environments.
+builder.Services.AddSingleton<SourceControlEngine>();
+builder.Services.AddSingleton<ConfigEngine>();
+builder.Services.AddSingleton<AzureResourceEngine>();
+builder.Services.AddSingleton<EnvironmentCleanupEngine>();
+builder.Services.AddSingleton<LocalProjectManager>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
 app.MapServiceInvoker();

@@ -6,7 +6,9 @@ namespace Contracts.Domain.Enums;
 public enum ConfigType
 {
     EnvSettings,
-    AppSettings
+    AppSettings,
+    Client = EnvSettings,
+    Server = AppSettings
 }
 
 public enum ConfigDiffOperation

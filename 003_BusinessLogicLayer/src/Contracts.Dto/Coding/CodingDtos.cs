@@ -82,6 +82,8 @@ namespace Contracts.Dto
     {
         public string Owner { get; set; } = string.Empty;
         public string RepoName { get; set; } = string.Empty;
+        public Guid UserId { get; set; }
+        public string Description { get; set; } = string.Empty;
     }
 
     public class GetProjectFileTreeRequestDto

@@ -1,16 +1,12 @@
 using App.Local.Accessors;
 using App.Local.Engines;
-using Contracts.Db;
 using Contracts.Domain.Database;
 using Contracts.Dto;
-using Contracts.Issues;
-using Contracts.Web;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.Local.Utilities.Helpers;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using App.ServiceInvoker.Utilities;
 using Contracts.Dto.Projects;
 using Contracts.Dto.Environments;
 using LibGit2Sharp;
@@ -69,72 +65,6 @@ public partial class LocalProjectManager : IManagerService
     public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeployEnvironmentAsync(DeployEnvironmentLocalRequestDto request)
     {
         var localizer = await _localizerFactory.CreateAsync();
-        bool hasDesktopElectronStep = false;
-        if (request.CreateDesktopElectronBinary)
-        {
-            var deskProject = await GetProjectByIdAsync(request.ProjectId);
-            var deskDto = new GetEnvironmentConfigRequestDto
-            {
-                ProjectId = request.ProjectId,
-                EnvironmentName = request.EnvironmentName
-            };
-            var deskInfo = await GetFullEnvironmentConfigAsync(deskDto);
-            var deskRoot = ProjectPathHelper.GetProjectRoot(deskProject.Name);
-            var deskExe = Path.Combine(deskRoot, "electron", "out", "desktop-win-x64", "desktop.exe");
-            if (!File.Exists(deskExe))
-            {
-                var buildForProjectSkips = new List<string>();
-                await foreach (var msg in _sourceControlEngine.BuildDesktopAppForEnvironmentAsync(deskProject, deskInfo))
-                {
-                    if (IsSkipMessage(msg))
-                        buildForProjectSkips.Add(msg);
-                    yield return new EnvironmentOperationProgressDto
-                    {
-                        StepName = $"{localizer.T(LocalStringKey.Stream_StepRadiantDesktopE)}: {msg}",
-                        Status = "Running"
-                    };
-                }
-                if (buildForProjectSkips.Count > 0 && !File.Exists(deskExe))
-                    yield return new EnvironmentOperationProgressDto
-                    {
-                        StepName = localizer.T(LocalStringKey.Stream_StepRadiantDesktopE) + ": " + localizer.T(LocalStringKey.Project_DesktopAppSkippedNotFoundReason),
-                        Status = "Failed"
-                    };
-                else
-                    hasDesktopElectronStep = true;
-            }
-            else
-            {
-                hasDesktopElectronStep = true;
-            }
-        }
-
-        // Step 0: pull the latest code for the environment's branch before deploying
-        if (request.BranchToDeployFrom != null)
-            await PrepareLatestCommitForLocalDeployment(request);
-
-        // 1) Optional Supabase deploy
-        if (request.InitiateSupabaseDeploy)
-        {
-            var issues = IssueCentral.GetAll();
-            var supabaseIssue = issues.FirstOrDefault(i => i.Code == "ApplySupabaseMigrationsFailedDuringDeploy" && (string)i.SupportingData["Id"] == request.ProjectId.ToString());
-            if (supabaseIssue != null)
-            {
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepDatabaseMigrations),
-                    Status = "Failed"
-                };
-                yield break;
-            }
-        }
-        if (request.InitiateSupabaseDeploy)
-        {
-            await foreach (var msg in _supabaseEngine.ApplySupabaseMigrationsAsync(request.ProjectId, request.EnvironmentName))
-            {
-                yield return msg;
-            }
-        }
 
         var getEnvReq = new GetEnvironmentConfigRequestDto
         {
@@ -155,68 +85,6 @@ public partial class LocalProjectManager : IManagerService
                 };
                 yield break;
             }
-
-			var project = await GetProjectByIdAsync(request.ProjectId);
-            string staticMsg;
-            if (hasDesktopElectronStep)
-            {
-                var reactRoot = ProjectPathHelper.GetReactAppRoot(project.Name);
-                var staticAppDir = await _azureResourceEngine.FindPrecompiledStaticAssetsPathAsync(reactRoot, excludeElectronOut: true);
-                if (staticAppDir == null)
-                {
-                    yield return new EnvironmentOperationProgressDto { StepName = localizer.T(LocalStringKey.Stream_StepStaticSite) + ": " + localizer.T(LocalStringKey.Project_NoArtifactsFoundStep3), Status = "Failed" };
-                    yield break;
-                }
-                var overridesDir = Path.Combine(ProjectPathHelper.GetProjectRoot(project.Name), "desktop-env-overrides", SafeLocalAzureEnvironmentName(request.EnvironmentName));
-                foreach (var name in new[] { "index.html", "asset-manifest.json", "service-worker.js" })
-                {
-                    var src = Path.Combine(overridesDir, name);
-                    if (!File.Exists(src)) continue;
-                    try { File.Copy(src, Path.Combine(staticAppDir, name), overwrite: true); } catch { }
-                }
-                yield return new EnvironmentOperationProgressDto { StepName = localizer.T(LocalStringKey.Project_SkippingBuildDesktopEnv), Status = "Running" };
-                bool staticOk = false;
-                await foreach (var msg in _azureResourceEngine.DeployFrontendAssetsToStaticWebAppAsync(project, envInfo, staticAppDir))
-                {
-                    yield return msg;
-                    if (msg.Status == "Failed") { staticOk = false; break; }
-                    staticOk = true;
-                }
-                if (!staticOk) yield break;
-                staticMsg = localizer.T(LocalStringKey.Project_ArtifactsCopiedSuccessfully);
-            }
-            else
-            {
-                var buildStaticMsgs = new List<string>();
-                bool staticBuildOk = false;
-                await foreach (var msg in _azureResourceEngine.BuildReactAppForEnvironmentAsync(project.Name, envInfo))
-                {
-                    if (IsSkipMessage(msg)) buildStaticMsgs.Add(msg);
-                    yield return new EnvironmentOperationProgressDto
-                    {
-                        StepName = $"{localizer.T(LocalStringKey.Stream_StepStaticSite)}: {msg}",
-                        Status = "Running"
-                    };
-                    if (msg == "Static frontend build completed.")
-                        staticBuildOk = true;
-                }
-                if (!staticBuildOk)
-                {
-                    var skipShown = buildStaticMsgs.Count > 0 ? string.Join(Environment.NewLine, buildStaticMsgs) : localizer.T(LocalStringKey.Project_BuildDidNotComplete);
-                    yield return new EnvironmentOperationProgressDto
-                    {
-                        StepName = $"{localizer.T(LocalStringKey.Stream_StepStaticSite)}: {skipShown}",
-                        Status = "Failed"
-                    };
-                    yield break;
-                }
-                staticMsg = localizer.T(LocalStringKey.Project_ArtifactsCopiedSuccessfully);
-            }
-            yield return new EnvironmentOperationProgressDto
-            {
-                StepName = $"{localizer.T(LocalStringKey.Stream_StepStaticSite)}: {staticMsg}",
-                Status = "Running"
-            };
         }
 
         // 3) AppServer deploy
@@ -231,29 +99,17 @@ public partial class LocalProjectManager : IManagerService
                 };
                 yield break;
             }
+        }
 
-			var project = await GetProjectByIdAsync(request.ProjectId);
-            yield return new EnvironmentOperationProgressDto
-            {
-                StepName = $"{localizer.T(LocalStringKey.Stream_StepApplicationServer)}: Deploying App Server...",
-                Status = "Running"
-            };
-
-            bool serverOk = false;
-                await foreach (var msg in _azureResourceEngine.DeployServerAssetsToAppServiceAsync(project, envInfo))
+        // 1)-4) Database migrations, static site and app server are deployed by the cloud from the environment's branch,
+        // and a desktop project's artifact is built here: the newer DeployLocalEnvironmentAsync does both.
+        if (request.InitiateSupabaseDeploy || request.DeployToAzureStaticWebApp || request.DeployToAzureAppServer || request.CreateDesktopElectronBinary)
+        {
+            await foreach (var msg in DeployLocalEnvironmentAsync(request))
             {
                 yield return msg;
                 if (msg.Status == "Failed")
-                {
-                    serverOk = false;
-                    break;
-                }
-                serverOk = true;
-            }
-
-            if (!serverOk)
-            {
-                yield break;
+                    yield break;
             }
         }
 
@@ -346,31 +202,28 @@ public partial class LocalProjectManager : IManagerService
 
         // 2) Fetch project provisioning info (Gitea info)
         var provInfo = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>(
-            nameof(ProjectManager),
-            nameof(ProjectManager.GetProjectProvisioningInfoAsync),
+            "ProjectManager",
+            "GetProjectProvisioningInfoAsync",
             new ProjectIdDto
             {
                 ProjectId = dto.ProjectId
-            },
-            throwIfNoSession: false);
+            });
 
         if (provInfo == null)
             throw new Exception(t.T(LocalStringKey.Common_ProjectProvisioningInfoNotFound));
 
         // 2b) Fetch user info (for local clone fallback credentials)
         var userInfo = await _cloudServiceAccessor.InvokeCloudMethodAsync<UserInfoDto>(
-            nameof(UserManager),
-            nameof(UserManager.GetUserInfoAsync),
-            new GetUserInfoRequestDto(),
-            throwIfNoSession: false
+            "UserManager",
+            "GetUserInfoAsync",
+            new GetUserInfoRequestDto()
         );
 
         // 3) Fetch system context from the cloud DB
         var systemCtx = await _cloudServiceAccessor.InvokeCloudMethodAsync<SystemContext>(
-            nameof(SystemContextManager),
-            nameof(SystemContextManager.GetSystemContext),
-            new GetSystemContextRequestDto { ProjectId = project.Id },
-            throwIfNoSession: false
+            "SystemContextManager",
+            "GetSystemContext",
+            new GetSystemContextRequestDto { ProjectId = project.Id }
         );
         string overview = systemCtx?.Overview ?? string.Empty;
         int workflowCount = systemCtx?.Workflows?.Count ?? 0;
@@ -378,10 +231,9 @@ public partial class LocalProjectManager : IManagerService
         // 3b) Fetch initial-planning data (flavor behaviour, completion flag, planning thread)
         //     from the cloud project table.
         var cloudOverview = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectOverviewDto>(
-            nameof(ProjectManager),
-            nameof(ProjectManager.GetProjectOverviewByIdAsync),
-            new ProjectIdDto { ProjectId = project.Id },
-            throwIfNoSession: false
+            "ProjectManager",
+            "GetProjectOverviewByIdAsync",
+            new ProjectIdDto { ProjectId = project.Id }
         );
         var initialPlanningCompleteFromCloud = cloudOverview?.InitialPlanningComplete ?? false;
         var initialPlanningThreadIdFromCloud = cloudOverview?.InitialPlanningThreadId;
@@ -451,16 +303,13 @@ public partial class LocalProjectManager : IManagerService
 			};
 		}
 
-		// 3) Try checkout main, pull
-		var checkoutMainSuccess = _localGitAccessor.CheckoutMain(project.Name);
-		Debug.WriteLine($"[PrepareLatestMainForLocalRun] Checkout main success: {checkoutMainSuccess}");
-
+		// 3) Try checkout main, pull (the newer PrepareLatestMainForLocalRunAsync checks main out at the remote's head)
 		string? gitSyncIssue = null;
 		var hasRemoteMain = _localGitAccessor.HasRemoteBranch(project.Name, "main");
-		if (checkoutMainSuccess && hasRemoteMain)
+		var checkoutMainSuccess = hasRemoteMain && (await PrepareLatestMainForLocalRunAsync(dto)).Success;
+		Debug.WriteLine($"[PrepareLatestMainForLocalRun] Checkout main success: {checkoutMainSuccess}");
+		if (checkoutMainSuccess)
 		{
-			var pullSuccess = _localGitAccessor.Pull(project.Name, "main");
-			Debug.WriteLine($"[PrepareLatestMainForLocalRun] Pull main success: {pullSuccess}");
 			gitCommitDetails = _localGitAccessor.ExecuteProjectGitCommitDetails(project.Name);
 		}
 
@@ -538,7 +387,7 @@ public partial class LocalProjectManager : IManagerService
             return new CreateProjectResponseDto { Success = false, ErrorMessage = t.T(LocalStringKey.Common_ProjectNameRequired) };
 
         var workspace = await GetWorkspaceByIdAsync(dto.WorkspaceId);
-        var safeProjectName = ProjectNameNormalizer.ToSafeName(dto.ProjectName, 50);
+        var safeProjectName = NameNormalizer.ToSafeName(dto.ProjectName, 50);
         // Use safe name directly as repo slug (e.g. "First_VoteForName_Radiant" -> repo name).
         var repoSlug = safeProjectName;
         var projectRoot = ProjectPathHelper.GetProjectRoot(repoSlug);
@@ -547,7 +396,7 @@ public partial class LocalProjectManager : IManagerService
 
         // 1) Load user record from the cloud to get GiteaUsername
         var user = await _cloudServiceAccessor.InvokeCloudMethodAsync<UserDto>(
-            nameof(UserManager), nameof(UserManager.GetUserByIdAsync),
+            "UserManager", "GetUserByIdAsync",
             new UserIdDto { UserId = _userContextService.UserId.ToString() });
         if (string.IsNullOrWhiteSpace(user.GiteaUsername))
             return new CreateProjectResponseDto { Success = false, ErrorMessage = t.T(LocalStringKey.Project_GiteaUsernameNotConfigured) };
@@ -656,10 +505,10 @@ public partial class LocalProjectManager : IManagerService
         // 4) Stage, commit and push starter kit for this new project so remote has content
         try
         {
-            var giteaPassword = await _sourceControlEngine.GetUserGitPassword(user.Id, throwIfMissing: false);
+            var giteaPassword = await _sourceControlEngine.GetUserGitPassword(user.Id);
             _localGitAccessor.StageAll(projectRoot);
             var commitSha = _localGitAccessor.Commit(projectRoot, "Initial StarterKit commit", "rIDE", "ride@studio.example");
-            _localGitAccessor.Push(projectRoot, "main", user.GiteaUsername, giteaPassword, forceWithLease: false);
+            _localGitAccessor.Push(projectRoot, "main", user.GiteaUsername, giteaPassword);
         }
         catch (Exception ex)
         {
@@ -668,7 +517,7 @@ public partial class LocalProjectManager : IManagerService
 
         // 5) Create cloud Project row with Gitea info
         var cloudProj = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectDto>(
-            nameof(ProjectManager), nameof(ProjectManager.CreateNewProject),
+            "ProjectManager", "CreateNewProject",
             new CreateProjectRequestDto
             {
                 WorkspaceId = dto.WorkspaceId,
@@ -762,8 +611,8 @@ public partial class LocalProjectManager : IManagerService
             throw new Exception(string.Format(t.T(LocalStringKey.Project_UnsupportedSkuTransition), dto.ResourceKey, from, dto.Sku));
 
         var provInfo = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>(
-            nameof(ProjectManager),
-            nameof(ProjectManager.GetProjectProvisioningInfoAsync),
+            "ProjectManager",
+            "GetProjectProvisioningInfoAsync",
             new ProjectIdDto { ProjectId = project.Id });
 
         if (provInfo == null)
@@ -804,8 +653,8 @@ public partial class LocalProjectManager : IManagerService
         }
 
         await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
-            nameof(ProjectManager),
-            nameof(ProjectManager.UpdateProjectInfo),
+            "ProjectManager",
+            "UpdateProjectInfo",
             project);
 
         return new OperationResultDto
@@ -832,235 +681,22 @@ public partial class LocalProjectManager : IManagerService
             yield break;
         }
 
-        // 1a) Create Supabase project if requested
-        if (request.DeploySupabase)
+        // 1a)-4) Supabase project, App Service plan, app server and static site: each one the environment lacks is created,
+        // after the Supabase token and Azure sign-in checks, by the newer ProvisionEnvironmentAsync.
+        if (request.DeploySupabase || request.DeployToAzureServicePlan || request.DeployToAzureAppServer || request.DeployToAzureStaticWebApp)
         {
-            yield return new EnvironmentOperationProgressDto
+            var provisionRequest = new ProvisionEnvironmentRequestDto
             {
-                StepName = localizer.T(LocalStringKey.Stream_StepSupabaseDb),
-                Status = "Running",
+                ProjectId = request.ProjectId,
+                EnvironmentName = request.EnvironmentName,
+                DatabasePassword = NewDatabasePassword()
             };
-
-            var supabaseProc = _supabaseEngine.CreateSupabaseProject(projLocal.Name, request.EnvironmentName);
-            foreach (var step in supabaseProc.EnvironmentOperationProgressDtos)
+            await foreach (var step in ProvisionEnvironmentAsync(provisionRequest))
+            {
                 yield return step;
-
-            if (!supabaseProc.Success || supabaseProc.Result == null)
-            {
-                var issues = IssueCentral.GetAll();
-                var supabaseIssue = issues.Where(i => i.Code == SupabaseEngine.CreateSupabaseProjectIssueCode).OrderByDescending(i => i.date).FirstOrDefault();
-                var failureMessage = supabaseIssue?.Message ?? string.Join(". ", supabaseProc.EnvironmentOperationProgressDtos.Where(s => s.Status == "Failed" && !string.IsNullOrWhiteSpace(s.Description)).Select(s => s.Description)) ?? localizer.T(LocalStringKey.Stream_StepSupabaseFailed);
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
-                    Status = "Failed",
-                    Description = failureMessage
-                };
-                yield break;
-            }
-
-            // Pull out the Supabase project details from the results:
-            var supabaseProject = supabaseProc.Result.Project;
-            var supabaseApiKeys = supabaseProc.Result.ApiKeys;
-            var databasePassword = supabaseProc.Result.DatabasePassword;
-
-            var supabaseProjectRef = supabaseProject.Ref;
-            if (string.IsNullOrWhiteSpace(supabaseProjectRef))
-            {
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedNoRef),
-                    Status = "Running",
-                };
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
-                    Status = "Failed",
-                    Description = localizer.T(LocalStringKey.Project_SupabaseCreatedNoReference)
-                };
-                yield break;
-            }
-
-            // Now store in environment.ConfigValues
-            foreach (var env in projLocal.Environments)
-            {
-                if (env.Name == request.EnvironmentName)
-                {
-                    var hasEnvVarForSupabaseServiceKey = env.ConfigValues.Any(x => x.Name == "SupabaseServiceKey");
-
-                    if (!hasEnvVarForSupabaseServiceKey)
-                    {
-                        env.ConfigValues.AddRange(
-                        [
-                            new() { Name = WellKnownConfigValue.SupabaseDatabasePassword.ToString(), IsSetup = true, IsSecret = true, Value = ""},
-                            new() { Name = WellKnownConfigValue.SupabaseRef.ToString(), IsSetup = true, IsSecret = false, Value = "" },
-                            new() { Name = WellKnownConfigValue.SupabaseServiceKey.ToString(), IsSetup = true, IsSecret = false, Value = "" },
-                            new() { Name = WellKnownConfigValue.SupabaseAnonKey.ToString(), IsSetup = true, IsSecret = false, Value = "" }
-                        ]);
-                    }
-
-                    // Fill all short service-role keys from the result (exactly one by construction)
-                    var serviceRoleKeys = supabaseApiKeys
-                        .Where(k => string.Equals(k.Type, "secret", StringComparison.OrdinalIgnoreCase)
-                                 && string.Equals(k.Role, "service_role", StringComparison.OrdinalIgnoreCase)
-                                 && !string.IsNullOrWhiteSpace(k.ApiKey)
-                                 && k.ApiKey.Length <= 100
-                                 && k.ApiKey.StartsWith("sb_secret_", StringComparison.OrdinalIgnoreCase))
-                        .ToList();
-
-                    if (serviceRoleKeys.Count != 1)
-                    {
-                        yield return new EnvironmentOperationProgressDto
-                        {
-                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedKeys),
-                            Status = "Running",
-                        };
-                        yield return new EnvironmentOperationProgressDto
-                        {
-                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreated),
-                            Status = "Failed",
-                            Description = localizer.T(LocalStringKey.Project_SupabaseCreatedButCannotExtractKeys)
-                        };
-                        yield break;
-                    }
-
-                    var serviceRoleKey = serviceRoleKeys[0].ApiKey;
-                    var supabaseProjectAnonPublicKey = supabaseApiKeys
-                        .FirstOrDefault(k => string.Equals(k.Type, "publishable", StringComparison.OrdinalIgnoreCase) && k.Name == "default")?.ApiKey;
-
-                    if (string.IsNullOrWhiteSpace(supabaseProjectAnonPublicKey))
-                    {
-                        yield return new EnvironmentOperationProgressDto
-                        {
-                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedKeys),
-                            Status = "Running",
-                        };
-                        yield return new EnvironmentOperationProgressDto
-                        {
-                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreated),
-                            Status = "Failed",
-                            Description = localizer.T(LocalStringKey.Project_SupabaseCreatedNoAnonKey)
-                        };
-                        yield break;
-                    }
-
-                    yield return new EnvironmentOperationProgressDto
-                    {
-                        StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedKeys),
-                        Status = "Running",
-                    };
-
-                    // Update config values securely
-                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseDatabasePassword.ToString(), databasePassword, isSecret: true, isSetup: true);
-                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseRef.ToString(), supabaseProjectRef, isSecret: true, isSetup: true);
-                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseServiceKey.ToString(), serviceRoleKey, isSecret: true, isSetup: true);
-                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseAnonKey.ToString(), supabaseProjectAnonPublicKey, isSecret: true, isSetup: true);
-                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseUrl.ToString(), supabaseProject.Db.V4.ConnectionString, isSecret: true, isSetup: true);
-                }
-            }
-
-            yield return new EnvironmentOperationProgressDto
-            {
-                StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreated),
-                Status = "Succeeded",
-                Description = localizer.T(LocalStringKey.Project_SupabaseSavedConfigValues)
-            };
-        }
-
-        var project = await GetProjectByIdAsync(request.ProjectId);
-                if (project == null)
-                {
-                    yield return new EnvironmentOperationProgressDto
-                    {
-                        StepName = localizer.T(LocalStringKey.Stream_StepFetchProject),
-                        Status = "Failed"
-                    };
+                if (step.Status == "Failed")
                     yield break;
-                }
-
-        // 2) Provision resources via the AzureResourceEngine
-        // -------------------------------------------------------------------------
-        // Flags in request:
-        // 1) DeployToAzureServicePlan  -> Azure App Service Plan
-        // 2) DeployToAzureAppServer    -> Azure App Server
-        // 3) DeployToAzureStaticWebApp -> Azure Static Web App
-
-        // Create an Azure App Service Plan if requested and none exists yet
-        if (request.DeployToAzureServicePlan && !request.SkipAzureIfServicePlanMissing
-               && string.IsNullOrWhiteSpace(request.ExistingAzureServicePlanName))
-        {
-            yield return new EnvironmentOperationProgressDto
-            {
-                StepName = localizer.T(LocalStringKey.Stream_StepCreateAppServicePlan),
-				Status = "Running"
-            };
-
-            ProvisionResourceGroupResultDto provisionResult = null;
-
-            foreach (var step in _azureResourceEngine.ProvisionAppServicePlan(project, request, localizer.T(LocalStringKey.Project_Environment), result => provisionResult = result))
-            {
-                yield return step;
             }
-
-            if (provisionResult == null || provisionResult.AzureServicePlanId == null)
-            {
-                yield break;
-            }
-        }
-
-        // 3) Provision Azure App Server if requested
-        if (request.DeployToAzureAppServer && string.IsNullOrWhiteSpace(request.ExistingAzureAppServiceName))
-        {
-            yield return new EnvironmentOperationProgressDto
-            {
-                StepName = localizer.T(LocalStringKey.Stream_StepCreateAppServer),
-				Status = "Running"
-            };
-
-            ProvisionResourceGroupResultDto provisionResult = null;
-
-            foreach (var step in _azureResourceEngine.ProvisionAppServer(project, request, localizer.T(LocalStringKey.Project_Environment), result => provisionResult = result))
-            {
-                yield return step;
-            }
-
-            if (provisionResult == null)
-            {
-                yield break;
-            }
-
-			yield return new EnvironmentOperationProgressDto
-			{
-				StepName = localizer.T(LocalStringKey.Stream_StepCreateAppServer),
-				Status = "Succeeded",
-			};
-        }
-
-        // 4) Provision Azure Static Web App if requested
-        if (request.DeployToAzureStaticWebApp && string.IsNullOrWhiteSpace(request.ExistingAzureStaticWebAppName))
-        {
-            yield return new EnvironmentOperationProgressDto
-            {
-                StepName = localizer.T(LocalStringKey.Stream_StepCreateStaticSite),
-				Status = "Running"
-            };
-
-            ProvisionResourceGroupResultDto provisionResult = null;
-            foreach (var step in _azureResourceEngine.ProvisionStaticFrontend(project, request, localizer.T(LocalStringKey.Project_Environment), result => provisionResult = result))
-            {
-                yield return step;
-            }
-
-            if (provisionResult == null)
-            {
-                yield break;
-            }
-
-			yield return new EnvironmentOperationProgressDto
-			{
-				StepName = localizer.T(LocalStringKey.Stream_StepCreateStaticSite),
-				Status = "Succeeded",
-			};
         }
 
 		yield return new EnvironmentOperationProgressDto
@@ -1074,16 +710,6 @@ public partial class LocalProjectManager : IManagerService
     public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeleteEnvironmentAsync(DeleteEnvironmentRequestDto request)
     {
         var localizer = await _localizerFactory.CreateAsync();
-
-        // 1) Check if a Supabase issue code indicates migrations failed, that happens when repo has now no primary sql file in repo to deploy
-        var issues = IssueCentral.GetAll();
-        var supabaseIssue = issues.FirstOrDefault(i => i.Code == "ApplySupabaseMigrationsFailedDuringDeploy" && (string)i.SupportingData["Id"] == request.ProjectId.ToString());
-
-        if (supabaseIssue == null)
-        {
-            await foreach (var supabaseStep in _supabaseEngine.ApplySupabaseMigrationsAsync(request.ProjectId, request.EnvironmentName))
-                yield return supabaseStep; // we do not care much if that fails because resources that will be deleted anyway.
-        }
 
         // 3) Retrieve the local project by Id
         var projLocal = await GetProjectByIdAsync(request.ProjectId);
@@ -1109,135 +735,20 @@ public partial class LocalProjectManager : IManagerService
             yield break;
         }
 
-        var azureAppServicePlanName = env.AzureAppServicePlanName;
-        var azureAppServiceName = env.AzureAppServiceName;
-        var azureStaticWebAppName = env.AzureStaticWebAppName;
-
-        if (request.DeleteSupabase)
+        // Supabase project, app server, static site, resource group and the environment's record: the newer
+        // CleanupEnvironmentByNameAsync removes them, after the Supabase token and Azure sign-in checks.
+        if (request.DeleteSupabase || request.DeleteAppServer || request.DeleteStaticWebApp || request.DeleteResourceGroup || request.DeleteEnvironment)
         {
-            var supabaseProcess = _supabaseEngine.DeleteSupabaseProject(projLocal, env);
-
-            foreach (var step in supabaseProcess.EnvironmentOperationProgressDtos)
+            var cleanupRequest = new ProjectEnvironmentCleanupRequestDto
             {
-                yield return step;
-            }
-
-            if (!supabaseProcess.Success)
-            {
-                // Check if there's an issue that indicates the Supabase project is already removed
-                var deleteIssue = issues.FirstOrDefault(i => i.Code == "SupabaseDeleteProjectFailed");
-                if (deleteIssue != null && deleteIssue.SupportingData.ContainsKey("ErrorMessage"))
-                {
-                    var errorMessage = deleteIssue.SupportingData["ErrorMessage"]?.ToString();
-                    if (!string.IsNullOrEmpty(errorMessage) &&
-                        (errorMessage.Contains("cannot be found", StringComparison.OrdinalIgnoreCase) ||
-                         errorMessage.Contains("not found", StringComparison.OrdinalIgnoreCase) ||
-                         errorMessage.Contains("404", StringComparison.OrdinalIgnoreCase)))
-                    {
-                        Debug.WriteLine($"[DeleteEnvironmentAsync] Supabase project seems already removed (ref: {env.SupabaseProjectRef}). Skipping.");
-                        yield return new EnvironmentOperationProgressDto
-                        {
-                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
-                            Status = "Succeeded",
-                            Description = localizer.T(LocalStringKey.Stream_StepSupabaseAlreadyRemoved)
-                        };
-                        yield return new EnvironmentOperationProgressDto
-                        {
-                            StepName = localizer.T(LocalStringKey.Stream_StepRemovedSuccessfully),
-                            Status = "Succeeded",
-                        };
-
-                        yield break;
-                    }
-                }
-
-                Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Supabase Environment; failure: {supabaseProcess.Result}");
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
-                    Status = "Failed"
-                };
-                yield break;
-            }
-        }
-
-        // ---------------------------------------------
-        // DELETE SUBRESOURCES (AppServer, StaticSite)
-        // ---------------------------------------------
-        // Remove the Azure App Server if requested
-        if (request.DeleteAppServer)
-        {
-            if (string.IsNullOrWhiteSpace(azureAppServiceName))
-            {
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepAppServerFailed),
-                    Status = "Failed",
-                    Description = localizer.T(LocalStringKey.Project_NoAppServerNameInDeployment)
-                };
-                yield break;
-            }
-
-            await foreach (var opDto in _azureResourceEngine.DeleteAppServiceAsync(projLocal, env))
-            {
-                yield return opDto;
-                if (opDto.Status == "Failed") // Hard failure
-                {
-                    Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Azure App Server; failure: {opDto.Status}");
-                    yield break;
-                }
-            }
-        }
-
-        // Remove the Azure Static Web App if requested
-        if (request.DeleteStaticWebApp)
-        {
-            if (string.IsNullOrWhiteSpace(azureStaticWebAppName))
-            {
-                yield return new EnvironmentOperationProgressDto
-                {
-                    StepName = localizer.T(LocalStringKey.Stream_StepStaticSiteFailed),
-                    Status = "Failed",
-                    Description = localizer.T(LocalStringKey.Project_NoStaticSiteNameInDeployment)
-                };
-                yield break;
-            }
-
-            await foreach (var opDto in _azureResourceEngine.DeleteStaticWebAppAsync(projLocal, env))
-            {
-                yield return opDto;
-                if (opDto.Status == "Failed") // Hard failure
-                {
-                    Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Azure Static Web App; failure: {opDto.Status}");
-                    yield break;
-                }
-            }
-        }
-
-        // ---------------------------------------------
-        // DELETE THE RESOURCE GROUP
-        // ---------------------------------------------
-
-        // Only when an Azure App Service Plan was created
-        if (request.DeleteResourceGroup && !string.IsNullOrWhiteSpace(azureAppServicePlanName))
-        {
-            await _environmentCleanupEngine.DeleteResourceGroupAsync(projLocal, request.EnvironmentName);
-        }
-
-        // ---------------------------------------------
-        // DELETE THE ENV FROM CLOUD DB
-        // ---------------------------------------------
-        if (request.DeleteEnvironment)
-        {
-            await foreach (var cleanupStep in _environmentCleanupEngine.DeleteEnvironmentAsync(request))
+                ProjectId = request.ProjectId,
+                EnvironmentName = request.EnvironmentName
+            };
+            await foreach (var cleanupStep in CleanupEnvironmentByNameAsync(cleanupRequest))
             {
                 yield return cleanupStep;
-
-                if (cleanupStep.Status == "Failed" && !string.IsNullOrWhiteSpace(cleanupStep.Description) &&
-                       cleanupStep.Description.Contains("not authorized to deploy/delete", StringComparison.OrdinalIgnoreCase))
-                {
+                if (cleanupStep.Status == "Failed")
                     yield break;
-                }
             }
         }
 

@@ -9,6 +9,7 @@ namespace Contracts.Dto
         public Guid Id { get; set; }
         public Guid WorkspaceId { get; set; }
         public string Name { get; set; } = string.Empty;
+        public string? UserFriendlyName { get; set; }
         public string Description { get; set; } = string.Empty;
         public bool ReviewModeEnabled { get; set; }
         public string GiteaRepoName { get; set; } = string.Empty;

@@ -8,6 +8,8 @@ namespace Contracts.Dto
         public Guid Id { get; set; }
         public Guid WorkspaceId { get; set; }
         public string Name { get; set; } = string.Empty;
+        public string? UserFriendlyName { get; set; }
+        public ProjectFlavorDto? Flavor { get; set; }
         public string Description { get; set; } = string.Empty;
         public string Overview { get; set; } = string.Empty;
         public bool ReviewModeEnabled { get; set; }

@@ -3,10 +3,8 @@ using App.Local.Engines;
 using Contracts.Domain.Logic;
 using Contracts.Dto;
 using Contracts.Dto.Environments;
-using Contracts.Dto.Mcp;
 using App.Local.Utilities.I18n;
 using App.Local.Utilities;
-using App.ServiceInvoker.Enums;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Contracts.Domain.Enums;
@@ -28,10 +26,7 @@ namespace App.Local.Managers
             var provisioningInfo = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>(
                 "ProjectManager",
                 "GetProjectProvisioningInfoAsync",
-                new ProjectIdDto() { ProjectId = request.ProjectId },
-                inform: false,
-                ignoreCache: false,
-                ignoreOffline: false
+                new ProjectIdDto() { ProjectId = request.ProjectId }
             );
 
             var preflightStep = new EnvironmentOperationStepDto
@@ -195,10 +190,7 @@ namespace App.Local.Managers
                 OperationResultDto updateProjectResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                     "ProjectManager",
                     "UpdateProjectInfo",
-                    project,
-                    inform: false,
-                    ignoreCache: false,
-                    ignoreOffline: false
+                    project
                 );
             }
             catch (Exception ex)
@@ -248,10 +240,7 @@ namespace App.Local.Managers
                     await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                         "ProjectManager",
                         "UpdateProjectInfo",
-                        project,
-                        inform: false,
-                        ignoreCache: false,
-                        ignoreOffline: false
+                        project
                     );
                 }
                 catch (Exception ex)
@@ -334,10 +323,7 @@ namespace App.Local.Managers
                     OperationResultDto updateProjectResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                         "ProjectManager",
                         "UpdateProjectInfo",
-                        project,
-                        inform: false,
-                        ignoreCache: false,
-                        ignoreOffline: false
+                        project
                     );
 
                     createSupabaseProjectStep.IsCompleted = true;
@@ -396,10 +382,7 @@ namespace App.Local.Managers
                     OperationResultDto updateProjectResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                         "ProjectManager",
                         "UpdateProjectInfo",
-                        project,
-                        inform: false,
-                        ignoreCache: false,
-                        ignoreOffline: false
+                        project
                     );
 
                     createAppServicePlanStep.IsCompleted = true;
@@ -469,10 +452,7 @@ namespace App.Local.Managers
                     OperationResultDto updateProjectResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                         "ProjectManager",
                         "UpdateProjectInfo",
-                        project,
-                        inform: false,
-                        ignoreCache: false,
-                        ignoreOffline: false
+                        project
                     );
 
                     createStaticWebAppStep.IsCompleted = true;
@@ -549,10 +529,7 @@ namespace App.Local.Managers
                     OperationResultDto updateProjectResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                         "ProjectManager",
                         "UpdateProjectInfo",
-                        project,
-                        inform: false,
-                        ignoreCache: false,
-                        ignoreOffline: false
+                        project
                     );
 
                     createAppServiceStep.IsCompleted = true;
@@ -686,10 +663,7 @@ namespace App.Local.Managers
                                     SecretValue = deploymentToken,
                                     Name = $"{environment.AzureStaticWebAppName} Deployment Token",
                                     Description = $"Azure Static Web App Deployment Token for {environment.AzureStaticWebAppName} in {project.AzureResourceGroupName}."
-                                },
-                                inform: false,
-                                ignoreCache: false,
-                                ignoreOffline: false
+                                }
                             );
 
                             if (storeTokenResult != null && storeTokenResult.Success && storeTokenResult.SecretId != Guid.Empty)
@@ -710,10 +684,7 @@ namespace App.Local.Managers
                             OperationResultDto updateProjectLinkResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                                 "ProjectManager",
                                 "UpdateProjectInfo",
-                                project,
-                                inform: false,
-                                ignoreCache: false,
-                                ignoreOffline: false
+                                project
                             );
                         }
 
@@ -791,10 +762,7 @@ namespace App.Local.Managers
                                     SecretValue = publishProfileXml,
                                     Name = $"{environment.AzureAppServiceName} Publish Profile",
                                     Description = $"App Service Publish Profile XML for {environment.AzureAppServiceName} in {project.AzureResourceGroupName}."
-                                },
-                                inform: false,
-                                ignoreCache: false,
-                                ignoreOffline: false
+                                }
                             );
 
                             if (storeResult != null && storeResult.Success && storeResult.SecretId != Guid.Empty)
@@ -813,10 +781,7 @@ namespace App.Local.Managers
                             OperationResultDto updateProjectLinkResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                                 "ProjectManager",
                                 "UpdateProjectInfo",
-                                project,
-                                inform: false,
-                                ignoreCache: false,
-                                ignoreOffline: false
+                                project
                             );
                         }
 
@@ -970,10 +935,7 @@ namespace App.Local.Managers
                 OperationResultDto updateProjectResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                     "ProjectManager",
                     "UpdateProjectInfo",
-                    project,
-                    inform: false,
-                    ignoreCache: false,
-                    ignoreOffline: false
+                    project
                 );
             }
             catch (Exception ex)

@@ -1,6 +1,7 @@
 using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;

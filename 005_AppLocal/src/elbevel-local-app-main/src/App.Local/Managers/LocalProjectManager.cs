@@ -1,11 +1,7 @@
 using App.Local.Accessors;
 using App.Local.Engines;
-using App.Local.Managers.Extensions;
-using App.Local.Managers.Intentions.Tools;
-using App.Local.Repositories;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Interfaces;
-using Contracts.Domain.Provisioning;
 using Contracts.Dto;
 using Contracts.Dto.Environments;
 using System.Linq;

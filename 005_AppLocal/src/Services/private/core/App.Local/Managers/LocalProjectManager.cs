@@ -1,24 +1,17 @@
 using System.Net.Http.Json;
 using App.Local.Accessors;
-using App.Local.Contracts;
-using App.Local.Contracts.Dto.Local.Project;
 using App.Local.Engines;
 using App.Local.Utilities.I18n;
 using Contracts.Dto;
-using Contracts.Dto.Accessors;
-using Contracts.Dto.AzCredentials;
-using Contracts.Dto.Containers;
 using Contracts.Dto.Environments;
-using Contracts.Dto.GitApi;
 using Contracts.Dto.LocalGit;
 using Contracts.Dto.Projects;
-using Contracts.Dto.Reports;
 using Contracts.Dto.Tasks;
 using Microsoft.Extensions.Configuration;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using Contracts.Dto.Pods;
 
 namespace App.Local.Managers;
 
@@ -45,7 +38,7 @@ public partial class LocalProjectManager : IManagerService
         try
         {
             var response = await _cloudServiceAccessor.InvokeCloudMethodAsync<StartDeployEnvironmentResponseDto>(
-                nameof(ProjectManager), nameof(IProjectManagerCloud.StartDeployEnvironmentAsync),
+                "ProjectManager", "StartDeployEnvironmentAsync",
                 new DeployEnvironmentServerRequestDto
                 {
                     ProjectId = request.ProjectId,
@@ -89,7 +82,7 @@ public partial class LocalProjectManager : IManagerService
                     throw new Exception(localizer.T(LocalStringKey.Project_FailedToStartDeployment));
 
                 var environment = project.Environments.FirstOrDefault(x =>
-                    string.Equals(x.EnvironmentName, request.EnvironmentName, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(x.Name, request.EnvironmentName, StringComparison.OrdinalIgnoreCase));
                 if (environment is null)
                     throw new Exception(string.Format(localizer.T(LocalStringKey.Project_EnvironmentNotFound), request.EnvironmentName));
 
@@ -107,7 +100,7 @@ public partial class LocalProjectManager : IManagerService
                 {
                     var installResult = await NodeProcessAccessor.RunNpmInstallAsync(reactAppPath, CancellationToken.None);
                     if (!installResult.Success)
-                        throw new Exception(installResult.ErrorOutput);
+                        throw new Exception(installResult.Stderr);
                 }
 
                 var safeEnvironmentName = NameNormalizer.ToSafeName(request.EnvironmentName, 40);
@@ -124,7 +117,7 @@ public partial class LocalProjectManager : IManagerService
                     CancellationToken.None,
                     localizer: localizer);
                 if (!buildResult.Success)
-                    throw new Exception(string.Join("\n", new[] { buildResult.StandardOutput, buildResult.ErrorOutput }.Where(x => !string.IsNullOrWhiteSpace(x))));
+                    throw new Exception(string.Join("\n", new[] { buildResult.Stdout, buildResult.Stderr }.Where(x => !string.IsNullOrWhiteSpace(x))));
 
                 localStepStatus.IsCompleted = true;
             }
