@@ -53,6 +53,18 @@ builder.Services.AddSingleton<FileTextEngine>();
 builder.Services.AddSingleton<UnifiedDiffEngine>();
 builder.Services.AddSingleton<CodeGenEngine>();
 builder.Services.AddSingleton<ArchitectureEngine>();
+builder.Services.AddSingleton<SourceControlEngine>();
+builder.Services.AddSingleton<ConfigEngine>();
+builder.Services.AddSingleton<PackageManagementEngine>();
+// CodingManager keeps the project it is working on (its GlobalSystemContext) in its fields: one per call.
+builder.Services.AddTransient<CodingManager>();
+builder.Services.AddSingleton<NodeProcessAccessor>();
+builder.Services.AddSingleton<DotnetProcessAccessor>();
+builder.Services.AddSingleton<ProcessExecutorAccessor>();
+builder.Services.AddSingleton<SolutionEngine>();
+builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<SideEffectJobWorker>();
+builder.Services.AddHostedService<ProcessCleanupService>();
 
 builder.Services.AddSingleton<NodeProcessAccessor>();
 builder.Services.AddSingleton<DotnetProcessAccessor>();
@@ -67,8 +79,6 @@ builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<Local
 builder.Services.AddSingleton<LocalUserManager>();
 
 // Projects and their cloud environments.
-builder.Services.AddSingleton<SourceControlEngine>();
-builder.Services.AddSingleton<ConfigEngine>();
 builder.Services.AddSingleton<AzureResourceEngine>();
 builder.Services.AddSingleton<EnvironmentCleanupEngine>();
 builder.Services.AddSingleton<LocalProjectManager>();
