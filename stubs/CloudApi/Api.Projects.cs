@@ -79,6 +79,7 @@ public static partial class Api
         var path = Gitea.RepoPath(owner, name);
         if (Directory.Exists(path)) throw new StubException(409, $"Repository {owner}/{name} already exists");
         Gitea.InitBare(path);
+        Gitea.CommitFiles(path, new Dictionary<string, string> { ["README.md"] = $"# {name}\n" }, "Initial commit"); // as Gitea's auto_init: main exists
         return new JsonObject
         {
             ["Id"] = ++_repoIds, ["Name"] = name, ["Description"] = p.Txt("Description"), ["UserId"] = p.G("UserId"),

@@ -54,6 +54,7 @@ public sealed class AppFixture : IDisposable
         {
             b.UseSetting("LocalAppConfiguration:CloudApiUrl", StubUrl);
             b.UseSetting("LocalAppConfiguration:GiteaHostUrl", "file://" + GiteaRoot);
+            b.UseSetting("LocalAppConfiguration:StarterKitPath", Path.Combine(RepoRoot, "samples", "SampleProject"));
             foreach (var host in new[] { "login.microsoftonline.com", "management.azure.com", "api.supabase.com", "api-v2v3search-0.nuget.org", "registry.npmjs.org" })
                 b.UseSetting($"OutsideHosts:{host}", StubUrl);
         });
