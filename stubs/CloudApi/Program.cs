@@ -35,6 +35,7 @@ app.MapPost("/api/invoke", async (HttpRequest request) =>
 Packages.Map(app);
 app.MapAzureRoutes();
 app.MapSupabaseRoutes();
+Api.AddEnvironmentHandlers();
 app.MapGet("/stub/insights", () => { lock (Store.Gate) return Results.Text(Store.Insights.ToJsonString(Store.Json), "application/json"); });
 
 app.Run();

@@ -4,6 +4,8 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using Contracts.Dto;
 using App.ServiceInvoker;
 using Microsoft.AspNetCore.Mvc.Testing;
 
@@ -95,6 +97,26 @@ public sealed class AppFixture : IDisposable
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{manager}.{method}: {(int)response.StatusCode} {body}");
         return body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonSerializer.Deserialize<T>(l, ServiceInvokerEndpoints.Json)!).ToList();
+    }
+
+    /// <summary>Signs in to Azure as the front end does: opens the sign-in address (at the stand-in) and hands App.Local where it was sent back.</summary>
+    public async Task<string> SignInToAzureAsync()
+    {
+        var url = new Uri((await Invoke<GetAzureAuthUrlResponseDto>("LocalUserManager", "GetAzureAuthUrlAsync")).Url);
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var response = await browser.GetAsync(new Uri(new Uri(StubUrl), url.PathAndQuery));
+        return response.Headers.Location!.ToString();
+    }
+
+    /// <summary>Calls the cloud stand-in directly, as the front end does for cloud-only methods.</summary>
+    public async Task<JsonObject> CloudAsync(string manager, string method, object parameter)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/invoke") { Content = JsonContent.Create(new { ManagerName = manager, MethodName = method, Parameters = new[] { parameter } }, options: new JsonSerializerOptions()) };
+        request.Headers.Authorization = new("Bearer", Token());
+        var response = await Stub.SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        return JsonNode.Parse(body)!.AsObject();
     }
 
     private void WaitForStub()

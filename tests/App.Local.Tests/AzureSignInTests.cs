@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using System.Web;
 using App.Local.Accessors;
 using App.Local.Utilities.I18n;
@@ -24,19 +23,19 @@ public class AzureSignInTests(AppFixture app)
     [Fact]
     public async Task ExchangeAzureOAuthCallback_KeepsTheTokensListsSubscriptionsAndTellsTheCloud()
     {
-        var result = await app.Invoke<AuthenticateAzureResponseDto>("LocalUserManager", "ExchangeAzureOAuthCallbackAsync", new AzureOAuthCallbackRequestDto { CallbackUrl = await SignInAsync() });
+        var result = await app.Invoke<AuthenticateAzureResponseDto>("LocalUserManager", "ExchangeAzureOAuthCallbackAsync", new AzureOAuthCallbackRequestDto { CallbackUrl = await app.SignInToAzureAsync() });
 
         Assert.True(result.Success, result.Message);
         Assert.Equal(["Contoso Dev", "Contoso Prod"], result.Subscriptions.Select(s => s.DisplayName));
         Assert.StartsWith("azrt_", SecureLocalStorage.GetStringValue(AppFixture.UserId, "AzureRefreshToken"));
-        var user = await CloudAsync("UserManager", "GetUserByIdAsync", new { UserId = AppFixture.UserId });
+        var user = await app.CloudAsync("UserManager", "GetUserByIdAsync", new { UserId = AppFixture.UserId });
         Assert.Equal("3f7d1f3e-5b9a-4c1e-9a57-2a0c6f1d2b11", user["MicrosoftId"]!.GetValue<string>());
     }
 
     [Fact]
     public async Task ExchangeAzureOAuthCallback_RefusesACodeThatWasNotIssued()
     {
-        var callback = await SignInAsync();
+        var callback = await app.SignInToAzureAsync();
         var wrong = callback.Replace(HttpUtility.ParseQueryString(new Uri(callback).Query)["code"]!, "code_not_issued");
 
         var result = await app.Invoke<AuthenticateAzureResponseDto>("LocalUserManager", "ExchangeAzureOAuthCallbackAsync", new AzureOAuthCallbackRequestDto { CallbackUrl = wrong });
@@ -53,35 +52,16 @@ public class AzureSignInTests(AppFixture app)
         Assert.False(without.Success);
         Assert.Equal(LocalStrings.Get(LocalStringKey.Azure_RefreshTokenNotFoundReauthRequired), without.Message);
 
-        await app.Invoke<AuthenticateAzureResponseDto>("LocalUserManager", "ExchangeAzureOAuthCallbackAsync", new AzureOAuthCallbackRequestDto { CallbackUrl = await SignInAsync() });
+        await app.Invoke<AuthenticateAzureResponseDto>("LocalUserManager", "ExchangeAzureOAuthCallbackAsync", new AzureOAuthCallbackRequestDto { CallbackUrl = await app.SignInToAzureAsync() });
         var with = await app.Invoke<AuthenticateAzureResponseDto>("LocalUserManager", "EnsureAzureAccessAsync", new EnsureAzureAccessRequestDto());
 
         Assert.True(with.Success, with.Message);
         var chosen = with.TenantSubscriptions.Single().Subscriptions.Last();
         Assert.Equal("Contoso Prod", chosen.DisplayName);
         // The front end then sets the chosen subscription on the workspace in the cloud.
-        await CloudAsync("WorkspaceManager", "SetAzureSubscriptionOnWorkspaceAsync", new { WorkspaceId = WorkspaceId, AzureSubscriptionId = chosen.SubscriptionId, AzureSubscriptionName = chosen.DisplayName, AzureTenantId = with.TenantSubscriptions[0].Tenant.TenantId });
-        Assert.Equal(chosen.SubscriptionId, (await CloudAsync("WorkspaceManager", "GetWorkspaceByIdAsync", new { WorkspaceId }))["AzureSubscriptionId"]!.GetValue<string>());
+        await app.CloudAsync("WorkspaceManager", "SetAzureSubscriptionOnWorkspaceAsync", new { WorkspaceId = WorkspaceId, AzureSubscriptionId = chosen.SubscriptionId, AzureSubscriptionName = chosen.DisplayName, AzureTenantId = with.TenantSubscriptions[0].Tenant.TenantId });
+        Assert.Equal(chosen.SubscriptionId, (await app.CloudAsync("WorkspaceManager", "GetWorkspaceByIdAsync", new { WorkspaceId }))["AzureSubscriptionId"]!.GetValue<string>());
     }
 
     const string WorkspaceId = "a29b1249-e791-44fa-bac1-6da27e74f3ab";
-
-    /// Opens the sign-in address as the browser would (at the stand-in) and returns where Microsoft sends the browser back.
-    async Task<string> SignInAsync()
-    {
-        var url = new Uri((await app.Invoke<GetAzureAuthUrlResponseDto>("LocalUserManager", "GetAzureAuthUrlAsync")).Url);
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var response = await browser.GetAsync(new Uri(new Uri(app.StubUrl), url.PathAndQuery));
-        return response.Headers.Location!.ToString();
-    }
-
-    async Task<JsonObject> CloudAsync(string manager, string method, object parameter)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "/api/invoke") { Content = System.Net.Http.Json.JsonContent.Create(new { ManagerName = manager, MethodName = method, Parameters = new[] { parameter } }, options: new System.Text.Json.JsonSerializerOptions()) };
-        request.Headers.Authorization = new("Bearer", AppFixture.Token());
-        var response = await app.Stub.SendAsync(request);
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, body);
-        return JsonNode.Parse(body)!.AsObject();
-    }
 }
