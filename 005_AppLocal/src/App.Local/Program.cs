@@ -9,12 +9,18 @@ using App.ServiceInvoker;
 using App.ServiceInvoker.Interfaces;
 using Azure.Core.Pipeline;
 using Azure.ResourceManager;
+using Jering.Javascript.NodeJS;
 using Microsoft.Build.Locator;
+using Services.App.Local.Engines;
+using Services.App.Local.Managers;
 using Serilog;
+using Services.App.Local.Accessors;
+using Services.App.Local.Engines.ArtifactEditing;
+using Services.App.Local.Managers;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
 
-// RoslynProjectAccessor opens user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
+// RoslynProjectAccessor and CSharpSolutionAccessor open user solutions with MSBuildWorkspace: find this machine's MSBuild once, before its first use.
 if (!MSBuildLocator.IsRegistered) MSBuildLocator.RegisterDefaults();
 
 var builder = WebApplication.CreateBuilder(args);
@@ -66,13 +72,13 @@ builder.Services.AddSingleton<LocalSolutionManager>();
 builder.Services.AddSingleton<SideEffectJobWorker>();
 builder.Services.AddHostedService<ProcessCleanupService>();
 
-builder.Services.AddSingleton<NodeProcessAccessor>();
-builder.Services.AddSingleton<DotnetProcessAccessor>();
-builder.Services.AddSingleton<ProcessExecutorAccessor>();
-builder.Services.AddSingleton<SolutionEngine>();
-builder.Services.AddSingleton<LocalSolutionManager>();
-builder.Services.AddSingleton<SideEffectJobWorker>();
-builder.Services.AddHostedService<ProcessCleanupService>();
+// The semantic model of a user's code; TypeScriptAnalysisInvoker runs ../../Javascript/analyze.js from src/App.Local.
+StaticNodeJSService.Configure<NodeJSProcessOptions>(o => o.ProjectPath = Path.Combine(builder.Environment.ContentRootPath, "src", "App.Local"));
+builder.Services.AddSingleton<CSharpParsingAccessor>();
+builder.Services.AddSingleton<TypeScriptParsingEngine>();
+builder.Services.AddSingleton<SemanticCompositionEngine>();
+builder.Services.AddSingleton<CallStackEngine>();
+builder.Services.AddSingleton<SemanticModelManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
@@ -82,6 +88,22 @@ builder.Services.AddSingleton<LocalUserManager>();
 builder.Services.AddSingleton<AzureResourceEngine>();
 builder.Services.AddSingleton<EnvironmentCleanupEngine>();
 builder.Services.AddSingleton<LocalProjectManager>();
+
+// Artifacts: the accessor holds the open solution, so everything here is one per app.
+builder.Services.AddSingleton<CSharpSolutionAccessor>();
+builder.Services.AddSingleton<ManagerEditingEngine>();
+builder.Services.AddSingleton<EngineEditingEngine>();
+builder.Services.AddSingleton<AccessorEditingEngine>();
+builder.Services.AddSingleton<BackendUtilityEditingEngine>();
+builder.Services.AddSingleton<EnumEditingEngine>();
+builder.Services.AddSingleton<DtoEditingEngine>();
+builder.Services.AddSingleton<DatabaseContractEditingEngine>();
+builder.Services.AddSingleton<LogicContractEditingEngine>();
+builder.Services.AddSingleton<ViewEditingEngine>();
+builder.Services.AddSingleton<ComponentEditingEngine>();
+builder.Services.AddSingleton<StoreEditingEngine>();
+builder.Services.AddSingleton<FrontendUtilityEditingEngine>();
+builder.Services.AddSingleton<ArtifactManager>();
 
 var app = builder.Build();
 app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
