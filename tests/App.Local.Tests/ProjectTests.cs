@@ -60,7 +60,8 @@ public class ProjectTests(AppFixture app)
         await app.Invoke<ProjectOverviewDto>("LocalProjectManager", "GetProjectOverviewByIdAsync", new ProjectIdDto { ProjectId = SampleProjectId });
         using (var repo = new Repository(Local("SampleProject")))
             Commands.Checkout(repo, repo.Branches["task/add-login-page"] ?? repo.CreateBranch("task/add-login-page"));
-        var remoteMain = new Repository(Remote("SampleProject")).Branches["main"].Tip.Sha;
+        using var remote = new Repository(Remote("SampleProject"));
+        var remoteMain = remote.Branches["main"].Tip.Sha;
 
         var newer = await app.Invoke<PrepareLatestMainForLocalRunResponseDto>("LocalProjectManager", "PrepareLatestMainForLocalRunAsync", new ProjectIdDto { ProjectId = SampleProjectId });
         Assert.True(newer.Success, newer.Message);
