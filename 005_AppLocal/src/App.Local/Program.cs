@@ -83,6 +83,8 @@ builder.Services.AddSingleton<SemanticModelManager>();
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();
+// LocalMigrationManager keeps the run's Azure re-auth and notice flags in its fields: one per call.
+builder.Services.AddTransient<LocalMigrationManager>();
 
 // Artifacts: the accessor holds the open solution, so everything here is one per app.
 builder.Services.AddSingleton<CSharpSolutionAccessor>();

@@ -26,6 +26,9 @@ public class ConfigValue
         Description = description;
     }
 
+    public ConfigValue(string Name, ConfigType Type, string? Value, bool IsSensitive = false)
+        : this(Name, Type, Value, IsSensitive, null, null) { }
+
     public string Name { get; set; } = string.Empty;
     public ConfigType Type { get; set; }
     public string? Value { get; set; }

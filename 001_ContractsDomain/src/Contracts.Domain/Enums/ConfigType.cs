@@ -6,7 +6,11 @@ namespace Contracts.Domain.Enums;
 public enum ConfigType
 {
     EnvSettings,
-    AppSettings
+    AppSettings,
+    Client = EnvSettings,
+    Server = AppSettings,
+    Variable = EnvSettings,
+    Secret = AppSettings
 }
 
 public enum ConfigDiffOperation

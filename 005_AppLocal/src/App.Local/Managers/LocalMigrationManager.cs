@@ -2,6 +2,8 @@ using System.Text.Json;
 using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
+using Contracts.Domain.Database;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic;
 using Contracts.Dto;
@@ -107,8 +109,7 @@ public class LocalMigrationManager : IManagerService
 			var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>(
 				"ProjectManager",
 				"GetProjectFull",
-				projectIdDto, // Pass the DTO
-				useGuidCloud: false);
+				projectIdDto); // Pass the DTO
 			if (project == null)
 			{
 				return new CheckAndApplyMigrationsResponseDto
@@ -185,8 +186,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectVersionDto>(
 			"MigrationManager",
 			"GetProjectVersionAsync",
-			dto,
-			useGuidCloud: false);
+			dto);
 		return result.Version;
 	}
 
@@ -196,8 +196,7 @@ public class LocalMigrationManager : IManagerService
 		_ = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"UpdateProjectVersionAsync",
-			dto,
-			useGuidCloud: false);
+			dto);
 	}
 
 	/// <summary>
@@ -324,8 +323,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateBackfillCompletedTaskTimestampsV25Async",
-			request,
-			useGuidCloud: false);
+			request);
 		return result != null && result.Success;
 	}
 
@@ -335,8 +333,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateBackfillConfigDescriptionsV24Async",
-			request,
-			useGuidCloud: false);
+			request);
 		return result != null && result.Success;
 	}
 
@@ -346,8 +343,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateBackfillProjectUserFriendlyNameV23Async",
-			request,
-			useGuidCloud: false);
+			request);
 		return result != null && result.Success;
 	}
 
@@ -357,8 +353,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateWorkflowDiffFoundationV22Async",
-			request,
-			useGuidCloud: false);
+			request);
 		return result != null && result.Success;
 	}
 
@@ -368,8 +363,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateBackfillGenesisPlanningCompleteV21Async",
-			request,
-			useGuidCloud: false);
+			request);
 		return result != null && result.Success;
 	}
 
@@ -379,8 +373,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateRemoveReviewModeV19Async",
-			request,
-			useGuidCloud: false);
+			request);
 		if (result == null || !result.Success) return false;
 
 		// Parse "InReview->InProgress=<n>;NeedsChanges->InProgress=<n>;narratives updated=<n>"
@@ -430,8 +423,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateDotnetSdkAlignmentV20Async",
-			request,
-			useGuidCloud: false);
+			request);
 		return result != null && result.Success;
 	}
 
@@ -479,9 +471,7 @@ public class LocalMigrationManager : IManagerService
 					"ProjectManager",
 					"SetEnvironmentSecretValueAsync",
 					setCmd,
-					useGuidCloud: false,
-					isDtoSanitized: true,
-					requireAuthentication: true);
+					skipLogging: true);
 
 				if (result?.Success == true)
 				{
@@ -505,8 +495,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateBackfillInitialPlanningCompleteV16Async",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -517,8 +506,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateBackfillWorkflowCompletionTaskIdsV15Async",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -535,8 +523,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateApiClientAbortSignalAsync",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -560,8 +547,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateSanitizeSystemContextTextAsync",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -572,8 +558,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateAddUpdateProjectReadmeTaskV12Async",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -590,8 +575,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateProjectReadmeAsync",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -615,8 +599,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateRemoveViteServerOpenAsync",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -627,8 +610,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateSystemContextOverviewAsync",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -639,8 +621,7 @@ public class LocalMigrationManager : IManagerService
 		var result = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"MigrateWorkflowsFlattenUserStoriesAsync",
-			request,
-			useGuidCloud: false);
+			request);
 
 		return result != null && result.Success;
 	}
@@ -855,8 +836,7 @@ public class LocalMigrationManager : IManagerService
 			{
 				ProjectId = project.Id,
 				ConfigValues = [.. mergedMap.Values.Select(ConfigValueDto.FromEntity)]
-			},
-			useGuidCloud: false);
+			});
 	}
 
 	private async Task ApplyUpdateDeployYmlMigration(ProjectFullDto project)
@@ -883,8 +863,7 @@ public class LocalMigrationManager : IManagerService
 		await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 			"MigrationManager",
 			"UpdateDeployYmlAsync",
-			requestDto,
-			useGuidCloud: false);
+			requestDto);
 	}
 
 	/// <summary>
@@ -905,8 +884,7 @@ public class LocalMigrationManager : IManagerService
 			{
 				ProjectId = project.Id,
 				ViteConfigContent = viteConfigContent
-			},
-			useGuidCloud: false);
+			});
 
 		if (result == null || !result.Success)
 			return false;
@@ -942,8 +920,7 @@ public class LocalMigrationManager : IManagerService
 		var provisioningInfo = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>(
 			"ProjectManager",
 			"GetProjectProvisioningInfoAsync",
-			new ProjectIdDto { ProjectId = project.Id },
-			useGuidCloud: false);
+			new ProjectIdDto { ProjectId = project.Id });
 		var azureSubscriptionId = provisioningInfo.AzureSubscriptionId;
 
 		// Get user id for Supabase PAT and key fetching
@@ -1010,8 +987,7 @@ public class LocalMigrationManager : IManagerService
 						SecretValue = publishProfileXml,
 						Name = $"{environment.AzureAppServiceName} Publish Profile",
 						Description = $"App Service Publish Profile XML for {environment.AzureAppServiceName} in {project.AzureResourceGroupName}."
-					},
-					useGuidCloud: false);
+					});
 				if (ProjSecre is not null && ProjSecre.Success)
 				{
 					publishProfileSecretId = ProjSecre.SecretId;
@@ -1044,8 +1020,7 @@ public class LocalMigrationManager : IManagerService
 						SecretValue = deploymentToken,
 						Name = $"{environment.AzureStaticWebAppName} Deployment Token",
 						Description = $"Azure Static Web App Deployment Token for {environment.AzureStaticWebAppName} in {project.AzureResourceGroupName}."
-					},
-					useGuidCloud: false);
+					});
 				if (storedSecretResult is not null && storedSecretResult.Success)
 				{
 					deploymentTokenSecretId = storedSecretResult.SecretId;
@@ -1063,8 +1038,7 @@ public class LocalMigrationManager : IManagerService
 			await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 				"ProjectManager",
 				"UpdateProjectInfo",
-				project,
-				useGuidCloud: false);
+				project);
 			return true;
 		}
 		
@@ -1089,8 +1063,7 @@ public class LocalMigrationManager : IManagerService
 		var provisioningInfo = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>(
 			"ProjectManager",
 			"GetProjectProvisioningInfoAsync",
-			new ProjectIdDto { ProjectId = project.Id },
-			useGuidCloud: false);
+			new ProjectIdDto { ProjectId = project.Id });
 
 		if (provisioningInfo == null)
 			return true;
@@ -1126,8 +1099,7 @@ public class LocalMigrationManager : IManagerService
 							await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
 								"WorkspaceManager",
 								"SetAzureSubscriptionOnWorkspaceAsync",
-								setSubRequest,
-								useGuidCloud: false);
+								setSubRequest);
 
 							foundTenant = true;
 							break;
@@ -1178,8 +1150,7 @@ public class LocalMigrationManager : IManagerService
 				{
 					ProjectId = project.Id,
 					ViteConfigContent = viteConfigContent
-				},
-				useGuidCloud: false);
+				});
 
 			return result != null && result.Success;
 		}
