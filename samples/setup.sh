@@ -2,7 +2,7 @@
 # Puts the sample user project in place for App.Local:
 #   ~/RideProjects/SampleProject, a git work tree on main whose origin is the stand-in's bare repo
 #   <gitea root>/sample-org/SampleProject.git (the owner and name in stubs/CloudApi/seed.json), with the sample's files
-#   committed and pushed, and its .NET solution restored (no packages: it restores offline).
+#   committed and pushed (main's files become the sample's again when run anew), and its .NET solution restored (no packages: it restores offline).
 # Also links this machine's node and npm where Ride.DependencyBootstrapper puts them (~/Tools/node/node-v<version>/bin),
 # which is where App.Local looks for them.
 # Usage: samples/setup.sh [gitea root]   (default: stubs/.gitea, the stand-in's default)
@@ -28,9 +28,10 @@ mkdir -p "$(dirname "$dest")"
 git clone -q "$bare" "$dest" 2>/dev/null
 cd "$dest"
 git checkout -q -B main
+git rm -rq --ignore-unmatch .
 cp -r "$here/SampleProject/." .
 git add -A
-git commit -q -m "Sample project"
+git diff --cached --quiet || git commit -q -m "Sample project"
 git push -q origin main
 dotnet restore Services/Services.sln >/dev/null
 echo "$dest (origin $bare)"

@@ -1,5 +1,7 @@
 // Stand-in for the product's cloud API, for local runs and tests: ProjectManager, SystemContextManager and MigrationManager handlers.
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace CloudApi;
 
@@ -218,6 +220,35 @@ public static partial class Api
         var sha = Gitea.CommitFiles(Repo(pr), content, $"Migration {name}");
         return $"main at {sha} has {string.Join(", ", content.Keys)}";
     });
+
+    /// V3/V7: the vite.config.ts sent goes on main, and the packages it imports that react-app/package.json lacks join its devDependencies.
+    static string ViteConfigAndPackageJson(JsonObject pr, JsonObject p)
+    {
+        var (repo, config) = (Repo(pr), p.Req("ViteConfigContent"));
+        var files = new Dictionary<string, string> { ["react-app/vite.config.ts"] = config };
+        var (code, json) = Gitea.Git(repo, "show", "main:react-app/package.json");
+        if (code == 0 && JsonNode.Parse(json) is JsonObject package)
+        {
+            var imported = Regex.Matches(config, @"from\s+['""]([^'"".][^'""]*)['""]").Select(m => m.Groups[1].Value)
+                .Where(name => !name.StartsWith("node:")).Select(name => string.Join('/', name.Split('/').Take(name.StartsWith('@') ? 2 : 1)));
+            var missing = imported.Distinct().Where(name => package["dependencies"]?[name] is null && package["devDependencies"]?[name] is null).ToList();
+            if (package["devDependencies"] is not JsonObject dev) package["devDependencies"] = dev = new JsonObject();
+            foreach (var name in missing) dev[name] = "latest";
+            if (missing.Count > 0) files["react-app/package.json"] = package.ToJsonString(new JsonSerializerOptions(Store.Json) { WriteIndented = true }) + "\n";
+        }
+        var sha = Gitea.CommitFiles(repo, files, "Migration ViteConfigAndPackageJson");
+        return $"main at {sha} has {string.Join(", ", files.Keys)}";
+    }
+
+    /// V10: the ViteServerOpen config values (VITE_SERVER_OPEN) go from the project and its environments.
+    static string RemoveViteServerOpen(JsonObject pr, JsonObject p)
+    {
+        static bool IsViteServerOpen(JsonObject v) => string.Equals(v.Txt("Name").Replace("_", ""), "ViteServerOpen", StringComparison.OrdinalIgnoreCase);
+        var lists = pr.A("Environments").OfType<JsonObject>().Select(e => e.A("ConfigValues")).Prepend(pr.A("ConfigValues")).ToList();
+        var removed = lists.Sum(l => l.OfType<JsonObject>().Count(IsViteServerOpen));
+        foreach (var list in lists) list.RemoveWhere(IsViteServerOpen);
+        return $"ViteServerOpen configs removed={removed}";
+    }
 
     static string AddReadmeTask(JsonObject pr, JsonObject p)
     {

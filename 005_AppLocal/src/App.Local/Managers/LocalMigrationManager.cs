@@ -724,7 +724,7 @@ public class LocalMigrationManager : IManagerService
 						// Add project entry
 						var guidApiTests = Guid.NewGuid().ToString().ToUpperInvariant();
 						var guidCsproj = "{9A19103F-16F7-4668-BE54-9A1E7A4F7556}"; // standard guid for C# projects in .sln
-						var projEntry = $"Project(\"{guidCsproj}\") = \"App.Api.Tests\", \"App.Api.Tests\\App.Api.Tests.csproj\", \"{{{guidApiTests}}}\"\r\nEndProject\r\n";
+						var projEntry = $"\r\nProject(\"{guidCsproj}\") = \"App.Api.Tests\", \"App.Api.Tests\\App.Api.Tests.csproj\", \"{{{guidApiTests}}}\"\r\nEndProject";
 						var insertIdx = sln.IndexOf("\nGlobal", StringComparison.Ordinal);
 						if (insertIdx < 0) insertIdx = sln.Length;
 						sln = sln.Insert(insertIdx, projEntry);
