@@ -85,6 +85,8 @@ builder.Services.AddSingleton<OperationsManager>();
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();
+// LocalMigrationManager keeps the run's Azure re-auth and notice flags in its fields: one per call.
+builder.Services.AddTransient<LocalMigrationManager>();
 
 // Projects and their cloud environments.
 builder.Services.AddSingleton<AzureResourceEngine>();

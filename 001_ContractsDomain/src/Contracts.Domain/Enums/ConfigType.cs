@@ -8,7 +8,9 @@ public enum ConfigType
     EnvSettings,
     AppSettings,
     Client = EnvSettings,
-    Server = AppSettings
+    Server = AppSettings,
+    Variable = EnvSettings,
+    Secret = AppSettings
 }
 
 public enum ConfigDiffOperation
