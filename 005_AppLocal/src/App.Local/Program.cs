@@ -86,6 +86,13 @@ builder.Services.AddSingleton<OperationsManager>();
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();
+// LocalMigrationManager keeps the run's Azure re-auth and notice flags in its fields: one per call.
+builder.Services.AddTransient<LocalMigrationManager>();
+
+// Projects and their cloud environments.
+builder.Services.AddSingleton<AzureResourceEngine>();
+builder.Services.AddSingleton<EnvironmentCleanupEngine>();
+builder.Services.AddSingleton<LocalProjectManager>();
 
 // Artifacts: the accessor holds the open solution, so everything here is one per app.
 builder.Services.AddSingleton<CSharpSolutionAccessor>();
