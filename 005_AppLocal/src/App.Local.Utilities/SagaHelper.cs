@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Contracts.Dto;
 using Contracts.Domain.Enums;
-using Contracts.Domain.Interfaces;
 using App.Local.Utilities.I18n;
 #nullable enable
 

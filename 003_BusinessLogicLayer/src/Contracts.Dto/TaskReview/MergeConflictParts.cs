@@ -8,6 +8,13 @@ public class MergeConflictHunkDto
     public string MainContent { get; set; } = string.Empty;
     public string FeatureLabel { get; set; } = string.Empty;
     public string FeatureContent { get; set; } = string.Empty;
+    public int FeatureStartLine { get; set; }
+    public int FeatureEndLine { get; set; }
+    public int MainStartLine { get; set; }
+    public int MainEndLine { get; set; }
+    public int FeatureLineCount { get; set; }
+    public int MainLineCount { get; set; }
+    public string StableId { get; set; } = string.Empty;
 }
 
 public class ConflictingTaskDto
