@@ -18,7 +18,7 @@ namespace App.Local.Accessors
     /// <summary>
     /// Local repo accessor (not under /LocalGit).
     /// </summary>
-    public class LocalGitRepositoryAccessor
+    public partial class LocalGitRepositoryAccessor
     {
         private readonly LocalizerFactory _localizerFactory;
 
