@@ -1,0 +1,7 @@
+namespace Contracts.Domain.Enums;
+
+/// <summary>The kind of agent a chat thread talks to.</summary>
+public enum AgentType
+{
+    Coding
+}

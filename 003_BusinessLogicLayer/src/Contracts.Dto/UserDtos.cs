@@ -1,0 +1,15 @@
+namespace Contracts.Dto;
+
+public class UserIdDto
+{
+    public string UserId { get; set; } = string.Empty;
+}
+
+/// <summary>A user as the cloud's UserManager hands it out.</summary>
+public class UserDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string GiteaUsername { get; set; } = string.Empty;
+}
