@@ -46,6 +46,9 @@ builder.Services.AddSingleton<UnifiedDiffEngine>();
 builder.Services.AddSingleton<CodeGenEngine>();
 builder.Services.AddSingleton<ArchitectureEngine>();
 
+// Tasks: working on a task's branch, completing it, reviewing it and resolving its conflicts with main.
+builder.Services.AddSingleton<GitFailureHandlingEngine>();
+
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 

@@ -14,6 +14,8 @@ public class TaskBranchCheckoutResultDto
     public string? AutoStashMessage { get; set; }
     public bool AutoStashConflictsAfterApply { get; set; }
     public List<string>? AutoStashConflictedPaths { get; set; }
+    public bool FileInUse { get; set; }
+    public bool MissingBranch { get; set; }
 }
 
 public class GitFailureInfoDto

@@ -4,6 +4,7 @@ using Contracts.Dto.Chat;
 using Contracts.Dto.Tasks;
 using App.Local.Accessors;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 
 namespace App.Local.Engines;
 
@@ -146,9 +147,9 @@ public class GitFailureHandlingEngine
                         ThreadId = newestThreadId.ToString(),
                         Content = failure.SystemMessageContent
                     },
-                    requireAuthentication: false,
-                    isIdempotent: false,
-                    isLongRunning: false);
+                    false,
+                    false,
+                    false);
             }
         }
         catch
@@ -226,9 +227,9 @@ public class GitFailureHandlingEngine
                     ThreadId = threadId.ToString(),
                     Content = content
                 },
-                requireAuthentication: false,
-                isIdempotent: false,
-                isLongRunning: false);
+                false,
+                false,
+                false);
         }
         catch
         {
