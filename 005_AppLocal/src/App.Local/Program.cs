@@ -35,6 +35,13 @@ builder.Services.AddSingleton<LocalizerFactory>();
 builder.Services.AddSingleton<IAuthHandler, LocalAuthHandler>();
 
 builder.Services.AddSingleton<CloudServiceAccessor>();
+builder.Services.AddSingleton<NodeProcessAccessor>();
+builder.Services.AddSingleton<DotnetProcessAccessor>();
+builder.Services.AddSingleton<ProcessExecutorAccessor>();
+builder.Services.AddSingleton<SolutionEngine>();
+builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<SideEffectJobWorker>();
+builder.Services.AddHostedService<ProcessCleanupService>();
 
 // A user's project on disk: files, git, its C# solution and the code generated from it.
 builder.Services.AddSingleton<FileSystemAccessor>();
@@ -53,6 +60,7 @@ builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 
 var app = builder.Build();
+app.Services.GetRequiredService<SideEffectJobWorker>(); // starts reading the side-effect job queue
 app.MapServiceInvoker();
 app.Run();
 
