@@ -8,7 +8,7 @@ using LibGit2Sharp;
 namespace App.Local.Accessors
 {
     /// <summary>
-    /// The task review's part of the local repo accessor: a commit's changes, the files in conflict,
+    /// The task review's part of the local repo accessor: a branch's and a commit's changes, the files in conflict,
     /// and writing the resolutions of a merge with main, then committing and pushing it.
     /// </summary>
     public partial class LocalGitRepositoryAccessor
@@ -20,10 +20,28 @@ namespace App.Local.Accessors
             using var repo = OpenRepository(repoPath);
             var commit = repo.Lookup<Commit>(sha)
                 ?? throw new InvalidOperationException(string.Format(t.T(LocalStringKey.Git_CommitNotFoundInRepository), sha, repoPath));
-            var parentTree = commit.Parents.FirstOrDefault()?.Tree;
+            return TreeDiffs(repo, repoPath, commit.Parents.FirstOrDefault()?.Tree, commit.Tree);
+        }
 
+        /// <summary>
+        /// The committed changes of <paramref name="featureBranch"/> since it forked from (or last merged) origin's
+        /// <paramref name="mainBranch"/>: its fork point's tree against its tip's tree.
+        /// </summary>
+        public GetDiffsResponseDto GetBranchDiffsAgainstMain(string repoPath, string mainBranch, string featureBranch)
+        {
+            var t = CreateLocalizer();
+            using var repo = OpenRepository(repoPath);
+            var feature = repo.Branches[featureBranch]
+                ?? throw new InvalidOperationException(string.Format(t.T(LocalStringKey.Git_BranchNotFound), featureBranch));
+            var main = repo.Branches[$"origin/{mainBranch}"] ?? repo.Branches[mainBranch];
+            var forkPoint = main == null ? null : repo.ObjectDatabase.FindMergeBase(main.Tip, feature.Tip);
+            return new GetDiffsResponseDto { FileDiffs = TreeDiffs(repo, repoPath, forkPoint?.Tree, feature.Tip.Tree) };
+        }
+
+        private static List<FileDiffDto> TreeDiffs(Repository repo, string repoPath, Tree oldTree, Tree newTree)
+        {
             var diffs = new List<FileDiffDto>();
-            foreach (var change in repo.Diff.Compare<Patch>(parentTree, commit.Tree))
+            foreach (var change in repo.Diff.Compare<Patch>(oldTree, newTree))
             {
                 var omitContent = ShouldOmitDiffContent(repoPath, change.Path, change.Patch);
                 diffs.Add(new FileDiffDto
@@ -40,8 +58,8 @@ namespace App.Local.Accessors
                         _ => DiffType.None,
                     },
                     DiffContent = omitContent ? string.Empty : change.Patch ?? string.Empty,
-                    OriginalContent = omitContent ? string.Empty : BlobText(parentTree?[change.OldPath]),
-                    NewContent = omitContent ? string.Empty : BlobText(commit.Tree[change.Path]),
+                    OriginalContent = omitContent ? string.Empty : BlobText(oldTree?[change.OldPath]),
+                    NewContent = omitContent ? string.Empty : BlobText(newTree[change.Path]),
                 });
             }
 
