@@ -15,7 +15,7 @@ using Contracts.Dto.Tasks;
 
 namespace App.Local.Engines
 {
-    public class SourceControlEngine
+    public partial class SourceControlEngine
     {
         private readonly LocalGitRepositoryAccessor _git;
         private readonly CloudServiceAccessor _cloudServiceAccessor;

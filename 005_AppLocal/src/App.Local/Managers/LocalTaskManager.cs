@@ -1,6 +1,7 @@
 using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
@@ -191,12 +192,12 @@ public class LocalTaskManager : IManagerService
             $"task:{plannedTask.Id}:{(isNewBranch ? "start" : "resume")}",
             request.ProjectId,
             threadId,
-            messageHeader: isNewBranch ? "Work Task (start)" : "Work Task (resume)");
+            operationDisplayName: isNewBranch ? "Work Task (start)" : "Work Task (resume)");
 
         if (!open.Success)
         {
             var hasPendingToolCall = false;
-            if (open.Kind == LocalGitOperationResultKind.Conflict && threadId != Guid.Empty)
+            if (open.Kind == LocalGitOperationResultKind.ConflictedNeedsResolution && threadId != Guid.Empty)
             {
                 try
                 {
@@ -397,7 +398,7 @@ public class LocalTaskManager : IManagerService
                 _localUserContextService.UserEmail,
                 $"task:{plannedTask.Id}:mark-as-done",
                 threadId,
-                messageHeader: "Mark-as-Done (save branch)");
+                operationDisplayName: "Mark-as-Done (save branch)");
         if (!squashGitOp.Success)
         {            
             return new TaskCompletionResultDto
@@ -425,7 +426,7 @@ public class LocalTaskManager : IManagerService
             plannedTask.BranchName!,
             user.GiteaUsername,
             threadId,
-            messageHeader: "Mark-as-Done (sync with main)");
+            operationDisplayName: "Mark-as-Done (sync with main)");
 
         if (!syncGitOp.Success)
         {
@@ -447,7 +448,7 @@ public class LocalTaskManager : IManagerService
         // -------------------------
         // Semantic gates: Typecheck (first)
         // -------------------------
-        var frontendResult = await NodeProcessAccessor.EnsureDependenciesAndTypecheckAsync(projectRoot: projectRoot, cancellationToken: ct, t: t);
+        var frontendResult = await NodeProcessAccessor.EnsureDependenciesAndTypecheckAsync(projectRootPath: projectRoot, cancellationToken: ct, localizer: t);
         if (!frontendResult.Success)
         {
             return new TaskCompletionResultDto
@@ -492,7 +493,7 @@ public class LocalTaskManager : IManagerService
             _localUserContextService.UserEmail,
             $"task:{plannedTask.Id}:mark-as-done",
             threadId,
-            messageHeader: "Mark-as-Done (final save)");
+            operationDisplayName: "Mark-as-Done (final save)");
         if (!saveGitOp.Success)
         {
             return new TaskCompletionResultDto

@@ -1,6 +1,7 @@
 using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
+using App.Local.Utilities.Helpers;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
 using Contracts.Domain.Enums;
@@ -65,8 +66,6 @@ namespace App.Local.Managers
                 AccessorsRelative = PathUtility.CombineAndNormalize("Services", "App.Api", "Accessors"),
                 UtilitiesRelative = PathUtility.CombineAndNormalize("Services", "App.Api", "Utilities")
             });
-
-            AddOptionalLocalProjectIfExists(_global);
         }
 
         /// <summary>
@@ -187,22 +186,23 @@ namespace App.Local.Managers
 
             string repoRoot = ProjectPathHelper.GetProjectRoot(project.Name);
             _global.RootDir = repoRoot;
+            AddOptionalLocalProjectIfExists(_global);
 
             try
             {
                 // Ensure orchestration checkout is on the task branch.
                 var openResult = await _sourceControlEngine.OpenTaskBranchForWorkAsync(
-                    projectRoot: repoRoot,
+                    repoPath: repoRoot,
                     branchName: plannedTask.BranchName,
                     giteaUsername: userDto.GiteaUsername,
-                    idempotencyKey: $"review:{plannedTask.Id}:open",
+                    stashMarker: $"review:{plannedTask.Id}:open",
                     projectId: request.ProjectId,
-                    taskId: default,
-                    taskTitle: "Work Task (open branch)");
+                    diagnosticsThreadId: default,
+                    operationDisplayName: "Work Task (open branch)");
 
                 if (!openResult.Success)
                 {
-                    if (openResult.Kind == LocalGitOperationResultKind.MergeConflict && openResult.Conflict != null)
+                    if (openResult.Kind == LocalGitOperationResultKind.ConflictedNeedsResolution && openResult.Conflict != null)
                     {
                         var conflictFiles = new List<TaskReviewConflictFileDto>();
                         if (openResult.Conflict.Files != null && openResult.Conflict.Files.Count > 0)
@@ -252,7 +252,7 @@ namespace App.Local.Managers
                     featureBranch: plannedTask.BranchName,
                     giteaUsername: userDto.GiteaUsername);
 
-                var gitConflicts = syncResult.Kind == LocalGitOperationResultKind.MergeConflict
+                var gitConflicts = syncResult.Kind == LocalGitOperationResultKind.ConflictedNeedsResolution
                     ? syncResult.Conflict
                     : null;
 
