@@ -1,19 +1,4 @@
-using Contracts.Domain.Enums;
-
 namespace Contracts.Dto.Chat;
-
-public class InitiateChatRequestDto
-{
-    public Guid ProjectId { get; set; }
-    public AgentType AgentType { get; set; }
-    public Guid? TaskId { get; set; }
-}
-
-public class InitiateChatResponseDto
-{
-    public bool Success { get; set; }
-    public string ThreadId { get; set; } = string.Empty;
-}
 
 public class RefreshCodingAgentContextOnResumeRequestDto
 {
@@ -42,16 +27,4 @@ public class ThreadDto
 public class ToolCallMessageDto
 {
     public string? Response { get; set; }
-}
-
-public class AddSystemMessageToThreadRequestDto
-{
-    public string ThreadId { get; set; } = string.Empty;
-    public string Content { get; set; } = string.Empty;
-}
-
-public class AddSystemMessageToThreadResponseDto
-{
-    public bool Success { get; set; }
-    public string? ErrorMessage { get; set; }
 }

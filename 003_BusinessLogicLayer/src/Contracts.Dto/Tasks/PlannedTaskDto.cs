@@ -1,5 +1,3 @@
-using TaskStatus = Contracts.Domain.Enums.TaskStatus;
-
 namespace Contracts.Dto.Tasks;
 
 /// <summary>
@@ -11,9 +9,9 @@ public class PlannedTaskDto
     public string Name { get; set; } = string.Empty;
     public string BranchName { get; set; } = string.Empty;
     public Guid? AssignedToUserId { get; set; }
-    public TaskStatus Status { get; set; }
     public List<TaskThreadDto> ImplementationThreads { get; set; } = new();
-    public List<ConfigDiffDto> ConfigDiffs { get; set; } = new();
+    public Contracts.Domain.Enums.TaskStatus Status { get; set; }
+    public List<ConfigDiffDto>? ConfigDiffs { get; set; } = new();
     public List<TaskReviewCommentDto> ReviewComments { get; set; } = new();
 }
 

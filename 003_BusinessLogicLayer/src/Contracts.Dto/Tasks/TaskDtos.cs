@@ -2,12 +2,6 @@ using Contracts.Dto.LocalGit;
 
 namespace Contracts.Dto.Tasks;
 
-public class TaskRequestDto
-{
-    public Guid ProjectId { get; set; }
-    public Guid TaskId { get; set; }
-}
-
 /// <summary>
 /// Starting or resuming work on a task: the task, its chat thread, the git outcome of opening its branch,
 /// and the project's file trees (as on disk, and as the architecture model groups them) with changed files marked.
@@ -32,17 +26,6 @@ public class MarkTaskInProgressRequestDto
     public Guid ProjectId { get; set; }
     public Guid TaskId { get; set; }
     public string BranchName { get; set; } = string.Empty;
-}
-
-public class GetTaskByBranchNameRequestDto
-{
-    public Guid ProjectId { get; set; }
-    public string BranchName { get; set; } = string.Empty;
-}
-
-public class GetTaskByBranchNameResponseDto
-{
-    public PlannedTaskDto? Task { get; set; }
 }
 
 public class BeginTaskCompletionReviewRequestDto

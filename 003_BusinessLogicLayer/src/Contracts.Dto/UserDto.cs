@@ -1,10 +1,5 @@
 namespace Contracts.Dto;
 
-public class UserIdDto
-{
-    public string UserId { get; set; } = string.Empty;
-}
-
 /// <summary>A user as the cloud's UserManager hands it out.</summary>
 public class UserDto
 {

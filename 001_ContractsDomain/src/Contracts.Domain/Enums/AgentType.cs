@@ -1,7 +1,0 @@
-namespace Contracts.Domain.Enums;
-
-/// <summary>The kind of agent a chat thread talks to.</summary>
-public enum AgentType
-{
-    Coding
-}
