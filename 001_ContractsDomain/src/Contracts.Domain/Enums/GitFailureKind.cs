@@ -34,10 +34,7 @@ public enum LocalGitOperationResultKind
 {
     Success,
     HandledFailure,
-    ConflictedNeedsResolution,
-    Conflict,
-    MergeConflict,
-    PreflightFailed
+    ConflictedNeedsResolution
 }
 
 public enum LocalGitConflictKind

@@ -89,7 +89,7 @@ namespace App.Local.Engines
         {
             if (threadId == Guid.Empty) return;
             if (gitResult == null) return;
-            if (gitResult.Kind != LocalGitOperationResultKind.PreflightFailed) return;
+            if (gitResult.Kind != LocalGitOperationResultKind.ConflictedNeedsResolution) return;
             var content = CreateConflictSystemMessageFromGitResult(operationDisplayName, branchName, gitResult);
             await TryAppendSystemMessageAsync(threadId, content);
         }
@@ -173,7 +173,7 @@ namespace App.Local.Engines
             LocalGitOperationResultDto gitResult)
         {
             if (gitResult == null || gitResult.Success) return;
-            if (gitResult.Kind != LocalGitOperationResultKind.PreflightFailed) return;
+            if (gitResult.Kind != LocalGitOperationResultKind.ConflictedNeedsResolution) return;
             if (gitResult.Conflict == null) return;
             if (string.IsNullOrWhiteSpace(gitResult.Conflict.BranchName)) return;
             if (string.Equals(gitResult.Conflict.BranchName.Trim(), intendedBranchName.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -231,7 +231,7 @@ namespace App.Local.Engines
             // If checkout is blocked by a checkout conflict on another branch, abort the merge and retry once.
             var shouldAbortAndRetryOnce =
                 !openResult.Success &&
-                openResult.Kind == LocalGitOperationResultKind.PreflightFailed &&
+                openResult.Kind == LocalGitOperationResultKind.ConflictedNeedsResolution &&
                 openResult.Conflict?.Kind == LocalGitConflictKind.Checkout &&
                 !string.IsNullOrWhiteSpace(openResult.Conflict?.BranchName) &&
                 !string.Equals(openResult.Conflict.BranchName.Trim(), branchName.Trim(), StringComparison.OrdinalIgnoreCase);
