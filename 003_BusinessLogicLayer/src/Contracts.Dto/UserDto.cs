@@ -1,10 +1,12 @@
-namespace Contracts.Dto;
+using System;
 
-/// <summary>A user as the cloud's UserManager hands it out.</summary>
-public class UserDto
+namespace Contracts.Dto
 {
-    public Guid Id { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string Email { get; set; } = string.Empty;
-    public string GiteaUsername { get; set; } = string.Empty;
+    public class UserDto
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public string Email { get; set; } = string.Empty;
+        public string GiteaUsername { get; set; } = string.Empty;
+    }
 }
