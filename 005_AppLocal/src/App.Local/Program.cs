@@ -82,6 +82,8 @@ builder.Services.AddSingleton<SemanticModelManager>();
 
 // Tasks: working on a task's branch, completing it, reviewing it and resolving its conflicts with main.
 builder.Services.AddSingleton<GitFailureHandlingEngine>();
+// Like CodingManager, they keep the project they work on (their GlobalSystemContext) in their fields: one per call.
+builder.Services.AddTransient<LocalReviewManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());

@@ -46,7 +46,6 @@ public enum LocalGitConflictKind
 
 public enum GitCheckoutBlockedCtaKind
 {
-    None,
     SaveFlow,
     OpenTask,
     AbortTask

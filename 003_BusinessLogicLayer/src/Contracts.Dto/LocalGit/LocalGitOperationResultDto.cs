@@ -13,7 +13,7 @@ public class LocalGitOperationResultDto
     public string? GiteaUsername { get; set; }
     public LocalGitFailureDto? Failure { get; set; }
     public LocalGitConflictReportDto? Conflict { get; set; }
-    public GitCheckoutBlockedCtaKind CtaKind { get; set; }
+    public GitCheckoutBlockedCtaKind? CtaKind { get; set; }
     public string? RelatedTaskId { get; set; }
 }
 
