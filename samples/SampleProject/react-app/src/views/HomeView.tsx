@@ -5,7 +5,7 @@ import { ProjectDto } from "../api/AppDtos";
 export default function HomeView() {
   const [projects, setProjects] = useState<ProjectDto[]>([]);
   useEffect(() => {
-    ProjectManager.ListProjects({ NameFilter: null }).then((r) => setProjects(r.Projects));
+    ProjectManager.ListProjects({ NameFilter: "" }).then((r) => setProjects(r.Projects));
   }, []);
   return (
     <ul>

@@ -1,0 +1,6 @@
+export enum ProjectStatus {
+  Draft = "Draft",
+  Active = "Active",
+  Archived = "Archived",
+}
+
