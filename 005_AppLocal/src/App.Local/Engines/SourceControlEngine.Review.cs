@@ -1,4 +1,3 @@
-using App.Local.Utilities;
 using Contracts.Dto;
 using Contracts.Dto.LocalGit;
 using Contracts.Dto.TaskReview;

@@ -1,3 +1,4 @@
+using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
@@ -136,9 +137,9 @@ namespace App.Local.Accessors
                         string.IsNullOrWhiteSpace(authorName) ? "rIDE" : authorName,
                         string.IsNullOrWhiteSpace(authorEmail) ? "ride@ide.example" : authorEmail,
                         DateTimeOffset.Now);
-                    commitSha = FinalizeExistingMergeIfResolved(repo, repoPath, "GIT_MERGE_CONFLICTS", $"Merge origin/main into {branchName}", sig).CommitSha;
+                    commitSha = FinalizeExistingMergeIfResolved(repo, repoPath, GitFailureCodes.MergeConflicts, $"Merge origin/main into {branchName}", sig).CommitSha;
                 }
-                catch (InvalidOperationException ex) when (ex.Message.StartsWith("GIT_MERGE_CONFLICTS", StringComparison.Ordinal))
+                catch (InvalidOperationException ex) when (ex.Message.StartsWith(GitFailureCodes.MergeConflicts, StringComparison.Ordinal))
                 {
                     return ConflictResult(
                         BuildConflictReport(repoPath, "ApplyReviewResolutions", branchName, "origin/main"),
