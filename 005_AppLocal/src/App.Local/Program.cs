@@ -79,6 +79,8 @@ builder.Services.AddSingleton<TypeScriptParsingEngine>();
 builder.Services.AddSingleton<SemanticCompositionEngine>();
 builder.Services.AddSingleton<CallStackEngine>();
 builder.Services.AddSingleton<SemanticModelManager>();
+builder.Services.AddSingleton<ReactParsingEngine>();
+builder.Services.AddSingleton<OperationsManager>();
 
 // Tasks: working on a task's branch, completing it, reviewing it and resolving its conflicts with main.
 builder.Services.AddSingleton<GitFailureHandlingEngine>();
