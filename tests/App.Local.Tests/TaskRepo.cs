@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 
 namespace App.Local.Tests;
 
@@ -36,6 +38,15 @@ public sealed class TaskRepo(AppFixture app)
         Git("checkout", "-q", "main");
         Commit(MainTitle, "Retitle the README");
         Git("push", "-q", "origin", "main");
+    }
+
+    /// <summary>Calls the cloud stand-in as App.Local does, as the seed user.</summary>
+    public async Task<JsonNode> Cloud(string manager, string method, object payload)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/invoke") { Content = JsonContent.Create(new { ManagerName = manager, MethodName = method, Parameters = new[] { payload } }, options: App.ServiceInvoker.ServiceInvokerEndpoints.Json) };
+        request.Headers.Authorization = new("Bearer", AppFixture.Token());
+        var response = await app.Stub.SendAsync(request);
+        return JsonNode.Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync())!;
     }
 
     public void Write(string relative, string text) => File.WriteAllText(Path.Combine(Root, relative), text);

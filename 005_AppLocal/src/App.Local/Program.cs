@@ -69,6 +69,7 @@ builder.Services.AddSingleton<DotnetProcessAccessor>();
 builder.Services.AddSingleton<ProcessExecutorAccessor>();
 builder.Services.AddSingleton<SolutionEngine>();
 builder.Services.AddSingleton<LocalSolutionManager>();
+builder.Services.AddSingleton<AppRunManager>();
 builder.Services.AddSingleton<SideEffectJobWorker>();
 builder.Services.AddHostedService<ProcessCleanupService>();
 
@@ -86,6 +87,7 @@ builder.Services.AddSingleton<OperationsManager>();
 builder.Services.AddSingleton<GitFailureHandlingEngine>();
 // Like CodingManager, they keep the project they work on (their GlobalSystemContext) in their fields: one per call.
 builder.Services.AddTransient<LocalReviewManager>();
+builder.Services.AddTransient<LocalTaskManager>();
 
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
