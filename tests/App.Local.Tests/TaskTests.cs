@@ -40,7 +40,7 @@ public class TaskTests : IDisposable
 
         Assert.True(started.Success, started.Message);
         var branch = task["BranchName"]!.GetValue<string>();
-        Assert.StartsWith("show-project-list", branch);
+        Assert.StartsWith("Show_project_list", branch);
         Assert.Equal(("InProgress", branch), (task["Status"]!.GetValue<string>(), repo.Git("rev-parse", "--abbrev-ref", "HEAD")));
         Assert.Equal(repo.Git("rev-parse", "HEAD"), repo.Git("rev-parse", $"origin/{branch}"));
     }

@@ -2,24 +2,20 @@ using System.Text;
 
 namespace App.Local.Utilities;
 
-/// <summary>
-/// Turns a free-text name (a task's or an environment's) into one that git branches and cloud resources accept:
-/// lower-case ASCII letters and digits, any run of other characters as one '-', at most <c>maxLength</c> characters.
-/// </summary>
+/// <summary>Names safe for folders, git branches, repositories and Azure resources: letters, digits, '-' and '_'.</summary>
 public static class NameNormalizer
 {
+    /// <summary>Every run of other characters becomes one '_'; leading and trailing '_' and '-' are dropped; cut at maxLength.</summary>
     public static string ToSafeName(string name, int maxLength)
     {
-        var sb = new StringBuilder();
-        foreach (var c in name ?? string.Empty)
+        var safe = new StringBuilder();
+        foreach (var c in name.Trim())
         {
-            if (char.IsAsciiLetterOrDigit(c))
-                sb.Append(char.ToLowerInvariant(c));
-            else if (sb.Length > 0 && sb[^1] != '-')
-                sb.Append('-');
+            var keep = char.IsAsciiLetterOrDigit(c) || c == '-' || c == '_';
+            if (keep) safe.Append(c);
+            else if (safe.Length > 0 && safe[^1] != '_') safe.Append('_');
         }
-
-        var safe = sb.Length > maxLength ? sb.ToString(0, maxLength) : sb.ToString();
-        return safe.Trim('-');
+        var result = safe.ToString().Trim('_', '-');
+        return result.Length <= maxLength ? result : result[..maxLength].TrimEnd('_', '-');
     }
 }
