@@ -125,9 +125,13 @@ namespace App.Local.Accessors
                 var markerPaths = GetModifiedPathsWithConflictMarkers(repoPath);
                 if (markerPaths.Count > 0)
                 {
-                    return ConflictResult(
-                        ConflictReportWithMarkerPaths(repoPath, branchName, markerPaths),
-                        t.T(LocalStringKey.Git_ConflictMarkersStillPresentResolveBeforeContinuing));
+                    var report = BuildConflictReport(repoPath, "ApplyReviewResolutions", branchName, "origin/main");
+                    foreach (var path in markerPaths.Where(p => report.Files.All(f => !string.Equals(f.Path, p, StringComparison.OrdinalIgnoreCase))))
+                    {
+                        report.Files.Add(new LocalGitConflictFileDto { Path = path, ConflictType = "Content" });
+                    }
+                    report.HasUnmergedEntries = true;
+                    return ConflictResult(report, t.T(LocalStringKey.Git_ConflictMarkersStillPresentResolveBeforeContinuing));
                 }
 
                 string commitSha;
@@ -151,17 +155,6 @@ namespace App.Local.Accessors
                 result.CommitSha = commitSha;
                 return result;
             });
-        }
-
-        private LocalGitConflictReportDto ConflictReportWithMarkerPaths(string repoPath, string branchName, List<string> markerPaths)
-        {
-            var report = BuildConflictReport(repoPath, "ApplyReviewResolutions", branchName, "origin/main");
-            foreach (var path in markerPaths.Where(p => report.Files.All(f => !string.Equals(f.Path, p, StringComparison.OrdinalIgnoreCase))))
-            {
-                report.Files.Add(new LocalGitConflictFileDto { Path = path, ConflictType = "Content" });
-            }
-            report.HasUnmergedEntries = true;
-            return report;
         }
 
         private static LocalGitOperationResultDto NotAppliedResult(string userMessage)
