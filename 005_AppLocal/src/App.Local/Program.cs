@@ -83,6 +83,12 @@ builder.Services.AddSingleton<SemanticModelManager>();
 builder.Services.AddSingleton<ReactParsingEngine>();
 builder.Services.AddSingleton<OperationsManager>();
 
+// Tasks: working on a task's branch, completing it, reviewing it and resolving its conflicts with main.
+builder.Services.AddSingleton<GitFailureHandlingEngine>();
+// Like CodingManager, they keep the project they work on (their GlobalSystemContext) in their fields: one per call.
+builder.Services.AddTransient<LocalReviewManager>();
+builder.Services.AddTransient<LocalTaskManager>();
+
 builder.Services.AddSingleton<LocalInsightsManager>();
 builder.Services.AddSingleton<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
 builder.Services.AddSingleton<LocalUserManager>();

@@ -34,10 +34,7 @@ public enum LocalGitOperationResultKind
 {
     Success,
     HandledFailure,
-    ConflictedNeedsResolution,
-    Conflict,
-    MergeConflict,
-    PreflightFailed
+    ConflictedNeedsResolution
 }
 
 public enum LocalGitConflictKind
@@ -49,7 +46,6 @@ public enum LocalGitConflictKind
 
 public enum GitCheckoutBlockedCtaKind
 {
-    None,
     SaveFlow,
     OpenTask,
     AbortTask

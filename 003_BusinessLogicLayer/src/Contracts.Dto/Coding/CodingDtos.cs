@@ -390,6 +390,7 @@ namespace Contracts.Dto.Chat
     public class AddSystemMessageToThreadResponseDto
     {
         public bool Success { get; set; }
+        public string? ErrorMessage { get; set; }
     }
 }
 
