@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
+using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
+using Contracts.Dto;
 using Contracts.Dto.Environments;
 
 namespace App.Local.Managers;
@@ -45,5 +47,26 @@ public partial class LocalProjectManager
             Status = "Succeeded",
             Description = scriptPath
         };
+    }
+
+    /// <summary>A step message that says a build was skipped or did not run (see DeployStepMessagesAsync).</summary>
+    private static bool IsSkipMessage(string message) => message.StartsWith("Skipped", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The newer DeployLocalEnvironmentAsync's progress as the older jobs' step messages: the step under way,
+    /// "Skipped: ..." with the error when it fails, and completedMessage when it succeeds.</summary>
+    private IAsyncEnumerable<string> DeployStepMessagesAsync(DeployEnvironmentLocalRequestDto request, string completedMessage) =>
+        DeployLocalEnvironmentAsync(request).Select(p => !p.Completed ? p.Steps.LastOrDefault()?.StepName ?? string.Empty : p.Success ? completedMessage : $"Skipped: {p.ErrorMessage}");
+
+    /// <summary>The react app's built static site (Vite's dist folder, which holds index.html), or null when it is not built.</summary>
+    private static string? FindPrecompiledStaticAssetsPath(string reactRoot) =>
+        File.Exists(Path.Combine(reactRoot, "dist", "index.html")) ? Path.Combine(reactRoot, "dist") : null;
+
+    /// <summary>Checks the branch to deploy from out in the project's local repository at the remote's latest commit.</summary>
+    private async Task PrepareLatestCommitForLocalDeployment(DeployEnvironmentLocalRequestDto request)
+    {
+        var project = await GetProjectByIdAsync(request.ProjectId);
+        var user = await _cloudServiceAccessor.InvokeCloudMethodAsync<UserInfoDto>("UserManager", "GetUserInfoAsync", new GetUserInfoRequestDto());
+        var password = await _sourceControlEngine.GetUserGitPassword(_userContextService.UserId!.Value);
+        _localGitAccessor.OpenBranchResult(ProjectPathHelper.GetProjectRoot(project.Name), request.BranchToDeployFrom, user.GiteaUserName, password, $"deploy-env-{request.EnvironmentName}");
     }
 }

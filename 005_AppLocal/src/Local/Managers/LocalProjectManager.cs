@@ -2,6 +2,7 @@ using App.Local.Accessors;
 using App.Local.Engines;
 using Contracts.Domain.Database;
 using Contracts.Dto;
+using Contracts.Issues;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.Local.Utilities.Helpers;
@@ -65,6 +66,72 @@ public partial class LocalProjectManager : IManagerService
     public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeployEnvironmentAsync(DeployEnvironmentLocalRequestDto request)
     {
         var localizer = await _localizerFactory.CreateAsync();
+        bool hasDesktopElectronStep = false;
+        if (request.CreateDesktopElectronBinary)
+        {
+            var deskProject = await GetProjectByIdAsync(request.ProjectId);
+            var deskDto = new GetEnvironmentConfigRequestDto
+            {
+                ProjectId = request.ProjectId,
+                EnvironmentName = request.EnvironmentName
+            };
+            var deskInfo = await GetFullEnvironmentConfigAsync(deskDto);
+            var deskRoot = ProjectPathHelper.GetProjectRoot(deskProject.Name);
+            var deskExe = Path.Combine(deskRoot, "electron", "out", "desktop-win-x64", "desktop.exe");
+            if (!File.Exists(deskExe))
+            {
+                var buildForProjectSkips = new List<string>();
+                await foreach (var msg in DeployStepMessagesAsync(request, "Desktop build completed."))
+                {
+                    if (IsSkipMessage(msg))
+                        buildForProjectSkips.Add(msg);
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = $"{localizer.T(LocalStringKey.Stream_StepRadiantDesktopE)}: {msg}",
+                        Status = "Running"
+                    };
+                }
+                if (buildForProjectSkips.Count > 0 && !File.Exists(deskExe))
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = localizer.T(LocalStringKey.Stream_StepRadiantDesktopE) + ": " + localizer.T(LocalStringKey.Project_DesktopAppSkippedNotFoundReason),
+                        Status = "Failed"
+                    };
+                else
+                    hasDesktopElectronStep = true;
+            }
+            else
+            {
+                hasDesktopElectronStep = true;
+            }
+        }
+
+        // Step 0: pull the latest code for the environment's branch before deploying
+        if (request.BranchToDeployFrom != null)
+            await PrepareLatestCommitForLocalDeployment(request);
+
+        // 1) Optional Supabase deploy
+        if (request.InitiateSupabaseDeploy)
+        {
+            var issues = IssueCentral.GetAll();
+            var supabaseIssue = issues.FirstOrDefault(i => i.Code == "ApplySupabaseMigrationsFailedDuringDeploy" && (string)i.SupportingData["Id"] == request.ProjectId.ToString());
+            if (supabaseIssue != null)
+            {
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepDatabaseMigrations),
+                    Status = "Failed"
+                };
+                yield break;
+            }
+        }
+        if (request.InitiateSupabaseDeploy)
+        {
+            await foreach (var msg in DeployLocalEnvironmentAsync(request))
+            {
+                yield return msg;
+            }
+        }
 
         var getEnvReq = new GetEnvironmentConfigRequestDto
         {
@@ -85,6 +152,68 @@ public partial class LocalProjectManager : IManagerService
                 };
                 yield break;
             }
+
+			var project = await GetProjectByIdAsync(request.ProjectId);
+            string staticMsg;
+            if (hasDesktopElectronStep)
+            {
+                var reactRoot = ProjectPathHelper.GetReactAppRoot(project.Name);
+                var staticAppDir = FindPrecompiledStaticAssetsPath(reactRoot);
+                if (staticAppDir == null)
+                {
+                    yield return new EnvironmentOperationProgressDto { StepName = localizer.T(LocalStringKey.Stream_StepStaticSite) + ": " + localizer.T(LocalStringKey.Project_NoArtifactsFoundStep3), Status = "Failed" };
+                    yield break;
+                }
+                var overridesDir = Path.Combine(ProjectPathHelper.GetProjectRoot(project.Name), "desktop-env-overrides", NameNormalizer.ToSafeName(request.EnvironmentName, 40));
+                foreach (var name in new[] { "index.html", "asset-manifest.json", "service-worker.js" })
+                {
+                    var src = Path.Combine(overridesDir, name);
+                    if (!File.Exists(src)) continue;
+                    try { File.Copy(src, Path.Combine(staticAppDir, name), overwrite: true); } catch { }
+                }
+                yield return new EnvironmentOperationProgressDto { StepName = localizer.T(LocalStringKey.Project_SkippingBuildDesktopEnv), Status = "Running" };
+                bool staticOk = false;
+                await foreach (var msg in DeployLocalEnvironmentAsync(request))
+                {
+                    yield return msg;
+                    if (msg.Status == "Failed") { staticOk = false; break; }
+                    staticOk = true;
+                }
+                if (!staticOk) yield break;
+                staticMsg = localizer.T(LocalStringKey.Project_ArtifactsCopiedSuccessfully);
+            }
+            else
+            {
+                var buildStaticMsgs = new List<string>();
+                bool staticBuildOk = false;
+                await foreach (var msg in DeployStepMessagesAsync(request, "Static frontend build completed."))
+                {
+                    if (IsSkipMessage(msg)) buildStaticMsgs.Add(msg);
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = $"{localizer.T(LocalStringKey.Stream_StepStaticSite)}: {msg}",
+                        Status = "Running"
+                    };
+                    if (msg == "Static frontend build completed.")
+                        staticBuildOk = true;
+                }
+                if (!staticBuildOk)
+                {
+                    var skipShown = buildStaticMsgs.Count > 0 ? string.Join(Environment.NewLine, buildStaticMsgs) : localizer.T(LocalStringKey.Project_BuildDidNotComplete);
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = $"{localizer.T(LocalStringKey.Stream_StepStaticSite)}: {skipShown}",
+                        Status = "Failed"
+                    };
+                    yield break;
+                }
+                staticMsg = localizer.T(LocalStringKey.Project_ArtifactsCopiedSuccessfully);
+            }
+            yield return new EnvironmentOperationProgressDto
+            {
+                StepName = $"{localizer.T(LocalStringKey.Stream_StepStaticSite)}: {staticMsg}",
+                Status = "Running"
+            };
         }
 
         // 3) AppServer deploy
@@ -99,17 +228,29 @@ public partial class LocalProjectManager : IManagerService
                 };
                 yield break;
             }
-        }
 
-        // 1)-4) Database migrations, static site and app server are deployed by the cloud from the environment's branch,
-        // and a desktop project's artifact is built here: the newer DeployLocalEnvironmentAsync does both.
-        if (request.InitiateSupabaseDeploy || request.DeployToAzureStaticWebApp || request.DeployToAzureAppServer || request.CreateDesktopElectronBinary)
-        {
-            await foreach (var msg in DeployLocalEnvironmentAsync(request))
+			var project = await GetProjectByIdAsync(request.ProjectId);
+            yield return new EnvironmentOperationProgressDto
+            {
+                StepName = $"{localizer.T(LocalStringKey.Stream_StepApplicationServer)}: Deploying App Server...",
+                Status = "Running"
+            };
+
+            bool serverOk = false;
+                await foreach (var msg in DeployLocalEnvironmentAsync(request))
             {
                 yield return msg;
                 if (msg.Status == "Failed")
-                    yield break;
+                {
+                    serverOk = false;
+                    break;
+                }
+                serverOk = true;
+            }
+
+            if (!serverOk)
+            {
+                yield break;
             }
         }
 
