@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
+using Contracts.Domain.Logic;
 using Contracts.Dto;
 using Contracts.Dto.Environments;
 
@@ -68,5 +69,53 @@ public partial class LocalProjectManager
         var user = await _cloudServiceAccessor.InvokeCloudMethodAsync<UserInfoDto>("UserManager", "GetUserInfoAsync", new GetUserInfoRequestDto());
         var password = await _sourceControlEngine.GetUserGitPassword(_userContextService.UserId!.Value);
         _localGitAccessor.OpenBranchResult(ProjectPathHelper.GetProjectRoot(project.Name), request.BranchToDeployFrom, user.GiteaUserName, password, $"deploy-env-{request.EnvironmentName}");
+    }
+
+    private Task<ProjectProvisioningInfoDto> ProvisioningInfoAsync(Guid projectId) =>
+        _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>("ProjectManager", "GetProjectProvisioningInfoAsync", new ProjectIdDto { ProjectId = projectId });
+
+    /// <summary>Deletes the environment's Supabase project (SupabaseEngine.DeleteProjectAsync) and clears it from the environment's record.</summary>
+    private async Task<(List<EnvironmentOperationProgressDto> EnvironmentOperationProgressDtos, bool Success, string? Result)> DeleteSupabaseProjectAsync(ProjectFullDto project, ProjectEnvironmentDto env)
+    {
+        var stepName = (await _localizerFactory.CreateAsync()).T(LocalStringKey.Cleanup_DeleteSupabaseProjectStep);
+        try
+        {
+            await _supabaseEngine.DeleteProjectAsync(new DeleteSupabaseProjectArgs { UserId = _userContextService.UserId!.Value, ProjectRef = env.SupabaseProjectRef });
+            env.SupabaseProjectRef = env.SupabaseProjectName = env.SupabaseHost = env.SupabasePort = string.Empty;
+            await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project);
+            return ([new() { StepName = stepName, Status = "Succeeded" }], true, null);
+        }
+        catch (Exception ex)
+        {
+            return ([new() { StepName = stepName, Status = "Failed", Description = ex.Message }], false, ex.Message);
+        }
+    }
+
+    /// <summary>Deletes the environment's app server (stepKey Cleanup_DeleteAzureWebAppStep) or static site (Cleanup_DeleteAzureStaticWebAppStep)
+    /// through AzureResourceEngine and clears it from the environment's record.</summary>
+    private async IAsyncEnumerable<EnvironmentOperationProgressDto> DeleteEnvironmentResourceAsync(ProjectFullDto project, ProjectEnvironmentDto env, LocalStringKey stepKey)
+    {
+        var localizer = await _localizerFactory.CreateAsync();
+        string? error = null;
+        try
+        {
+            var provInfo = await ProvisioningInfoAsync(project.Id);
+            if (stepKey == LocalStringKey.Cleanup_DeleteAzureWebAppStep)
+            {
+                await _azureResourceEngine.DeleteLinuxWebAppAsync(provInfo.AzureSubscriptionId, project.AzureResourceGroupName, env.AzureAppServiceName, provInfo.AzureTenantId);
+                env.AzureAppServiceName = env.AzureAppServiceUrl = string.Empty;
+            }
+            else
+            {
+                await _azureResourceEngine.DeleteStaticWebAppAsync(provInfo.AzureSubscriptionId, project.AzureResourceGroupName, env.AzureStaticWebAppName, provInfo.AzureTenantId);
+                env.AzureStaticWebAppName = env.AzureStaticWebAppUrl = env.AzureStaticWebAppSku = string.Empty;
+            }
+            await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project);
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+        }
+        yield return new EnvironmentOperationProgressDto { StepName = localizer.T(stepKey), Status = error == null ? "Succeeded" : "Failed", Description = error };
     }
 }

@@ -852,6 +852,16 @@ public partial class LocalProjectManager : IManagerService
     {
         var localizer = await _localizerFactory.CreateAsync();
 
+        // 1) Check if a Supabase issue code indicates migrations failed, that happens when repo has now no primary sql file in repo to deploy
+        var issues = IssueCentral.GetAll();
+        var supabaseIssue = issues.FirstOrDefault(i => i.Code == "ApplySupabaseMigrationsFailedDuringDeploy" && (string)i.SupportingData["Id"] == request.ProjectId.ToString());
+
+        if (supabaseIssue == null)
+        {
+            await foreach (var supabaseStep in DeployLocalEnvironmentAsync(new DeployEnvironmentLocalRequestDto { ProjectId = request.ProjectId, EnvironmentName = request.EnvironmentName }))
+                yield return supabaseStep; // we do not care much if that fails because resources that will be deleted anyway.
+        }
+
         // 3) Retrieve the local project by Id
         var projLocal = await GetProjectByIdAsync(request.ProjectId);
         if (projLocal == null)
@@ -876,20 +886,135 @@ public partial class LocalProjectManager : IManagerService
             yield break;
         }
 
-        // Supabase project, app server, static site, resource group and the environment's record: the newer
-        // CleanupEnvironmentByNameAsync removes them, after the Supabase token and Azure sign-in checks.
-        if (request.DeleteSupabase || request.DeleteAppServer || request.DeleteStaticWebApp || request.DeleteResourceGroup || request.DeleteEnvironment)
+        var azureAppServicePlanName = env.AzureAppServicePlanName;
+        var azureAppServiceName = env.AzureAppServiceName;
+        var azureStaticWebAppName = env.AzureStaticWebAppName;
+
+        if (request.DeleteSupabase)
         {
-            var cleanupRequest = new ProjectEnvironmentCleanupRequestDto
+            var supabaseProcess = await DeleteSupabaseProjectAsync(projLocal, env);
+
+            foreach (var step in supabaseProcess.EnvironmentOperationProgressDtos)
             {
-                ProjectId = request.ProjectId,
-                EnvironmentName = request.EnvironmentName
-            };
-            await foreach (var cleanupStep in CleanupEnvironmentByNameAsync(cleanupRequest))
+                yield return step;
+            }
+
+            if (!supabaseProcess.Success)
+            {
+                // Check if there's an issue that indicates the Supabase project is already removed
+                var deleteIssue = issues.FirstOrDefault(i => i.Code == "SupabaseDeleteProjectFailed");
+                if (deleteIssue != null && deleteIssue.SupportingData.ContainsKey("ErrorMessage"))
+                {
+                    var errorMessage = deleteIssue.SupportingData["ErrorMessage"]?.ToString();
+                    if (!string.IsNullOrEmpty(errorMessage) &&
+                        (errorMessage.Contains("cannot be found", StringComparison.OrdinalIgnoreCase) ||
+                         errorMessage.Contains("not found", StringComparison.OrdinalIgnoreCase) ||
+                         errorMessage.Contains("404", StringComparison.OrdinalIgnoreCase)))
+                    {
+                        Debug.WriteLine($"[DeleteEnvironmentAsync] Supabase project seems already removed (ref: {env.SupabaseProjectRef}). Skipping.");
+                        yield return new EnvironmentOperationProgressDto
+                        {
+                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
+                            Status = "Succeeded",
+                            Description = localizer.T(LocalStringKey.Stream_StepSupabaseAlreadyRemoved)
+                        };
+                        yield return new EnvironmentOperationProgressDto
+                        {
+                            StepName = localizer.T(LocalStringKey.Stream_StepRemovedSuccessfully),
+                            Status = "Succeeded",
+                        };
+
+                        yield break;
+                    }
+                }
+
+                Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Supabase Environment; failure: {supabaseProcess.Result}");
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
+                    Status = "Failed"
+                };
+                yield break;
+            }
+        }
+
+        // ---------------------------------------------
+        // DELETE SUBRESOURCES (AppServer, StaticSite)
+        // ---------------------------------------------
+        // Remove the Azure App Server if requested
+        if (request.DeleteAppServer)
+        {
+            if (string.IsNullOrWhiteSpace(azureAppServiceName))
+            {
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepAppServerFailed),
+                    Status = "Failed",
+                    Description = localizer.T(LocalStringKey.Project_NoAppServerNameInDeployment)
+                };
+                yield break;
+            }
+
+            await foreach (var opDto in DeleteEnvironmentResourceAsync(projLocal, env, LocalStringKey.Cleanup_DeleteAzureWebAppStep))
+            {
+                yield return opDto;
+                if (opDto.Status == "Failed") // Hard failure
+                {
+                    Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Azure App Server; failure: {opDto.Status}");
+                    yield break;
+                }
+            }
+        }
+
+        // Remove the Azure Static Web App if requested
+        if (request.DeleteStaticWebApp)
+        {
+            if (string.IsNullOrWhiteSpace(azureStaticWebAppName))
+            {
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepStaticSiteFailed),
+                    Status = "Failed",
+                    Description = localizer.T(LocalStringKey.Project_NoStaticSiteNameInDeployment)
+                };
+                yield break;
+            }
+
+            await foreach (var opDto in DeleteEnvironmentResourceAsync(projLocal, env, LocalStringKey.Cleanup_DeleteAzureStaticWebAppStep))
+            {
+                yield return opDto;
+                if (opDto.Status == "Failed") // Hard failure
+                {
+                    Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Azure Static Web App; failure: {opDto.Status}");
+                    yield break;
+                }
+            }
+        }
+
+        // ---------------------------------------------
+        // DELETE THE RESOURCE GROUP
+        // ---------------------------------------------
+
+        // Only when an Azure App Service Plan was created
+        if (request.DeleteResourceGroup && !string.IsNullOrWhiteSpace(azureAppServicePlanName))
+        {
+            await _environmentCleanupEngine.CleanupAzureResourceGroupIfUnusedAsync(projLocal, await ProvisioningInfoAsync(projLocal.Id));
+        }
+
+        // ---------------------------------------------
+        // DELETE THE ENV FROM CLOUD DB
+        // ---------------------------------------------
+        if (request.DeleteEnvironment)
+        {
+            await foreach (var cleanupStep in CleanupEnvironmentByNameAsync(new ProjectEnvironmentCleanupRequestDto { ProjectId = request.ProjectId, EnvironmentName = request.EnvironmentName }))
             {
                 yield return cleanupStep;
-                if (cleanupStep.Status == "Failed")
+
+                if (cleanupStep.Status == "Failed" && !string.IsNullOrWhiteSpace(cleanupStep.Description) &&
+                       cleanupStep.Description.Contains("not authorized to deploy/delete", StringComparison.OrdinalIgnoreCase))
+                {
                     yield break;
+                }
             }
         }
 
