@@ -178,6 +178,7 @@ public static partial class Api
         env["GiteaBranchName"] = branch;
         env["CommitSha"] = Gitea.Run(repo, "rev-parse", branch);
         env["LastDeployedTaskId"] = taskId;
+        env["Deployments"] = (env["Deployments"]?.GetValue<int>() ?? 0) + 1;
         return new JsonObject { ["Success"] = true, ["Message"] = $"Deployed '{source}' to {envName}", ["BranchName"] = branch };
     }
 

@@ -63,7 +63,8 @@ public static class SupabaseRoutes
         app.MapGet("/v1/projects/{projectRef}/api-keys", (HttpRequest r, string projectRef) => Call(r, orgs => WithProject(orgs, projectRef, p => Results.Json(new JsonArray(
             new JsonObject { ["name"] = "anon", ["type"] = "legacy", ["api_key"] = Key(p, "anon") },
             new JsonObject { ["name"] = "service_role", ["type"] = "legacy", ["api_key"] = Key(p, "service_role") },
-            new JsonObject { ["name"] = "default", ["type"] = "publishable", ["api_key"] = $"sb_publishable_{Key(p, "publishable")[..24]}" })))));
+            new JsonObject { ["name"] = "default", ["type"] = "publishable", ["api_key"] = $"sb_publishable_{Key(p, "publishable")[..24]}" },
+            new JsonObject { ["name"] = "default", ["type"] = "secret", ["api_key"] = $"sb_secret_{Key(p, "secret")[..32]}", ["secret_jwt_template"] = new JsonObject { ["role"] = "service_role" } })))));
         app.MapGet("/v1/projects/{projectRef}/postgrest", (HttpRequest r, string projectRef) => Call(r, orgs => WithProject(orgs, projectRef, p =>
             Results.Json(new JsonObject { ["db_schema"] = "public,storage,graphql_public", ["max_rows"] = 1000, ["jwt_secret"] = Key(p, "jwt_secret") }))));
         app.MapGet("/v1/projects/{projectRef}/config/auth", (HttpRequest r, string projectRef) => Call(r, orgs => WithProject(orgs, projectRef, p =>

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using App.Local.Accessors;
 using Contracts.Dto;
 using Contracts.Dto.Environments;
@@ -32,10 +33,21 @@ public class EnvironmentTests(AppFixture app)
         await app.CloudAsync("WorkspaceManager", "SetSupabaseOrganizationOnWorkspaceAsync", new { WorkspaceId, SupabaseOrganizationId = "sample-org-ref" });
     }
 
+    /// <summary>Adds an environment to the project's record in the cloud, as the front end does before it creates its resources.</summary>
+    async Task AddEnvironmentAsync(string name, string supabaseProjectRef = "")
+    {
+        var project = await app.CloudAsync("ProjectManager", "GetProjectFull", new { ProjectId });
+        project["Environments"]!.AsArray().Add(new JsonObject { ["Name"] = name, ["SupabaseProjectRef"] = supabaseProjectRef, ["ConfigValues"] = new JsonArray() });
+        await app.CloudAsync("ProjectManager", "UpdateProjectInfo", project);
+    }
+
+    static string? ConfigValue(FullEnvironmentInfoDto config, string name) => config.ConfigValues.SingleOrDefault(c => c.Name == name)?.Value;
+
     [Fact]
     public async Task AnEnvironmentIsCreatedConfiguredDeployedAndDeleted()
     {
         await ConnectAsync();
+        await AddEnvironmentAsync("Staging");
 
         var created = await StreamAsync("CreateEnvironmentAsync", new CreateEnvironmentRequestDto
         {
@@ -45,20 +57,26 @@ public class EnvironmentTests(AppFixture app)
         var config = await ConfigAsync("Staging");
         Assert.Equal(("SampleProject-Staging-asp", "F1", "SampleProject-Staging-webapp", "SampleProject-Staging-swa"),
             (config.AzureAppServicePlanName, config.AzureAppServicePlanSku, config.AzureAppServiceName, config.AzureStaticWebAppName));
-        Assert.False(string.IsNullOrEmpty(config.SupabaseProjectRef));
-        Assert.Contains(config.ConfigValues, c => c.Name == "VITE_API_URL" && c.Value == config.AzureAppServiceUrl);
+        Assert.False(string.IsNullOrEmpty(ConfigValue(config, "SupabaseRef")));
+        Assert.StartsWith("sb_secret_", ConfigValue(config, "SupabaseServiceKey"));
+        Assert.StartsWith("sb_publishable_", ConfigValue(config, "SupabaseAnonKey"));
 
         var tier = await app.Invoke<OperationResultDto>("LocalProjectManager", "UpdateEnvironmentResourceSkuAsync",
             new UpdateEnvironmentResourceSkuRequestDto { ProjectId = ProjectId, EnvironmentName = "Staging", ResourceKey = "appserver", Sku = "Basic B1" });
         Assert.True(tier.Success, tier.Message);
         Assert.Equal("B1", (await ConfigAsync("Staging")).AzureAppServicePlanSku);
 
+        // the task's branch is deployed, by one deploy for all the steps
+        var repo = new TaskRepo(app);
+        repo.MakeConflictWithMain();
         var deployed = await StreamAsync("DeployEnvironmentAsync", new DeployEnvironmentLocalRequestDto
         {
-            ProjectId = ProjectId, EnvironmentName = "Staging", InitiateSupabaseDeploy = true, DeployToAzureStaticWebApp = true, DeployToAzureAppServer = true, InitiateAzureAppServiceDeploy = true
+            ProjectId = ProjectId, EnvironmentName = "Staging", BranchToDeployFrom = TaskRepo.Branch, InitiateSupabaseDeploy = true, DeployToAzureStaticWebApp = true, DeployToAzureAppServer = true, InitiateAzureAppServiceDeploy = true
         });
         Assert.Equal("Succeeded", deployed.Last().Status);
-        Assert.Equal("deploy/Staging", (await app.CloudAsync("ProjectManager", "GetProjectFull", new { ProjectId }))["Environments"]!.AsArray().Single(e => e!["Name"]!.GetValue<string>() == "Staging")!["GiteaBranchName"]!.GetValue<string>());
+        var staging = (await app.CloudAsync("ProjectManager", "GetProjectFull", new { ProjectId }))["Environments"]!.AsArray().Single(e => e!["Name"]!.GetValue<string>() == "Staging")!;
+        Assert.Equal(("deploy/Staging", 1), (staging["GiteaBranchName"]!.GetValue<string>(), staging["Deployments"]!.GetValue<int>()));
+        Assert.Equal(repo.Remote("rev-parse", TaskRepo.Branch), repo.Remote("rev-parse", "deploy/Staging"));
 
         var deleted = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto
         {
@@ -68,6 +86,48 @@ public class EnvironmentTests(AppFixture app)
         var project = await app.CloudAsync("ProjectManager", "GetProjectFull", new { ProjectId });
         Assert.DoesNotContain(project["Environments"]!.AsArray(), e => e!["Name"]!.GetValue<string>() == "Staging");
         Assert.Equal("", project["AzureResourceGroupName"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task CreateEnvironmentAsync_EachFlagMakesOnlyItsResource_AndAnExistingPlanIsUsed()
+    {
+        await ConnectAsync();
+        await AddEnvironmentAsync("Flags");
+        await AddEnvironmentAsync("Flags2");
+        async Task<FullEnvironmentInfoDto> CreateAsync(CreateEnvironmentRequestDto request, string environment = "Flags")
+        {
+            request.ProjectId = ProjectId;
+            request.EnvironmentName = environment;
+            var steps = await StreamAsync("CreateEnvironmentAsync", request);
+            Assert.True(steps.Last().Status == "Succeeded", string.Join(" | ", steps.Select(p => p.Description ?? p.StepName)));
+            var config = await ConfigAsync(environment);
+            return config;
+        }
+        (string?, string?, string?, string?) Made(FullEnvironmentInfoDto c) => (c.AzureAppServicePlanName, c.AzureAppServiceName, c.AzureStaticWebAppName, ConfigValue(c, "SupabaseRef"));
+
+        Assert.Equal(("", "", "", null), Made(await CreateAsync(new() { DeployToAzureServicePlan = true, SkipAzureIfServicePlanMissing = true })));
+        Assert.Equal(("SampleProject-Flags-asp", "", "", null), Made(await CreateAsync(new() { DeployToAzureServicePlan = true })));
+        Assert.Equal(("SampleProject-Flags-asp", "", "SampleProject-Flags-swa", null), Made(await CreateAsync(new() { DeployToAzureStaticWebApp = true })));
+        Assert.Equal(("SampleProject-Flags-asp", "SampleProject-Flags-webapp", "SampleProject-Flags-swa", null), Made(await CreateAsync(new() { DeployToAzureAppServer = true })));
+        var supabase = await CreateAsync(new() { DeploySupabase = true });
+        Assert.Equal(("SampleProject-Flags-asp", "SampleProject-Flags-webapp", "SampleProject-Flags-swa"), (supabase.AzureAppServicePlanName, supabase.AzureAppServiceName, supabase.AzureStaticWebAppName));
+        Assert.False(string.IsNullOrEmpty(ConfigValue(supabase, "SupabaseRef")));
+
+        var existing = await CreateAsync(new() { DeployToAzureServicePlan = true, ExistingAzureServicePlanName = "SampleProject-Flags-asp", DeployToAzureAppServer = true }, "Flags2");
+        Assert.Equal(("SampleProject-Flags-asp", "SampleProject-Flags2-webapp"), (existing.AzureAppServicePlanName, existing.AzureAppServiceName));
+    }
+
+    [Fact]
+    public async Task DeletingAnEnvironmentWhoseSupabaseProjectIsGone_SaysItWasAlreadyRemoved()
+    {
+        await ConnectAsync();
+        await AddEnvironmentAsync("Gone", supabaseProjectRef: "deletedproject0000000");
+
+        var steps = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = ProjectId, EnvironmentName = "Gone", DeleteSupabase = true });
+
+        Assert.Equal("Failed", steps.Single(s => s.Description?.Contains("not found") == true).Status);
+        Assert.Equal(["Succeeded", "Succeeded"], steps.TakeLast(2).Select(s => s.Status));
+        Assert.Contains(steps, s => s.Description == "The Supabase project was already removed.");
     }
 
     [Fact]

@@ -22,6 +22,7 @@ public class ConfigValueDto
     public ConfigType Type { get; set; }
     public string? Value { get; set; }
     public bool IsSecret { get; set; }
+    public bool IsSetup { get; set; }
     public Guid? SecretId { get; set; }
     public string? Description { get; set; }
 

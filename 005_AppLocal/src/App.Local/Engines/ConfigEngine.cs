@@ -2,6 +2,7 @@ using Contracts.Domain.Database;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic;
 using Contracts.Dto;
+using Contracts.Dto.Environments;
 using App.Local.Accessors;
 using App.Local.Utilities.Helpers;
 using System.Text.Json;
@@ -12,12 +13,22 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace App.Local.Engines
 {
-    public class ConfigEngine(FileSystemAccessor fileSystemAccessor, AzureSdkAccessor azureSdkAccessor, LocalSupabaseApiAccessor supabaseApiAccessor, LocalizerFactory localizerFactory)
+    public class ConfigEngine(FileSystemAccessor fileSystemAccessor, AzureSdkAccessor azureSdkAccessor, LocalSupabaseApiAccessor supabaseApiAccessor, LocalizerFactory localizerFactory, CloudServiceAccessor cloudServiceAccessor)
     {
         private readonly FileSystemAccessor _fileSystemAccessor = fileSystemAccessor;
         private readonly AzureSdkAccessor _azureSdkAccessor = azureSdkAccessor;
         private readonly LocalSupabaseApiAccessor _supabaseApiAccessor = supabaseApiAccessor;
         private readonly LocalizerFactory _localizerFactory = localizerFactory;
+
+        /// <summary>Sets a server config value of the project's environment in the cloud's record, adding it when it is not there yet.</summary>
+        public async Task SaveOrUpdateConfigValue(Guid projectId, string environmentName, string name, string? value, bool isSecret, bool isSetup)
+        {
+            var project = await cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>("ProjectManager", "GetProjectFull", new ProjectIdDto { ProjectId = projectId });
+            var environment = project.Environments.First(e => e.MatchesEnvironment(environmentName));
+            await environment.SetConfigValueAsync(name, ConfigType.Server, value, isSecret);
+            environment.ConfigValues.First(c => c.Name == name && c.Type == ConfigType.Server).IsSetup = isSetup;
+            await cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project);
+        }
 
         public void UpsertConfigKeyInFiles(string projectRoot, ConfigValue config)
         {

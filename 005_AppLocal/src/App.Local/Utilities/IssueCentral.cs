@@ -9,14 +9,28 @@ public class Issue
     public Dictionary<string, object?> SupportingData { get; set; } = new();
 }
 
-/// <summary>The issues recorded while the app runs, held in memory (none until something records one).</summary>
+/// <summary>The issues that the app's steps record while it runs, held in memory.</summary>
 public static class IssueCentral
 {
     private static readonly List<Issue> Issues = new();
 
-    public static List<Issue> GetAll()
+    /// <summary>The recorded issues, read anew each time it is enumerated: a caller that took it before a step sees what that step records.</summary>
+    public static IEnumerable<Issue> GetAll()
+    {
+        Issue[] issues;
+        lock (Issues)
+            issues = Issues.ToArray();
+        foreach (var issue in issues)
+            yield return issue;
+    }
+
+    /// <summary>Records an issue in place of an earlier one of the same code about the same "Id".</summary>
+    public static void Record(Issue issue)
     {
         lock (Issues)
-            return Issues.ToList();
+        {
+            Issues.RemoveAll(i => i.Code == issue.Code && Equals(i.SupportingData.GetValueOrDefault("Id"), issue.SupportingData.GetValueOrDefault("Id")));
+            Issues.Add(issue);
+        }
     }
 }

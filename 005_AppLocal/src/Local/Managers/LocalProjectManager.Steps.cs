@@ -1,4 +1,8 @@
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using App.Local.Utilities;
+using Contracts.Dto.Tasks;
+using Contracts.Issues;
 using App.Local.Utilities.Helpers;
 using App.Local.Utilities.I18n;
 using Contracts.Domain.Logic;
@@ -56,7 +60,41 @@ public partial class LocalProjectManager
     /// <summary>The newer DeployLocalEnvironmentAsync's progress as the older jobs' step messages: the step under way,
     /// "Skipped: ..." with the error when it fails, and completedMessage when it succeeds.</summary>
     private IAsyncEnumerable<string> DeployStepMessagesAsync(DeployEnvironmentLocalRequestDto request, string completedMessage) =>
-        DeployLocalEnvironmentAsync(request).Select(p => !p.Completed ? p.Steps.LastOrDefault()?.StepName ?? string.Empty : p.Success ? completedMessage : $"Skipped: {p.ErrorMessage}");
+        DeployOnceAsync(request).Select(p => !p.Completed ? p.Steps.LastOrDefault()?.StepName ?? string.Empty : p.Success ? completedMessage : $"Skipped: {p.ErrorMessage}");
+
+    /// <summary>The deploys that DeployEnvironmentAsync's runs started, each under its run's request, with what it reported.</summary>
+    private static readonly ConditionalWeakTable<DeployEnvironmentLocalRequestDto, List<EnvironmentOperationProgressDto>> DeploysByRun = new();
+
+    /// <summary>The run's one deploy (the newer DeployLocalEnvironmentAsync): the first step that deploys starts it, the steps after
+    /// it are told what it reported.</summary>
+    private async IAsyncEnumerable<EnvironmentOperationProgressDto> DeployOnceAsync(DeployEnvironmentLocalRequestDto request)
+    {
+        if (DeploysByRun.TryGetValue(request, out var reported))
+        {
+            foreach (var progress in reported)
+                yield return progress;
+            yield break;
+        }
+        reported = new List<EnvironmentOperationProgressDto>();
+        DeploysByRun.Add(request, reported);
+        await foreach (var progress in DeployLocalEnvironmentAsync(request))
+        {
+            reported.Add(progress);
+            yield return progress;
+        }
+    }
+
+    /// <summary>The database migrations of a deploy, which the run's deploy applies; when it fails, the issue
+    /// "ApplySupabaseMigrationsFailedDuringDeploy" is recorded for the project ("Id").</summary>
+    private async IAsyncEnumerable<EnvironmentOperationProgressDto> ApplySupabaseMigrationsAsync(DeployEnvironmentLocalRequestDto request)
+    {
+        await foreach (var progress in DeployOnceAsync(request))
+        {
+            if (progress.Status == "Failed")
+                IssueCentral.Record(new Issue { Code = "ApplySupabaseMigrationsFailedDuringDeploy", Message = progress.ErrorMessage, SupportingData = { ["Id"] = request.ProjectId.ToString() } });
+            yield return progress;
+        }
+    }
 
     /// <summary>The react app's built static site (Vite's dist folder, which holds index.html), or null when it is not built.</summary>
     private static string? FindPrecompiledStaticAssetsPath(string reactRoot) =>
@@ -69,53 +107,12 @@ public partial class LocalProjectManager
         var user = await _cloudServiceAccessor.InvokeCloudMethodAsync<UserInfoDto>("UserManager", "GetUserInfoAsync", new GetUserInfoRequestDto());
         var password = await _sourceControlEngine.GetUserGitPassword(_userContextService.UserId!.Value);
         _localGitAccessor.OpenBranchResult(ProjectPathHelper.GetProjectRoot(project.Name), request.BranchToDeployFrom, user.GiteaUserName, password, $"deploy-env-{request.EnvironmentName}");
+        // the cloud deploys a task's branch by the task: the branch's task, if it has one, is the one to deploy
+        var taskByBranch = await _cloudServiceAccessor.InvokeCloudMethodAsync<GetTaskByBranchNameResponseDto>("TaskManager", "GetTaskByBranchName",
+            new GetTaskByBranchNameRequestDto { ProjectId = request.ProjectId, BranchName = request.BranchToDeployFrom! });
+        request.TaskId = taskByBranch?.Task?.Id ?? request.TaskId;
     }
 
     private Task<ProjectProvisioningInfoDto> ProvisioningInfoAsync(Guid projectId) =>
         _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectProvisioningInfoDto>("ProjectManager", "GetProjectProvisioningInfoAsync", new ProjectIdDto { ProjectId = projectId });
-
-    /// <summary>Deletes the environment's Supabase project (SupabaseEngine.DeleteProjectAsync) and clears it from the environment's record.</summary>
-    private async Task<(List<EnvironmentOperationProgressDto> EnvironmentOperationProgressDtos, bool Success, string? Result)> DeleteSupabaseProjectAsync(ProjectFullDto project, ProjectEnvironmentDto env)
-    {
-        var stepName = (await _localizerFactory.CreateAsync()).T(LocalStringKey.Cleanup_DeleteSupabaseProjectStep);
-        try
-        {
-            await _supabaseEngine.DeleteProjectAsync(new DeleteSupabaseProjectArgs { UserId = _userContextService.UserId!.Value, ProjectRef = env.SupabaseProjectRef });
-            env.SupabaseProjectRef = env.SupabaseProjectName = env.SupabaseHost = env.SupabasePort = string.Empty;
-            await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project);
-            return ([new() { StepName = stepName, Status = "Succeeded" }], true, null);
-        }
-        catch (Exception ex)
-        {
-            return ([new() { StepName = stepName, Status = "Failed", Description = ex.Message }], false, ex.Message);
-        }
-    }
-
-    /// <summary>Deletes the environment's app server (stepKey Cleanup_DeleteAzureWebAppStep) or static site (Cleanup_DeleteAzureStaticWebAppStep)
-    /// through AzureResourceEngine and clears it from the environment's record.</summary>
-    private async IAsyncEnumerable<EnvironmentOperationProgressDto> DeleteEnvironmentResourceAsync(ProjectFullDto project, ProjectEnvironmentDto env, LocalStringKey stepKey)
-    {
-        var localizer = await _localizerFactory.CreateAsync();
-        string? error = null;
-        try
-        {
-            var provInfo = await ProvisioningInfoAsync(project.Id);
-            if (stepKey == LocalStringKey.Cleanup_DeleteAzureWebAppStep)
-            {
-                await _azureResourceEngine.DeleteLinuxWebAppAsync(provInfo.AzureSubscriptionId, project.AzureResourceGroupName, env.AzureAppServiceName, provInfo.AzureTenantId);
-                env.AzureAppServiceName = env.AzureAppServiceUrl = string.Empty;
-            }
-            else
-            {
-                await _azureResourceEngine.DeleteStaticWebAppAsync(provInfo.AzureSubscriptionId, project.AzureResourceGroupName, env.AzureStaticWebAppName, provInfo.AzureTenantId);
-                env.AzureStaticWebAppName = env.AzureStaticWebAppUrl = env.AzureStaticWebAppSku = string.Empty;
-            }
-            await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project);
-        }
-        catch (Exception ex)
-        {
-            error = ex.Message;
-        }
-        yield return new EnvironmentOperationProgressDto { StepName = localizer.T(stepKey), Status = error == null ? "Succeeded" : "Failed", Description = error };
-    }
 }

@@ -127,7 +127,7 @@ public partial class LocalProjectManager : IManagerService
         }
         if (request.InitiateSupabaseDeploy)
         {
-            await foreach (var msg in DeployLocalEnvironmentAsync(request))
+            await foreach (var msg in ApplySupabaseMigrationsAsync(request))
             {
                 yield return msg;
             }
@@ -173,7 +173,7 @@ public partial class LocalProjectManager : IManagerService
                 }
                 yield return new EnvironmentOperationProgressDto { StepName = localizer.T(LocalStringKey.Project_SkippingBuildDesktopEnv), Status = "Running" };
                 bool staticOk = false;
-                await foreach (var msg in DeployLocalEnvironmentAsync(request))
+                await foreach (var msg in DeployOnceAsync(request))
                 {
                     yield return msg;
                     if (msg.Status == "Failed") { staticOk = false; break; }
@@ -237,7 +237,7 @@ public partial class LocalProjectManager : IManagerService
             };
 
             bool serverOk = false;
-                await foreach (var msg in DeployLocalEnvironmentAsync(request))
+                await foreach (var msg in DeployOnceAsync(request))
             {
                 yield return msg;
                 if (msg.Status == "Failed")
@@ -822,22 +822,235 @@ public partial class LocalProjectManager : IManagerService
             yield break;
         }
 
-        // 1a)-4) Supabase project, App Service plan, app server and static site: each one the environment lacks is created,
-        // after the Supabase token and Azure sign-in checks, by the newer ProvisionEnvironmentAsync.
-        if (request.DeploySupabase || request.DeployToAzureServicePlan || request.DeployToAzureAppServer || request.DeployToAzureStaticWebApp)
+        // 1a) Create Supabase project if requested
+        if (request.DeploySupabase)
         {
-            var provisionRequest = new ProvisionEnvironmentRequestDto
+            yield return new EnvironmentOperationProgressDto
             {
-                ProjectId = request.ProjectId,
-                EnvironmentName = request.EnvironmentName,
-                DatabasePassword = NewDatabasePassword()
+                StepName = localizer.T(LocalStringKey.Stream_StepSupabaseDb),
+                Status = "Running",
             };
-            await foreach (var step in ProvisionEnvironmentAsync(provisionRequest))
+
+            var supabaseProc = _supabaseEngine.CreateSupabaseProject(projLocal.Name, request.EnvironmentName);
+            foreach (var step in supabaseProc.EnvironmentOperationProgressDtos)
+                yield return step;
+
+            if (!supabaseProc.Success || supabaseProc.Result == null)
+            {
+                var issues = IssueCentral.GetAll();
+                var supabaseIssue = issues.Where(i => i.Code == SupabaseEngine.CreateSupabaseProjectIssueCode).OrderByDescending(i => i.date).FirstOrDefault();
+                var failureMessage = supabaseIssue?.Message ?? string.Join(". ", supabaseProc.EnvironmentOperationProgressDtos.Where(s => s.Status == "Failed" && !string.IsNullOrWhiteSpace(s.Description)).Select(s => s.Description)) ?? localizer.T(LocalStringKey.Stream_StepSupabaseFailed);
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
+                    Status = "Failed",
+                    Description = failureMessage
+                };
+                yield break;
+            }
+
+            // Pull out the Supabase project details from the results:
+            var supabaseProject = supabaseProc.Result.Project;
+            var supabaseApiKeys = supabaseProc.Result.ApiKeys;
+            var databasePassword = supabaseProc.Result.DatabasePassword;
+
+            var supabaseProjectRef = supabaseProject.Ref;
+            if (string.IsNullOrWhiteSpace(supabaseProjectRef))
+            {
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedNoRef),
+                    Status = "Running",
+                };
+                yield return new EnvironmentOperationProgressDto
+                {
+                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
+                    Status = "Failed",
+                    Description = localizer.T(LocalStringKey.Project_SupabaseCreatedNoReference)
+                };
+                yield break;
+            }
+
+            // Now store in environment.ConfigValues
+            foreach (var env in projLocal.Environments)
+            {
+                if (env.Name == request.EnvironmentName)
+                {
+                    var hasEnvVarForSupabaseServiceKey = env.ConfigValues.Any(x => x.Name == "SupabaseServiceKey");
+
+                    if (!hasEnvVarForSupabaseServiceKey)
+                    {
+                        env.ConfigValues.AddRange(
+                        [
+                            new() { Name = WellKnownConfigValue.SupabaseDatabasePassword.ToString(), IsSetup = true, IsSecret = true, Value = ""},
+                            new() { Name = WellKnownConfigValue.SupabaseRef.ToString(), IsSetup = true, IsSecret = false, Value = "" },
+                            new() { Name = WellKnownConfigValue.SupabaseServiceKey.ToString(), IsSetup = true, IsSecret = false, Value = "" },
+                            new() { Name = WellKnownConfigValue.SupabaseAnonKey.ToString(), IsSetup = true, IsSecret = false, Value = "" }
+                        ]);
+                    }
+
+                    // Fill all short service-role keys from the result (exactly one by construction)
+                    var serviceRoleKeys = supabaseApiKeys
+                        .Where(k => string.Equals(k.Type, "secret", StringComparison.OrdinalIgnoreCase)
+                                 && string.Equals(k.Role, "service_role", StringComparison.OrdinalIgnoreCase)
+                                 && !string.IsNullOrWhiteSpace(k.ApiKey)
+                                 && k.ApiKey.Length <= 100
+                                 && k.ApiKey.StartsWith("sb_secret_", StringComparison.OrdinalIgnoreCase))
+                        .ToList();
+
+                    if (serviceRoleKeys.Count != 1)
+                    {
+                        yield return new EnvironmentOperationProgressDto
+                        {
+                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedKeys),
+                            Status = "Running",
+                        };
+                        yield return new EnvironmentOperationProgressDto
+                        {
+                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreated),
+                            Status = "Failed",
+                            Description = localizer.T(LocalStringKey.Project_SupabaseCreatedButCannotExtractKeys)
+                        };
+                        yield break;
+                    }
+
+                    var serviceRoleKey = serviceRoleKeys[0].ApiKey;
+                    var supabaseProjectAnonPublicKey = supabaseApiKeys
+                        .FirstOrDefault(k => string.Equals(k.Type, "publishable", StringComparison.OrdinalIgnoreCase) && k.Name == "default")?.ApiKey;
+
+                    if (string.IsNullOrWhiteSpace(supabaseProjectAnonPublicKey))
+                    {
+                        yield return new EnvironmentOperationProgressDto
+                        {
+                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedKeys),
+                            Status = "Running",
+                        };
+                        yield return new EnvironmentOperationProgressDto
+                        {
+                            StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreated),
+                            Status = "Failed",
+                            Description = localizer.T(LocalStringKey.Project_SupabaseCreatedNoAnonKey)
+                        };
+                        yield break;
+                    }
+
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreatedKeys),
+                        Status = "Running",
+                    };
+
+                    // Update config values securely
+                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseDatabasePassword.ToString(), databasePassword, isSecret: true, isSetup: true);
+                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseRef.ToString(), supabaseProjectRef, isSecret: true, isSetup: true);
+                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseServiceKey.ToString(), serviceRoleKey, isSecret: true, isSetup: true);
+                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseAnonKey.ToString(), supabaseProjectAnonPublicKey, isSecret: true, isSetup: true);
+                    await _configEngine.SaveOrUpdateConfigValue(request.ProjectId, env.Name, WellKnownConfigValue.SupabaseUrl.ToString(), supabaseProject.Db.V4.ConnectionString, isSecret: true, isSetup: true);
+                }
+            }
+
+            yield return new EnvironmentOperationProgressDto
+            {
+                StepName = localizer.T(LocalStringKey.Stream_StepSupabaseCreated),
+                Status = "Succeeded",
+                Description = localizer.T(LocalStringKey.Project_SupabaseSavedConfigValues)
+            };
+        }
+
+        var project = await GetProjectByIdAsync(request.ProjectId);
+                if (project == null)
+                {
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = localizer.T(LocalStringKey.Stream_StepFetchProject),
+                        Status = "Failed"
+                    };
+                    yield break;
+                }
+
+        // 2) Provision resources via the AzureResourceEngine
+        // -------------------------------------------------------------------------
+        // Flags in request:
+        // 1) DeployToAzureServicePlan  -> Azure App Service Plan
+        // 2) DeployToAzureAppServer    -> Azure App Server
+        // 3) DeployToAzureStaticWebApp -> Azure Static Web App
+
+        // Create an Azure App Service Plan if requested and none exists yet
+        if (request.DeployToAzureServicePlan && !request.SkipAzureIfServicePlanMissing
+               && string.IsNullOrWhiteSpace(request.ExistingAzureServicePlanName))
+        {
+            yield return new EnvironmentOperationProgressDto
+            {
+                StepName = localizer.T(LocalStringKey.Stream_StepCreateAppServicePlan),
+				Status = "Running"
+            };
+
+            ProvisionResourceGroupResultDto provisionResult = null;
+
+            foreach (var step in _azureResourceEngine.ProvisionAppServicePlan(project, request, localizer.T(LocalStringKey.Project_Environment), result => provisionResult = result))
             {
                 yield return step;
-                if (step.Status == "Failed")
-                    yield break;
             }
+
+            if (provisionResult == null || provisionResult.AzureServicePlanId == null)
+            {
+                yield break;
+            }
+        }
+
+        // 3) Provision Azure App Server if requested
+        if (request.DeployToAzureAppServer && string.IsNullOrWhiteSpace(request.ExistingAzureAppServiceName))
+        {
+            yield return new EnvironmentOperationProgressDto
+            {
+                StepName = localizer.T(LocalStringKey.Stream_StepCreateAppServer),
+				Status = "Running"
+            };
+
+            ProvisionResourceGroupResultDto provisionResult = null;
+
+            foreach (var step in _azureResourceEngine.ProvisionAppServer(project, request, localizer.T(LocalStringKey.Project_Environment), result => provisionResult = result))
+            {
+                yield return step;
+            }
+
+            if (provisionResult == null)
+            {
+                yield break;
+            }
+
+			yield return new EnvironmentOperationProgressDto
+			{
+				StepName = localizer.T(LocalStringKey.Stream_StepCreateAppServer),
+				Status = "Succeeded",
+			};
+        }
+
+        // 4) Provision Azure Static Web App if requested
+        if (request.DeployToAzureStaticWebApp && string.IsNullOrWhiteSpace(request.ExistingAzureStaticWebAppName))
+        {
+            yield return new EnvironmentOperationProgressDto
+            {
+                StepName = localizer.T(LocalStringKey.Stream_StepCreateStaticSite),
+				Status = "Running"
+            };
+
+            ProvisionResourceGroupResultDto provisionResult = null;
+            foreach (var step in _azureResourceEngine.ProvisionStaticFrontend(project, request, localizer.T(LocalStringKey.Project_Environment), result => provisionResult = result))
+            {
+                yield return step;
+            }
+
+            if (provisionResult == null)
+            {
+                yield break;
+            }
+
+			yield return new EnvironmentOperationProgressDto
+			{
+				StepName = localizer.T(LocalStringKey.Stream_StepCreateStaticSite),
+				Status = "Succeeded",
+			};
         }
 
 		yield return new EnvironmentOperationProgressDto
@@ -858,7 +1071,7 @@ public partial class LocalProjectManager : IManagerService
 
         if (supabaseIssue == null)
         {
-            await foreach (var supabaseStep in DeployLocalEnvironmentAsync(new DeployEnvironmentLocalRequestDto { ProjectId = request.ProjectId, EnvironmentName = request.EnvironmentName }))
+            await foreach (var supabaseStep in ApplySupabaseMigrationsAsync(new DeployEnvironmentLocalRequestDto { ProjectId = request.ProjectId, EnvironmentName = request.EnvironmentName }))
                 yield return supabaseStep; // we do not care much if that fails because resources that will be deleted anyway.
         }
 
@@ -892,7 +1105,7 @@ public partial class LocalProjectManager : IManagerService
 
         if (request.DeleteSupabase)
         {
-            var supabaseProcess = await DeleteSupabaseProjectAsync(projLocal, env);
+            var supabaseProcess = _supabaseEngine.DeleteSupabaseProject(projLocal, env);
 
             foreach (var step in supabaseProcess.EnvironmentOperationProgressDtos)
             {
@@ -955,7 +1168,7 @@ public partial class LocalProjectManager : IManagerService
                 yield break;
             }
 
-            await foreach (var opDto in DeleteEnvironmentResourceAsync(projLocal, env, LocalStringKey.Cleanup_DeleteAzureWebAppStep))
+            await foreach (var opDto in _azureResourceEngine.DeleteAppServiceAsync(projLocal, env))
             {
                 yield return opDto;
                 if (opDto.Status == "Failed") // Hard failure
@@ -980,7 +1193,7 @@ public partial class LocalProjectManager : IManagerService
                 yield break;
             }
 
-            await foreach (var opDto in DeleteEnvironmentResourceAsync(projLocal, env, LocalStringKey.Cleanup_DeleteAzureStaticWebAppStep))
+            await foreach (var opDto in _azureResourceEngine.DeleteStaticWebAppAsync(projLocal, env))
             {
                 yield return opDto;
                 if (opDto.Status == "Failed") // Hard failure

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Contracts.Domain.Logic;
 using Contracts.Domain.Logic.ApplicationResources;
 using Contracts.Dto;
+using Contracts.Dto.Environments;
 using App.Local.Utilities.I18n;
 
 namespace App.Local.Accessors;
@@ -250,6 +251,20 @@ public class LocalSupabaseApiAccessor
         }
 
         throw new Exception(t.T(LocalStringKey.Supabase_ApiKeysUnexpectedNoResult));
+    }
+
+    /// <summary>The project's API keys, revealed, each with its name, type, the role a secret key signs as, and the key.</summary>
+    public async Task<List<SupabaseApiKeyDto>> GetApiKeyListAsync(string projectRef, string userToken)
+    {
+        var jsonResponse = await SendRequestAsync(HttpMethod.Get, $"/v1/projects/{projectRef}/api-keys?reveal=true", null, userToken);
+        using var document = JsonDocument.Parse(jsonResponse);
+        return document.RootElement.EnumerateArray().Select(item => new SupabaseApiKeyDto
+        {
+            Name = item.TryGetProperty("name", out var name) ? name.GetString() : null,
+            Type = item.TryGetProperty("type", out var type) ? type.GetString() : null,
+            Role = item.TryGetProperty("secret_jwt_template", out var template) && template.ValueKind == JsonValueKind.Object && template.TryGetProperty("role", out var role) ? role.GetString() : null,
+            ApiKey = item.GetProperty("api_key").GetString() ?? string.Empty
+        }).ToList();
     }
 
     public async Task ConfigureAuthUrlsAsync(
