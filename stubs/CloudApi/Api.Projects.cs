@@ -24,7 +24,8 @@ public static partial class Api
         return id;
     }
 
-    static JsonNode GetProjectFull(JsonObject p, Caller c) => Proj(p).Without(ProjectInternals);
+    /// Null for a project that isn't there (deleted), as its callers read it.
+    static JsonNode? GetProjectFull(JsonObject p, Caller c) => Store.FindOrNull(Store.Projects, p.G("ProjectId"))?.Without(ProjectInternals);
 
     static JsonNode GetProjectProvisioningInfo(JsonObject p, Caller c)
     {

@@ -20,7 +20,9 @@ public static partial class Api
 
     static JsonObject ChatThread(JsonObject p) => Store.Find(Store.Threads, p.G("ThreadId"), "Thread");
 
-    static JsonNode GetTask(JsonObject p, Caller c) => TaskOf(p).DeepClone();
+    /// Null for a task that the project doesn't have or that is complete, as LocalTaskManager reads it.
+    static JsonNode? GetTask(JsonObject p, Caller c) =>
+        Store.FindOrNull(Store.Tasks, p.G("TaskId")) is { } task && Store.Gid(task["ProjectId"]) == p.G("ProjectId") && task.S("Status") != "Complete" ? task.DeepClone() : null;
 
     static JsonNode GetTaskByBranchName(JsonObject p, Caller c)
     {

@@ -27,7 +27,7 @@ app.MapPost("/api/invoke", async (HttpRequest request) =>
     try
     {
         lock (Store.Gate)
-            return Results.Text(handler(payload, new Caller(user, request.Headers["X-RIDE-Internal-Call"] == "true")).ToJsonString(Store.Json), "application/json");
+            return Results.Text(handler(payload, new Caller(user, request.Headers["X-RIDE-Internal-Call"] == "true"))?.ToJsonString(Store.Json) ?? "null", "application/json");
     }
     catch (StubException e) { return Results.Text($"{key}: {e.Message}", statusCode: e.Status); }
 });

@@ -13,7 +13,7 @@ public sealed class StubException(int status, string message) : Exception(messag
 
 public record Caller(Guid UserId, bool Internal);
 
-public delegate JsonNode Handler(JsonObject payload, Caller caller);
+public delegate JsonNode? Handler(JsonObject payload, Caller caller);
 
 public static class Store
 {

@@ -46,6 +46,14 @@ public class TaskTests : IDisposable
     }
 
     [Fact]
+    public async Task CompleteTask_OnATaskTheCloudDoesNotHave_SaysItIsNotFound()
+    {
+        var result = await Call<TaskCompletionResultDto>("CompleteTask", new TaskRequestDto { ProjectId = TaskRepo.ProjectId, TaskId = Guid.NewGuid() });
+
+        Assert.Equal((false, "Task not found or already completed."), (result.Success, result.Message));
+    }
+
+    [Fact]
     public async Task BeginTaskCompletionReview_AsksTheAgentInTheThreadForTheCompletionReport()
     {
         var threadId = (await repo.Cloud("ChatManager", "InitiateChat", new { ProjectId = TaskRepo.ProjectId, AgentType = "Coding", TaskId = TaskRepo.TaskId }))["ThreadId"]!.GetValue<string>();
@@ -72,7 +80,8 @@ public class TaskTests : IDisposable
         var saved = repo.Remote("show", $"{TaskRepo.Branch}:{TaskRepo.LoginView}");
         repo.Write(TaskRepo.LoginView, view);
         var done = await Call<TaskCompletionResultDto>("CompleteTask", request);
-        var task = await repo.Cloud("TaskManager", "GetTask", request);
+        var again = await Call<WorkTaskWithFileTreesResultDto>("WorkTaskAsync", request);
+        await repo.Cloud("TaskManager", "MarkTaskInProgress", new { request.ProjectId, request.TaskId, BranchName = TaskRepo.Branch }); // open again for the other tests
 
         Assert.False(refused.Success);
         var error = Assert.Single(refused.FrontendBuild!.Errors);
@@ -82,7 +91,7 @@ public class TaskTests : IDisposable
 
         Assert.True(done.Success, done.Message);
         Assert.True(done.FrontendBuild!.Succeeded && done.BackendBuild!.Succeeded);
-        Assert.Equal("Complete", task["Status"]!.GetValue<string>());
+        Assert.Equal((false, "Task not found or already completed."), (again.Success, again.Message));
         Assert.Equal(view.TrimEnd(), repo.Remote("show", $"main:{TaskRepo.LoginView}"));
     }
 }

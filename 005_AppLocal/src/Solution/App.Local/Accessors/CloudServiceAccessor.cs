@@ -115,7 +115,7 @@ public class CloudServiceAccessor
         var resultJson = await response.Content.ReadAsStringAsync();
         var result = JsonSerializer.Deserialize<T>(resultJson, _json);
 
-        if (result == null)
+        if (result == null && resultJson.Trim() != "null") // a null answer is the cloud's "none", read as null by its callers
         {
             _logger.LogError(
                 "[CloudServiceAccessor] Could not parse cloud API response: Manager={Manager}, Method={Method}, RawJson={Json}",
