@@ -1,3 +1,4 @@
+using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.Tasks;
 
@@ -25,8 +26,9 @@ public class TaskTests : IDisposable
     private static IEnumerable<FileTreeFileDto> Files(FileTreeDirectoryDto dir) => dir.Files.Concat(dir.Subdirectories.SelectMany(Files));
 
     [Fact]
-    public async Task WorkTask_ChecksOutOrCreatesTheTaskBranch_ReturnsTheFileTrees_AndMarksANewTaskInProgress()
+    public async Task WorkTask_ChecksOutOrCreatesTheTaskBranch_ReturnsItsFileTrees_AndMarksANewTaskInProgress()
     {
+        repo.MakeConflictWithMain(); // the task branch adds the login view; the clone is on main
         var resumed = await Call<WorkTaskWithFileTreesResultDto>("WorkTaskAsync", new TaskRequestDto { ProjectId = TaskRepo.ProjectId, TaskId = TaskRepo.TaskId });
         var resumedBranch = repo.Git("rev-parse", "--abbrev-ref", "HEAD");
         var started = await Call<WorkTaskWithFileTreesResultDto>("WorkTaskAsync", new TaskRequestDto { ProjectId = TaskRepo.ProjectId, TaskId = NewTaskId });
@@ -37,6 +39,8 @@ public class TaskTests : IDisposable
         Assert.NotEqual(Guid.Empty, resumed.ThreadId);
         Assert.Contains(Files(resumed.PhysicalFileTree!), f => f.FilePath == "Services/App.Api/Managers/ProjectManager.cs");
         Assert.Contains(Files(resumed.ArchitectureModelFileTree!), f => f.Name == "ProjectManager");
+        Assert.Contains(Files(resumed.PhysicalFileTree!), f => f.FilePath == TaskRepo.LoginView && f.DiffState == DiffType.Added);
+        Assert.DoesNotContain(Files(started.PhysicalFileTree!), f => f.FilePath == TaskRepo.LoginView);
 
         Assert.True(started.Success, started.Message);
         var branch = task["BranchName"]!.GetValue<string>();

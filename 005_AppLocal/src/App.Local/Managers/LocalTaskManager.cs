@@ -106,17 +106,6 @@ public class LocalTaskManager : IManagerService
 
         _global.RootDir = projectRoot;
         AddOptionalLocalProjectIfExists(_global);
-        var directoryTree = _directoryEngine.ParseDirectory(projectRoot, projectRoot);
-
-        var changedFiles = _gitAccessor.GetChangedFileMap(projectRoot);
-
-        var physicalFileTreeBase = _architectureEngine.GetDtoFromDirectory(directoryTree);
-        var physicalFileTree = _architectureEngine.MarkChangeFiles(physicalFileTreeBase, changedFiles);
-
-        await _roslyn.EnsureWorkspaceForRoot(_global.GetSolutionFullPath());
-        var architectureModel = _architectureEngine.GetArchitectureModelFromDirectory(directoryTree, _global);
-        var architectureFileTreeBase = _architectureEngine.GetProjectFileTreeFromArchitectureModel(architectureModel, projectRoot);
-        var architectureFileTree = _architectureEngine.MarkChangeFiles(architectureFileTreeBase, changedFiles);
 
         var threadId = plannedTask.ImplementationThreads.OrderByDescending(a => a.LastUpdated).FirstOrDefault()?.ThreadId ?? Guid.Empty;
         var newThread = threadId == Guid.Empty;
@@ -161,8 +150,6 @@ public class LocalTaskManager : IManagerService
             {
                 Success = false,
                 Message = t.T(LocalStringKey.Task_ProjectRepoNotConfigured),
-                PhysicalFileTree = physicalFileTree,
-                ArchitectureModelFileTree = architectureFileTree
             };
         }
 
@@ -172,8 +159,6 @@ public class LocalTaskManager : IManagerService
             {
                 Success = false,
                 Message = t.T(LocalStringKey.Task_AssignedToAnotherUser),
-                PhysicalFileTree = physicalFileTree,
-                ArchitectureModelFileTree = architectureFileTree
             };
         }
 
@@ -193,6 +178,18 @@ public class LocalTaskManager : IManagerService
             request.ProjectId,
             threadId,
             operationDisplayName: isNewBranch ? "Work Task (start)" : "Work Task (resume)");
+
+        var directoryTree = _directoryEngine.ParseDirectory(projectRoot, projectRoot);
+
+        var changedFiles = _gitAccessor.GetChangedFileMap(projectRoot);
+
+        var physicalFileTreeBase = _architectureEngine.GetDtoFromDirectory(directoryTree);
+        var physicalFileTree = _architectureEngine.MarkChangeFiles(physicalFileTreeBase, changedFiles);
+
+        await _roslyn.EnsureWorkspaceForRoot(_global.GetSolutionFullPath());
+        var architectureModel = _architectureEngine.GetArchitectureModelFromDirectory(directoryTree, _global);
+        var architectureFileTreeBase = _architectureEngine.GetProjectFileTreeFromArchitectureModel(architectureModel, projectRoot);
+        var architectureFileTree = _architectureEngine.MarkChangeFiles(architectureFileTreeBase, changedFiles);
 
         if (!open.Success)
         {
