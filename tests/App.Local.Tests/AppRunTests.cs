@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using App.Local.Logic;
 using App.Local.Utilities;
 using App.ServiceInvoker;
@@ -142,6 +143,9 @@ public class AppRunTests(AppFixture app)
         var unnamed = await app.Post("AppRunManager", "GetStatusAsync", new GetAppRunStatusRequestDto());
         Assert.Equal(HttpStatusCode.InternalServerError, unnamed.StatusCode);
         Assert.Equal(AppOverallState.Off, (await app.Invoke<AppRunStatusDto>("AppRunManager", "GetLatestStatusAsync")).Overall);
+        // The run that streamed to its end is logged to the cloud's insights, as an invoked call is.
+        await Eventually(() => JsonNode.Parse(app.Stub.GetStringAsync("/stub/insights").Result)!.AsArray()
+            .Any(e => e!["Request"]!["MethodName"]!.GetValue<string>() == "RunAndStreamStatusAsync" && e["Request"]!["Succeeded"]!.GetValue<bool>()));
     }
 
     /// <summary>Queues the jobs; the last is an install whose result tells that the ones before it have run.</summary>

@@ -83,6 +83,7 @@ namespace App.ServiceInvoker
                 if (streaming)
                 {
                     await StreamAsync(context, (IAsyncEnumerable<object?>)returned!);
+                    if (logged) Log(services, managerType, metadata, stopwatch, null);
                     return Results.Empty;
                 }
 
