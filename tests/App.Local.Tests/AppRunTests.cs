@@ -88,6 +88,29 @@ public class AppRunTests(AppFixture app)
     }
 
     [Fact]
+    public async Task RunAndStreamStatus_AnErrorAddedWhileRunningIsAProblemAtItsFile_UntilAHotReloadClearsIt()
+    {
+        var program = Path.Combine(Root, "Services", "App.Api", "Program.cs");
+        var source = File.ReadAllText(program);
+        try
+        {
+            await using var run = await StatusStream.Start(app, AppFixture.ProjectName);
+            await run.Until(s => s.Overall == AppOverallState.Healthy);
+            File.WriteAllText(program, source.Replace("var app = builder.Build();", "var app = builder.Build(); int broken = \"text\";"));
+            var broken = await run.Until(s => s.Problems.Any(p => p.Kind == ProblemKind.BuildError));
+            File.WriteAllText(program, source);
+            var cleared = await run.Until(s => s.Problems.Count == 0);
+
+            Assert.Equal(program, broken.Problems.First(p => p.Kind == ProblemKind.BuildError).File);
+            Assert.Equal((AppOverallState.Healthy, 0), (cleared.Overall, cleared.Backend.RestartCount));
+        }
+        finally
+        {
+            File.WriteAllText(program, source);
+        }
+    }
+
+    [Fact]
     public async Task StartFrontendNpmInstallInBackground_InstallsTheFrontendPackages()
     {
         var modules = Path.Combine(Root, "react-app", "node_modules");
