@@ -3,8 +3,15 @@ using Contracts.Dto;
 
 namespace App.Api.Engines;
 
-public class ProjectEngine(ProjectAccessor accessor)
+public class ProjectEngine
 {
+    private readonly ProjectAccessor accessor;
+
+    public ProjectEngine(ProjectAccessor accessor)
+    {
+        this.accessor = accessor;
+    }
+
     public List<ProjectDto> Filter(string? nameFilter) =>
         accessor.All()
             .Where(p => string.IsNullOrWhiteSpace(nameFilter) || p.Name.Contains(nameFilter, StringComparison.OrdinalIgnoreCase))

@@ -4,8 +4,15 @@ using Contracts.Dto;
 
 namespace App.Api.Managers;
 
-public class ProjectManager(ProjectEngine engine) : IManagerService
+public class ProjectManager : IManagerService
 {
+    private readonly ProjectEngine engine;
+
+    public ProjectManager(ProjectEngine engine)
+    {
+        this.engine = engine;
+    }
+
     public Task<ListProjectsResponseDto> ListProjects(ListProjectsRequestDto request) =>
         Task.FromResult(new ListProjectsResponseDto { Projects = engine.Filter(request.NameFilter) });
 }
