@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using App.Local.Logic;
 using App.Local.Utilities;
 using App.ServiceInvoker;
@@ -87,6 +88,29 @@ public class AppRunTests(AppFixture app)
     }
 
     [Fact]
+    public async Task RunAndStreamStatus_AnErrorAddedWhileRunningIsAProblemAtItsFile_UntilAHotReloadClearsIt()
+    {
+        var program = Path.Combine(Root, "Services", "App.Api", "Program.cs");
+        var source = File.ReadAllText(program);
+        try
+        {
+            await using var run = await StatusStream.Start(app, AppFixture.ProjectName);
+            await run.Until(s => s.Overall == AppOverallState.Healthy);
+            File.WriteAllText(program, source.Replace("var app = builder.Build();", "var app = builder.Build(); int broken = \"text\";"));
+            var broken = await run.Until(s => s.Problems.Any(p => p.Kind == ProblemKind.BuildError));
+            File.WriteAllText(program, source);
+            var cleared = await run.Until(s => s.Problems.Count == 0);
+
+            Assert.Equal(program, broken.Problems.First(p => p.Kind == ProblemKind.BuildError).File);
+            Assert.Equal((AppOverallState.Healthy, 0), (cleared.Overall, cleared.Backend.RestartCount));
+        }
+        finally
+        {
+            File.WriteAllText(program, source);
+        }
+    }
+
+    [Fact]
     public async Task StartFrontendNpmInstallInBackground_InstallsTheFrontendPackages()
     {
         var modules = Path.Combine(Root, "react-app", "node_modules");
@@ -142,6 +166,9 @@ public class AppRunTests(AppFixture app)
         var unnamed = await app.Post("AppRunManager", "GetStatusAsync", new GetAppRunStatusRequestDto());
         Assert.Equal(HttpStatusCode.InternalServerError, unnamed.StatusCode);
         Assert.Equal(AppOverallState.Off, (await app.Invoke<AppRunStatusDto>("AppRunManager", "GetLatestStatusAsync")).Overall);
+        // The run that streamed to its end is logged to the cloud's insights, as an invoked call is.
+        await Eventually(() => JsonNode.Parse(app.Stub.GetStringAsync("/stub/insights").Result)!.AsArray()
+            .Any(e => e!["Request"]!["MethodName"]!.GetValue<string>() == "RunAndStreamStatusAsync" && e["Request"]!["Succeeded"]!.GetValue<bool>()));
     }
 
     /// <summary>Queues the jobs; the last is an install whose result tells that the ones before it have run.</summary>

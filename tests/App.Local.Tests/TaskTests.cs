@@ -1,3 +1,4 @@
+using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.Tasks;
 
@@ -25,8 +26,9 @@ public class TaskTests : IDisposable
     private static IEnumerable<FileTreeFileDto> Files(FileTreeDirectoryDto dir) => dir.Files.Concat(dir.Subdirectories.SelectMany(Files));
 
     [Fact]
-    public async Task WorkTask_ChecksOutOrCreatesTheTaskBranch_ReturnsTheFileTrees_AndMarksANewTaskInProgress()
+    public async Task WorkTask_ChecksOutOrCreatesTheTaskBranch_ReturnsItsFileTrees_AndMarksANewTaskInProgress()
     {
+        repo.MakeConflictWithMain(); // the task branch adds the login view; the clone is on main
         var resumed = await Call<WorkTaskWithFileTreesResultDto>("WorkTaskAsync", new TaskRequestDto { ProjectId = TaskRepo.ProjectId, TaskId = TaskRepo.TaskId });
         var resumedBranch = repo.Git("rev-parse", "--abbrev-ref", "HEAD");
         var started = await Call<WorkTaskWithFileTreesResultDto>("WorkTaskAsync", new TaskRequestDto { ProjectId = TaskRepo.ProjectId, TaskId = NewTaskId });
@@ -37,12 +39,22 @@ public class TaskTests : IDisposable
         Assert.NotEqual(Guid.Empty, resumed.ThreadId);
         Assert.Contains(Files(resumed.PhysicalFileTree!), f => f.FilePath == "Services/App.Api/Managers/ProjectManager.cs");
         Assert.Contains(Files(resumed.ArchitectureModelFileTree!), f => f.Name == "ProjectManager");
+        Assert.Contains(Files(resumed.PhysicalFileTree!), f => f.FilePath == TaskRepo.LoginView && f.DiffState == DiffType.Added);
+        Assert.DoesNotContain(Files(started.PhysicalFileTree!), f => f.FilePath == TaskRepo.LoginView);
 
         Assert.True(started.Success, started.Message);
         var branch = task["BranchName"]!.GetValue<string>();
         Assert.StartsWith("Show_project_list", branch);
         Assert.Equal(("InProgress", branch), (task["Status"]!.GetValue<string>(), repo.Git("rev-parse", "--abbrev-ref", "HEAD")));
         Assert.Equal(repo.Git("rev-parse", "HEAD"), repo.Git("rev-parse", $"origin/{branch}"));
+    }
+
+    [Fact]
+    public async Task CompleteTask_OnATaskTheCloudDoesNotHave_SaysItIsNotFound()
+    {
+        var result = await Call<TaskCompletionResultDto>("CompleteTask", new TaskRequestDto { ProjectId = TaskRepo.ProjectId, TaskId = Guid.NewGuid() });
+
+        Assert.Equal((false, "Task not found or already completed."), (result.Success, result.Message));
     }
 
     [Fact]
@@ -72,7 +84,8 @@ public class TaskTests : IDisposable
         var saved = repo.Remote("show", $"{TaskRepo.Branch}:{TaskRepo.LoginView}");
         repo.Write(TaskRepo.LoginView, view);
         var done = await Call<TaskCompletionResultDto>("CompleteTask", request);
-        var task = await repo.Cloud("TaskManager", "GetTask", request);
+        var again = await Call<WorkTaskWithFileTreesResultDto>("WorkTaskAsync", request);
+        await repo.Cloud("TaskManager", "MarkTaskInProgress", new { request.ProjectId, request.TaskId, BranchName = TaskRepo.Branch }); // open again for the other tests
 
         Assert.False(refused.Success);
         var error = Assert.Single(refused.FrontendBuild!.Errors);
@@ -82,7 +95,7 @@ public class TaskTests : IDisposable
 
         Assert.True(done.Success, done.Message);
         Assert.True(done.FrontendBuild!.Succeeded && done.BackendBuild!.Succeeded);
-        Assert.Equal("Complete", task["Status"]!.GetValue<string>());
+        Assert.Equal((false, "Task not found or already completed."), (again.Success, again.Message));
         Assert.Equal(view.TrimEnd(), repo.Remote("show", $"main:{TaskRepo.LoginView}"));
     }
 }
