@@ -82,5 +82,7 @@ public class ProjectTests(AppFixture app)
         Assert.False(Directory.Exists(Local("Short_Lived")));
         Assert.False(Directory.Exists(Remote("Short_Lived")));
         Assert.False((await app.Post("LocalProjectManager", "GetProjectOverviewByIdAsync", new ProjectIdDto { ProjectId = project.Id })).IsSuccessStatusCode);
+        var again = await app.Invoke<DeleteProjectResultDto>("LocalProjectManager", "DeleteProjectAsync", new DeleteProjectRequestDto { ProjectId = project.Id });
+        Assert.Equal((true, "Project already deleted."), (again.Success, again.Message));
     }
 }

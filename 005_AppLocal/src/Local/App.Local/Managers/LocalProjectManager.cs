@@ -24,7 +24,7 @@ public partial class LocalProjectManager : IManagerService
     {
         var localizer = await _localizerFactory.CreateAsync();
         var result = new DeleteProjectResultDto();
-        var project = await this.GetProjectByIdAsync(dto.ProjectId);
+        var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>("ProjectManager", "GetProjectFull", new ProjectIdDto { ProjectId = dto.ProjectId });
         if (project == null)
         {
             result.Success = true;
