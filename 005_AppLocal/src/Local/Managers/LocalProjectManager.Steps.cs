@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using App.Local.Utilities;
 using Contracts.Dto.Tasks;
 using Contracts.Issues;
@@ -17,10 +16,6 @@ public partial class LocalProjectManager
     private static bool IsStepFailed(EnvironmentOperationStepDto step) => !step.IsCompleted;
 
     private static bool StepFailed(EnvironmentOperationStepDto step) => IsStepFailed(step);
-
-    /// <summary>A database password for a new Supabase project: 32 random letters and digits.</summary>
-    private static string NewDatabasePassword() =>
-        RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 32);
 
     /// <summary>Writes a script beside the environment's desktop build that starts it.</summary>
     private async IAsyncEnumerable<EnvironmentOperationProgressDto> CreateDesktopStartupScriptAsync(Guid projectId, string environmentName)
