@@ -373,11 +373,16 @@ public partial class CSharpSolutionAccessor
             var newParamList = SyntaxFactory.ParameterList(SyntaxFactory.SeparatedList(existingParams));
 
             var assignStmt = SyntaxFactory.ParseStatement($"this.{fieldName} = {fieldName};");
-            var newBody = ctor.Body.AddStatements(assignStmt);
+            var newBody = (ctor.Body ?? (ctor.ExpressionBody is null
+                    ? SyntaxFactory.Block()
+                    : SyntaxFactory.Block(SyntaxFactory.ExpressionStatement(ctor.ExpressionBody.Expression))))
+                .AddStatements(assignStmt);
 
             var newCtor = ctor
                 .WithParameterList(newParamList)
-                .WithBody(newBody);
+                .WithBody(newBody)
+                .WithExpressionBody(null)
+                .WithSemicolonToken(default(SyntaxToken));
 
             newClass = newClass.ReplaceNode(ctor, newCtor);
         }
