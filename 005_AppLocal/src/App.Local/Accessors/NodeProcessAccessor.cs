@@ -607,7 +607,8 @@ namespace App.Local.Accessors
                         // Start a new cycle / clear old cycle errors
                         if (RecompileStartRx.IsMatch(cleanLine))
                         {
-                            cycleErrors.Clear();
+                            if (cycleErrors.Count > 0)
+                                yield return FlushCycle();
                             seenSuccessSinceStart = false;
                         }
 
@@ -1227,7 +1228,15 @@ namespace App.Local.Accessors
         internal static FrontendToolsNotInstalledEvent EnsureNodeToolsInstalled(ILocalizer? localizer = null)
         {
             var localizerInstance = ResolveLocalizer(localizer);
-            var nodePath = GetToolsNodeExe(localizer);
+            string nodePath;
+            try
+            {
+                nodePath = GetToolsNodeExe(localizer);
+            }
+            catch (DirectoryNotFoundException ex)
+            {
+                return new FrontendToolsNotInstalledEvent(ex.Message);
+            }
             if (!File.Exists(nodePath))
             {
                 return new FrontendToolsNotInstalledEvent(
