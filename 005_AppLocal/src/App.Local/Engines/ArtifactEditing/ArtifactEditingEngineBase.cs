@@ -96,8 +96,8 @@ public abstract class ArtifactEditingEngineBase
     {
         var allLines = (await File.ReadAllLinesAsync(programFilePath)).ToList();
 
-        // Match: services.Add{Singleton|Scoped|Transient}<ClassName>()
-        var regex = new Regex($@"services\.Add(Singleton|Scoped|Transient)<\s*{className}\s*>\s*\(\s*\)\s*;");
+        // Match: services.Add{Singleton|Scoped|Transient}<[Interface, ]ClassName>()
+        var regex = new Regex($@"services\.Add(Singleton|Scoped|Transient)<\s*(?:[\w\.]+\s*,\s*)?{className}\s*>\s*\(\s*\)\s*;");
 
         var filteredLines = allLines.Where(line => !regex.IsMatch(line)).ToList();
 
