@@ -168,6 +168,11 @@ namespace App.Local.Engines
                 }
                 yield return Clone(progress);
             }
+            else
+            {
+                supabaseStep.IsCompleted = true;
+                yield return Clone(progress);
+            }
         }
 
         /// <summary>
