@@ -31,7 +31,7 @@ namespace App.Local.Engines
 
             return searchRoots
                 .SelectMany(root => Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories))
-                .Where(path => !IsPathInExcludedFolder(path)
+                .Where(path => !IsPathInExcludedFolder(Path.GetRelativePath(projectRoot, path))
                                && !string.IsNullOrWhiteSpace(Path.GetExtension(path))
                                && AllowedExtensions.Contains(Path.GetExtension(path)))
                 .ToList();
@@ -107,7 +107,7 @@ namespace App.Local.Engines
             if (Directory.Exists(fullPath))
             {
                 return Directory.EnumerateFiles(fullPath, "*.*", SearchOption.AllDirectories)
-                    .Where(path => !IsPathInExcludedFolder(path)
+                    .Where(path => !IsPathInExcludedFolder(Path.GetRelativePath(normalizedRoot, path))
                                    && !string.IsNullOrWhiteSpace(Path.GetExtension(path))
                                    && AllowedExtensions.Contains(Path.GetExtension(path)))
                     .ToList();
