@@ -140,7 +140,7 @@ namespace App.Local.Engines
          }
 
          var ns = root.GetDefaultNamespace();
-         var existing = itemGroup.Elements(ns + "PackageReference")
+         var existing = root.Elements(ns + "ItemGroup").Elements(ns + "PackageReference")
          .FirstOrDefault(e => string.Equals(e.Attribute("Include")?.Value, request.PackageId, StringComparison.OrdinalIgnoreCase));
 
          if (existing != null)
