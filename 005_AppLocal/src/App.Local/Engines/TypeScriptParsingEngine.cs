@@ -123,7 +123,7 @@ namespace App.Local.Engines
         private List<string> ExtractZustandStateVars(string code)
         {
             var names = new List<string>();
-            if (!code.Contains("create(") || !code.Contains("=> (")) return names;
+            if ((!code.Contains("create(") && !code.Contains("create<")) || !code.Contains("=> (")) return names;
             var lines = code.Split('\n');
             bool insideState = false;
             foreach (var lineRaw in lines)
@@ -150,13 +150,13 @@ namespace App.Local.Engines
         private List<SemanticMethod> ExtractZustandMutators(string code)
         {
             var methods = new List<SemanticMethod>();
-            if (!code.Contains("create(") || !code.Contains("=> (")) return methods;
+            if ((!code.Contains("create(") && !code.Contains("create<")) || !code.Contains("=> (")) return methods;
             var lines = code.Split('\n');
             bool insideState = false;
             foreach (var lineRaw in lines)
             {
                 var line = lineRaw.Trim();
-                if (line.Contains("=> ("))
+                if (!insideState && line.Contains("=> ("))
                 {
                     insideState = true; continue;
                 }
