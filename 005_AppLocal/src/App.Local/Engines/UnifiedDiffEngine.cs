@@ -299,7 +299,10 @@ namespace App.Local.Engines
                               break;
                          }
 
-                         if (line.StartsWith("***", StringComparison.Ordinal) || line.StartsWith("--- ", StringComparison.Ordinal) || line.StartsWith("+++ ", StringComparison.Ordinal) || line.StartsWith("diff --git", StringComparison.Ordinal))
+                         if (line.StartsWith("***", StringComparison.Ordinal) || line.StartsWith("diff --git", StringComparison.Ordinal) ||
+                             ((line.StartsWith("--- ", StringComparison.Ordinal) || line.StartsWith("+++ ", StringComparison.Ordinal)) &&
+                              hunk.Lines.Count(l => l.Operation != DiffOperation.Add) >= hunk.OriginalLength &&
+                              hunk.Lines.Count(l => l.Operation != DiffOperation.Delete) >= hunk.NewLength))
                          {
                               index--;
                               break;
