@@ -24,7 +24,7 @@ public static class GitFailureDetector
 
         if (ex is LibGit2Sharp.NonFastForwardException || Has("non-fast-forward") || Has("non-fastforwardable") || Has("fetch first"))
             return GitFailureKind.NonFastForward;
-        if (Has("authentication") || Has("401") || Has("403") || Has("too many redirects") || Has("could not read username"))
+        if (Has("authentication") || Has("401") || Has("403") || Has("too many redirects") || Has("could not read username") || Has("permission denied (publickey"))
             return GitFailureKind.RemoteAuthenticationRequired;
         if (Has("untracked") && Has("would be overwritten"))
             return GitFailureKind.GitUntrackedFileWouldBeOverwritten;
