@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using App.ServiceInvoker.Contracts;
@@ -82,12 +83,16 @@ namespace App.ServiceInvoker
                 var returned = metadata.Method.Invoke(manager, arguments);
                 if (streaming)
                 {
-                    await StreamAsync(context, (IAsyncEnumerable<object?>)returned!);
+                    await StreamAsync(context, AsObjects(returned!));
                     if (logged) Log(services, managerType, metadata, stopwatch, null);
                     return Results.Empty;
                 }
 
                 object? result = null;
+                if (returned is ValueTask valueTask)
+                    returned = valueTask.AsTask();
+                else if (returned != null && returned.GetType().IsGenericType && returned.GetType().GetGenericTypeDefinition() == typeof(ValueTask<>))
+                    returned = returned.GetType().GetMethod(nameof(ValueTask<object>.AsTask))!.Invoke(returned, null);
                 if (returned is Task task)
                 {
                     await task;
@@ -132,6 +137,21 @@ namespace App.ServiceInvoker
                 await context.Response.WriteAsync(JsonSerializer.Serialize(item, Json) + "\n", context.RequestAborted);
                 await context.Response.Body.FlushAsync(context.RequestAborted);
             }
+        }
+
+        private static IAsyncEnumerable<object?> AsObjects(object returned)
+        {
+            if (returned is IAsyncEnumerable<object?> items) return items;
+            var itemType = returned.GetType().GetInterfaces()
+                .First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IAsyncEnumerable<>)).GetGenericArguments()[0];
+            return (IAsyncEnumerable<object?>)typeof(ServiceInvokerEndpoints).GetMethod(nameof(BoxItems), BindingFlags.NonPublic | BindingFlags.Static)!
+                .MakeGenericMethod(itemType).Invoke(null, new object[] { returned, CancellationToken.None })!;
+        }
+
+        private static async IAsyncEnumerable<object?> BoxItems<T>(IAsyncEnumerable<T> items, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await foreach (var item in items.WithCancellation(cancellationToken))
+                yield return item;
         }
 
         private static void Log(IServiceProvider services, Type managerType, MethodMetadata metadata, Stopwatch stopwatch, string? error)
