@@ -155,6 +155,8 @@ namespace App.Local.Accessors
         private SemanticEnum ParseSemanticEnum(EnumDeclarationSyntax enumNode, string filePath)
         {
             var summary = ExtractSummaryFromEnum(enumNode);
+            var enumModel = CSharpCompilation.Create("TempEnumUnit", new[] { enumNode.SyntaxTree },
+                new[] { MetadataReference.CreateFromFile(typeof(object).Assembly.Location) }).GetSemanticModel(enumNode.SyntaxTree);
             var result = new SemanticEnum
             {
                 Name = enumNode.Identifier.Text,
@@ -163,7 +165,7 @@ namespace App.Local.Accessors
                 Values = enumNode.Members.Select(m => new SemanticEnumValue
                 {
                     Name = m.Identifier.Text,
-                    Number = m.EqualsValue != null && int.TryParse(m.EqualsValue.Value.ToString(), out var number) ? number : 0,
+                    Number = enumModel.GetDeclaredSymbol(m) is IFieldSymbol { HasConstantValue: true } field ? unchecked((int)Convert.ToInt64(field.ConstantValue)) : 0,
                     Description = ExtractSummaryFromEnumMember(m)
                 }).ToList()
             };
