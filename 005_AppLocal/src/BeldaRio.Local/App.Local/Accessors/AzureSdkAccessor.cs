@@ -1190,7 +1190,7 @@ public class AzureSdkAccessor
                         appServicePlanData);
                     return appServicePlanOperation.Value;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!IsTransientNetworkOrTlsIssue(ex))
                 {
                     lastEx = ex;
                     if (i == skuNames.Length - 1) throw;
