@@ -577,7 +577,9 @@ namespace App.Local.Managers
 
                         try
                         {
-                            string siteUrl = UrlUtility.EnsureHttpsUrl(environment.AzureStaticWebAppUrl!);
+                            string siteUrl = isElectronDesktopProject
+                                ? "http://localhost"
+                                : UrlUtility.EnsureHttpsUrl(environment.AzureStaticWebAppUrl!);
                             string[] redirectUrls = [siteUrl];
 
                             await _supabaseEngine.ConfigureAuthUrlsAsync(new UpdateSupabaseAuthArgs
@@ -792,7 +794,7 @@ namespace App.Local.Managers
                     await environment.SetConfigValueAsync(configName: "SupabaseId", configType: ConfigType.Server, configValue: environment.SupabaseProjectRef!, isSecret: false);
                     await environment.SetConfigValueAsync(configName: "SupabaseHost", configType: ConfigType.Server, configValue: environment.SupabaseHost!, isSecret: false);
                     await environment.SetConfigValueAsync(configName: "SupabasePort", configType: ConfigType.Server, configValue: environment.SupabasePort!, isSecret: false);
-                    await environment.SetConfigValueAsync(configName: "SupabaseDatabasePassword", configType: ConfigType.Server, configValue: string.Empty, isSecret: true);
+                    await environment.SetConfigValueAsync(configName: "SupabaseDatabasePassword", configType: ConfigType.Server, configValue: request.DatabasePassword ?? string.Empty, isSecret: true);
 
                     var orgPat = SecureLocalStorage.GetSupabaseToken(_userContextService.UserId!.Value.ToString());
                     if (!string.IsNullOrWhiteSpace(environment.SupabaseProjectRef) && orgPat is not null && !string.IsNullOrWhiteSpace(orgPat.Pat))
@@ -865,7 +867,7 @@ namespace App.Local.Managers
                                 configName: "SupabaseJwtKey",
                                 configType: ConfigType.Server,
                                 configValue: keysDto?.JwtKey ?? "",
-                                isSecret: false
+                                isSecret: true
                             );
                         }
                     }
