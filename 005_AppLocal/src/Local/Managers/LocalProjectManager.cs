@@ -1115,6 +1115,7 @@ public partial class LocalProjectManager : IManagerService
             if (!supabaseProcess.Success)
             {
                 // Check if there's an issue that indicates the Supabase project is already removed
+                var supabaseAlreadyRemoved = false;
                 var deleteIssue = issues.FirstOrDefault(i => i.Code == "SupabaseDeleteProjectFailed");
                 if (deleteIssue != null && deleteIssue.SupportingData.ContainsKey("ErrorMessage"))
                 {
@@ -1137,17 +1138,22 @@ public partial class LocalProjectManager : IManagerService
                             Status = "Succeeded",
                         };
 
-                        yield break;
+                        env.SupabaseProjectRef = env.SupabaseProjectName = env.SupabaseHost = env.SupabasePort = string.Empty;
+                        await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", projLocal);
+                        supabaseAlreadyRemoved = true;
                     }
                 }
 
-                Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Supabase Environment; failure: {supabaseProcess.Result}");
-                yield return new EnvironmentOperationProgressDto
+                if (!supabaseAlreadyRemoved)
                 {
-                    StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
-                    Status = "Failed"
-                };
-                yield break;
+                    Debug.WriteLine($"[DeleteEnvironmentAsync] Issue when removing Supabase Environment; failure: {supabaseProcess.Result}");
+                    yield return new EnvironmentOperationProgressDto
+                    {
+                        StepName = localizer.T(LocalStringKey.Stream_StepSupabaseFailed),
+                        Status = "Failed"
+                    };
+                    yield break;
+                }
             }
         }
 
