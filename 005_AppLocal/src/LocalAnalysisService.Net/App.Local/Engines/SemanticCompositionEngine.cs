@@ -34,7 +34,13 @@ namespace App.Local.Engines
                     return engine.Methods.Any(mm => mm.Name == methodName);
                 if (accessorLookup.TryGetValue(ownerName, out var accessor))
                     return accessor.Methods.Any(mm => mm.Name == methodName);
-                return utilityLookup.TryGetValue(ownerName, out var utility) && utility.Methods.Any(mm => mm.Name == methodName);
+                if (utilityLookup.TryGetValue(ownerName, out var utility))
+                    return utility.Methods.Any(mm => mm.Name == methodName);
+                if (viewLookup.TryGetValue(ownerName, out var view))
+                    return view.Functions.Any(mm => mm.Name == methodName);
+                if (componentLookup.TryGetValue(ownerName, out var component))
+                    return component.Functions.Any(mm => mm.Name == methodName);
+                return storeLookup.TryGetValue(ownerName, out var store) && store.Mutators.Any(mm => mm.Name == methodName);
             }
 
             void ResolveCalledMethods(IEnumerable<SemanticMethod> methods, string artifactType)
