@@ -639,13 +639,15 @@ public class AppRunManager : IManagerService, IAsyncDisposable
                         break;
 
                     case FrontendBuildErrorBatchEvent e:
-                        ReplaceFrontendBuildProblems(e.Errors);
+                        lock (_lock)
+                            ReplaceFrontendBuildProblems(e.Errors);
                         break;
 
 
                     case FrontendTypeScriptDiagnosticsEvent e:
                         _hasReceivedTypeScriptDiagnosticsSnapshot = true;
-                        ReplaceFrontendTypeScriptProblems(e.Diagnostics);
+                        lock (_lock)
+                            ReplaceFrontendTypeScriptProblems(e.Diagnostics);
                         break;
 
                     case FrontendStartedEvent e:
@@ -901,25 +903,31 @@ public class AppRunManager : IManagerService, IAsyncDisposable
 
     private void ClearProblemsFor(ProblemTarget target)
     {
-        _problems.RemoveAll(p =>
-            p.Target == target &&
-            p.Kind is ProblemKind.BuildError or ProblemKind.RuntimeError or ProblemKind.SetupRequired or ProblemKind.Warning);
-        RecomputeNextStep();
+        lock (_lock)
+        {
+            _problems.RemoveAll(p =>
+                p.Target == target &&
+                p.Kind is ProblemKind.BuildError or ProblemKind.RuntimeError or ProblemKind.SetupRequired or ProblemKind.Warning);
+            RecomputeNextStep();
+        }
     }
 
     private void AddProblem(ProblemDto p)
     {
-        var exists = _problems.Any(x =>
-            x.Kind == p.Kind &&
-            x.Target == p.Target &&
-            x.Message == p.Message &&
-            x.File == p.File &&
-            x.Line == p.Line &&
-            x.Code == p.Code);
-        if (!exists)
-            _problems.Add(p);
+        lock (_lock)
+        {
+            var exists = _problems.Any(x =>
+                x.Kind == p.Kind &&
+                x.Target == p.Target &&
+                x.Message == p.Message &&
+                x.File == p.File &&
+                x.Line == p.Line &&
+                x.Code == p.Code);
+            if (!exists)
+                _problems.Add(p);
 
-        RecomputeNextStep();
+            RecomputeNextStep();
+        }
     }
     private void AddBackendBuildProblem(BuildErrorEvent e)
     {
