@@ -499,7 +499,7 @@ namespace App.Local.Engines
                     Name = m.Identifier.Text,
                     ReturnType = m.ReturnType.ToString(),
                     Visibility = DetermineVisibility(m.Modifiers),
-                    BodyText = m.Body?.ToFullString() ?? "",
+                    BodyText = m.Body?.ToFullString() ?? m.ExpressionBody?.ToFullString() ?? "",
 
                     Parameters = m.ParameterList.Parameters.Select(p => new Contracts.Domain.Logic.Parameter
                     {
@@ -554,7 +554,7 @@ namespace App.Local.Engines
         {
             var docComments = trivia
                 .Where(t => t.IsKind(SyntaxKind.SingleLineDocumentationCommentTrivia))
-                .Select(t => t.ToFullString())
+                .Select(t => string.Join("\n", t.ToFullString().Split('\n').Select(l => l.Trim()).Select(l => l.StartsWith("///") ? l.Substring(3).Trim() : l)))
                 .ToList();
 
             if (!docComments.Any()) return string.Empty;
