@@ -292,6 +292,7 @@ public class LocalSupabaseApiAccessor
         var response = await client.SendAsync(request);
 
         _ = await response.Content.ReadAsStringAsync();
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task<string> DeleteProjectAsync(string projectRef, string userToken)
