@@ -381,7 +381,7 @@ namespace App.Local.Managers
             if (!string.IsNullOrWhiteSpace(request.BaseDirectory))
             {
                 var candidate = Path.GetFullPath(Path.Combine(basePath, request.BaseDirectory));
-                if (candidate.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                if (candidate.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     scanRoot = candidate;
                 }
@@ -403,7 +403,7 @@ namespace App.Local.Managers
             if (!string.IsNullOrWhiteSpace(request.BaseDirectory))
             {
                 var candidate = Path.GetFullPath(Path.Combine(basePath, request.BaseDirectory));
-                if (candidate.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                if (candidate.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     scanRoot = candidate;
                 }
@@ -1017,7 +1017,9 @@ namespace App.Local.Managers
                 }
 
                 var full = Path.GetFullPath(Path.Combine(projectRootFull, rel));
-                if (!full.StartsWith(projectRootFull, StringComparison.OrdinalIgnoreCase))
+                var rootTrimmed = projectRootFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                if (!full.Equals(rootTrimmed, StringComparison.OrdinalIgnoreCase)
+                    && !full.StartsWith(rootTrimmed + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("Path escapes the repository root.");
                 }
@@ -1593,7 +1595,9 @@ namespace App.Local.Managers
                 }
 
                 var full = Path.GetFullPath(Path.Combine(projectRootFull, rel));
-                if (!full.StartsWith(projectRootFull, StringComparison.OrdinalIgnoreCase))
+                var rootTrimmed = projectRootFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                if (!full.Equals(rootTrimmed, StringComparison.OrdinalIgnoreCase)
+                    && !full.StartsWith(rootTrimmed + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("Path escapes the repository root.");
                 }
@@ -1790,8 +1794,8 @@ namespace App.Local.Managers
             try
             {
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var sourcePath = Path.Combine(basePath, request.SourceRelativeFilePath);
-                var targetPath = Path.Combine(basePath, request.TargetRelativeFilePath);
+                var sourcePath = ResolveSafeProjectRelativePath(basePath, request.SourceRelativeFilePath).FullPath;
+                var targetPath = ResolveSafeProjectRelativePath(basePath, request.TargetRelativeFilePath).FullPath;
 
                 if (IsGeneratedTsFile(request.SourceRelativeFilePath) || IsGeneratedTsFile(request.TargetRelativeFilePath))
                 {
@@ -1846,8 +1850,8 @@ namespace App.Local.Managers
             try
             {
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var sourcePath = Path.Combine(basePath, request.SourceRelativeFilePath);
-                var targetPath = Path.Combine(basePath, request.TargetRelativeFilePath);
+                var sourcePath = ResolveSafeProjectRelativePath(basePath, request.SourceRelativeFilePath).FullPath;
+                var targetPath = ResolveSafeProjectRelativePath(basePath, request.TargetRelativeFilePath).FullPath;
 
                 if (IsGeneratedTsFile(request.SourceRelativeFilePath) || IsGeneratedTsFile(request.TargetRelativeFilePath))
                 {
@@ -1931,7 +1935,7 @@ namespace App.Local.Managers
         {
             var t = await _localizerFactory.CreateAsync();
             var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-            var directoryPath = Path.Combine(basePath, request.RelativeDirectoryPath);
+            var directoryPath = ResolveSafeProjectRelativePath(basePath, request.RelativeDirectoryPath).FullPath;
 
             try
             {
@@ -1972,8 +1976,8 @@ namespace App.Local.Managers
         {
             var t = await _localizerFactory.CreateAsync();
             var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-            var sourcePath = Path.Combine(basePath, request.SourceRelativeDirectoryPath);
-            var targetPath = Path.Combine(basePath, request.TargetRelativeDirectoryPath);
+            var sourcePath = ResolveSafeProjectRelativePath(basePath, request.SourceRelativeDirectoryPath).FullPath;
+            var targetPath = ResolveSafeProjectRelativePath(basePath, request.TargetRelativeDirectoryPath).FullPath;
 
             try
             {
@@ -2014,8 +2018,8 @@ namespace App.Local.Managers
         {
             var t = await _localizerFactory.CreateAsync();
             var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-            var sourcePath = Path.Combine(basePath, request.SourceRelativeDirectoryPath);
-            var targetPath = Path.Combine(basePath, request.TargetRelativeDirectoryPath);
+            var sourcePath = ResolveSafeProjectRelativePath(basePath, request.SourceRelativeDirectoryPath).FullPath;
+            var targetPath = ResolveSafeProjectRelativePath(basePath, request.TargetRelativeDirectoryPath).FullPath;
 
             try
             {
@@ -2382,7 +2386,7 @@ namespace App.Local.Managers
             try
             {
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var filePath = Path.Combine(basePath, request.RelativeFilePath);
+                var filePath = ResolveSafeProjectRelativePath(basePath, request.RelativeFilePath).FullPath;
 
                 if (!File.Exists(filePath))
                 {
@@ -2457,7 +2461,7 @@ namespace App.Local.Managers
             try
             {
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var filePath = Path.Combine(basePath, request.RelativeFilePath);
+                var filePath = ResolveSafeProjectRelativePath(basePath, request.RelativeFilePath).FullPath;
 
                 if (File.Exists(filePath))
                 {
@@ -2501,7 +2505,7 @@ namespace App.Local.Managers
             try
             {
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var filePath = Path.Combine(basePath, request.RelativeFilePath);
+                var filePath = ResolveSafeProjectRelativePath(basePath, request.RelativeFilePath).FullPath;
 
                 if (IsGeneratedTsFile(request.RelativeFilePath))
                 {
@@ -2901,7 +2905,9 @@ namespace App.Local.Managers
 
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
                 var targetDirFull = Path.GetFullPath(Path.Combine(basePath, request.TargetDirectory));
-                if (!targetDirFull.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                var baseFull = Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                if (!targetDirFull.Equals(baseFull, StringComparison.OrdinalIgnoreCase)
+                    && !targetDirFull.StartsWith(baseFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException(t.T(LocalStringKey.Upload_TargetOutsideProjectRoot));
                 }
@@ -2933,6 +2939,10 @@ namespace App.Local.Managers
                 foreach (var file in request.Files)
                 {
                     var bytes = Convert.FromBase64String(file.Base64Content ?? string.Empty);
+                    if (Path.GetFileName(file.FileName) != file.FileName)
+                    {
+                        throw new InvalidOperationException("Invalid file name.");
+                    }
                     var destPath = Path.Combine(targetDirFull, file.FileName);
                     await File.WriteAllBytesAsync(destPath, bytes);
                 }
