@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Contracts.Domain.Logic.CSharp;
 using App.Local.Utilities;
 using App.Local.Accessors;
@@ -177,10 +178,14 @@ public class CodeGenEngine
             var paramType = "any";
             if (method.Parameters?.Count > 0)
             {
-                paramType = method.Parameters[0].Type;
+                paramType = TypeScriptTypeMapper.MapCSharpTypeToTsType(method.Parameters[0].Type);
             }
 
             var unwrapped = StripTaskOrStreamingWrapper(method.ReturnType, out bool isStreaming);
+            if (!unwrapped.Equals("void", StringComparison.OrdinalIgnoreCase))
+            {
+                unwrapped = TypeScriptTypeMapper.MapCSharpTypeToTsType(unwrapped);
+            }
 
             CollectTypeIfImportable(dtoImports, paramType);
             CollectTypeIfImportable(dtoImports, unwrapped);
@@ -248,8 +253,18 @@ public class CodeGenEngine
         if (typeName.Equals("void", StringComparison.OrdinalIgnoreCase)) return;
         if (typeName.Equals("any", StringComparison.OrdinalIgnoreCase)) return;
 
-        dtoTypes.Add(typeName.Trim());
+        foreach (Match m in Regex.Matches(typeName, @"[A-Za-z_][A-Za-z0-9_]*"))
+        {
+            if (TsBuiltInTypes.Contains(m.Value)) continue;
+            dtoTypes.Add(m.Value);
+        }
     }
+
+    private static readonly HashSet<string> TsBuiltInTypes = new(StringComparer.Ordinal)
+    {
+        "string", "number", "boolean", "any", "void", "null", "undefined", "unknown",
+        "object", "never", "bigint", "Date", "Array", "Record", "Promise", "Map", "Set"
+    };
 
 
     private string StripTaskOrStreamingWrapper(string typeName, out bool isStreaming)
