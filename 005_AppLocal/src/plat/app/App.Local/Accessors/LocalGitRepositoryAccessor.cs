@@ -825,9 +825,12 @@ namespace App.Local.Accessors
                     .Where(p => !string.IsNullOrWhiteSpace(p))
                     .ToList();
 
+                var reportedLines = new HashSet<string>(
+                    msg.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(l => l.Trim().Replace('\\', '/')),
+                    StringComparer.OrdinalIgnoreCase);
                 var blocking = untrackedFiles
-                    .Where(p => msg.Contains(p.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase)
-                        || msg.Contains(p.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase))
+                    .Where(p => reportedLines.Contains(p.Replace('\\', '/')))
                     .ToList();
 
                 foreach (var relative in blocking)
@@ -886,6 +889,12 @@ namespace App.Local.Accessors
             repo.Branches.Update(local, b => b.TrackedBranch = remoteMain.CanonicalName);
 
             CheckoutWithAbortMergeRetry(repoPath, repo, local, "CheckoutMainAtRemoteHead");
+
+            if (repo.ObjectDatabase.FindMergeBase(local.Tip, remoteMain.Tip)?.Sha != local.Tip.Sha)
+            {
+                // Keep local main's own commits (a WIP commit among them) reachable; main is hard reset to the remote head.
+                repo.CreateBranch($"rIDE-wip-main-{DateTime.UtcNow:yyyyMMdd-HHmmss}", local.Tip);
+            }
 
             repo.Reset(ResetMode.Hard, remoteMain.Tip);
         }
