@@ -330,6 +330,8 @@ public static class SecureLocalStorage
             }
             catch
             {
+                // Keep the unreadable store beside it rather than write an empty one over it.
+                File.Move(filePath, filePath + ".unreadable", overwrite: true);
                 return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             }
         }
@@ -364,6 +366,7 @@ public static class SecureLocalStorage
     /// <summary>
     /// Backend fallback for macOS when Keychain integration is unavailable.
     /// </summary>
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     private sealed class MacFileSecretBackend : FileSecretBackend
     {
         private const int KeyMaterialSize = 32;
@@ -462,6 +465,8 @@ public static class SecureLocalStorage
 
             var keyMaterial = new byte[KeyMaterialSize];
             RandomNumberGenerator.Fill(keyMaterial);
+            File.WriteAllBytes(keyPath, Array.Empty<byte>());
+            File.SetUnixFileMode(keyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             File.WriteAllBytes(keyPath, keyMaterial);
             return keyMaterial;
         }
