@@ -569,7 +569,7 @@ namespace App.Local.Accessors
                 }
 
                 if (kind == GitFailureKind.GitWouldOverwriteLockedFiles
-                    || IsFileLockOrAccessDenied(ex))
+                    || (kind != GitFailureKind.RemoteAuthenticationRequired && IsFileLockOrAccessDenied(ex)))
                 {
                     TryCleanupAfterFailure(repoPath, operation);
                     return HandledFailureResult(
