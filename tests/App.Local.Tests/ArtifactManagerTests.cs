@@ -108,6 +108,15 @@ public class ArtifactManagerTests
                      "public PriceEngine(IServiceProvider provider)", "this.provider = provider;" })
             Assert.Contains(part, result.NewSourceText);
         await Call<DeleteArtifactResultDto>("DeleteArtifact", at);
+
+        // a constructor with an expression body keeps its assignment and takes the new one
+        var tax = await CreateBackend(ArtifactType.Engine, "TaxEngine", "namespace App.Api.Engines;\n\npublic class TaxEngine\n{\n    private readonly int _rate;\n    public TaxEngine(int rate) => _rate = rate;\n}\n");
+        var taxResult = await Call<AddDependencyResultDto>("AddDependency", new { tax.ArtifactType, tax.ProjectName, tax.ServiceName, tax.ArtifactName, DependencyTypeName = "IServiceProvider", FieldName = "provider" });
+        Assert.True(taxResult.Success);
+        foreach (var part in new[] { "IServiceProvider provider)", "_rate = rate;this.provider = provider;" })
+            Assert.Contains(part, taxResult.NewSourceText);
+        Assert.DoesNotContain("=>", taxResult.NewSourceText);
+        await Call<DeleteArtifactResultDto>("DeleteArtifact", tax);
     }
 
     [Theory]

@@ -108,10 +108,13 @@ public class CodingManagerTests
         Assert.True(updated.Success, updated.Message);
         Assert.Contains("Stars: number;", Read("react-app/src/api/AppDtos.ts"));
 
-        var manager = "using App.ServiceInvoker.Interfaces;\nusing Contracts.Dto;\n\nnamespace App.Api.Managers;\n\npublic class StarManager : IManagerService\n{\n    public Task<ProjectDto> Star(ProjectDto project) => Task.FromResult(project);\n}\n";
+        var manager = "using App.ServiceInvoker.Interfaces;\nusing Contracts.Dto;\n\nnamespace App.Api.Managers;\n\npublic class StarManager : IManagerService\n{\n    public Task<ProjectDto> Star(ProjectDto project) => Task.FromResult(project);\n    public Task<List<ProjectDto>> Starred(bool mine) => Task.FromResult(new List<ProjectDto>());\n}\n";
         var added = await Call<CSharpApiGenerationResultDto>("AddNewFile", new AddFileRequestDto { ProjectName = P, RelativeFilePath = "Services/App.Api/Managers/StarManager.cs", Content = manager });
         Assert.True(added.Success, added.Message);
-        Assert.Contains("ApiClient.invokeMethod<ProjectDto>(\"Api\", \"StarManager\", \"Star\"", Read("react-app/src/api/StarManager.ts"));
+        var starManagerTs = Read("react-app/src/api/StarManager.ts");
+        Assert.Contains("ApiClient.invokeMethod<ProjectDto>(\"Api\", \"StarManager\", \"Star\"", starManagerTs);
+        Assert.Contains("const Starred = (request: boolean, options?: ApiClientRequestOptions): Promise<ProjectDto[]>", starManagerTs);
+        Assert.Contains("import { ProjectDto } from \"./AppDtos\";", starManagerTs);
 
         var text = await Call<UpdateFileResponseDto>("UpdateFile", new UpdateFileRequestDto { ProjectName = P, RelativeFilePath = "react-app/src/main.tsx", NewContent = "export {};\n" });
         var renamed = await Call<CSharpApiGenerationResultDto>("RenameFile", new RenameFileRequestDto { ProjectName = P, SourceRelativeFilePath = "react-app/src/main.tsx", TargetRelativeFilePath = "react-app/src/index.tsx" });
@@ -288,6 +291,12 @@ public class CodingManagerTests
         Assert.Equal("export const a = 1;\nexport const between = 0;\nexport const b = 2;\n", Read("react-app/src/stores/empty.ts"));
         Assert.False(stale.Success);
         Assert.Equal(before, Read("react-app/src/views/HomeView.tsx"));
+
+        // deleted lines that begin with "-- " (SQL comments) are lines of the hunk, not the next file's header
+        File.WriteAllText(Path.Combine(root, "seed.sql"), "-- users\ninsert into users values (1);\n-- projects\n");
+        var sql = await Call<UpdateFileResponseDto>("UpdateFile", new UpdateFileRequestDto { ProjectName = P, RelativeFilePath = "seed.sql", UnifiedDiff = "@@ -1,3 +1,1 @@\n--- users\n insert into users values (1);\n--- projects\n" });
+        Assert.True(sql.Success, sql.Message);
+        Assert.Equal("insert into users values (1);\n", Read("seed.sql"));
     }
 
     [Fact]

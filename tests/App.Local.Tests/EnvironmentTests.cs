@@ -118,16 +118,30 @@ public class EnvironmentTests(AppFixture app)
     }
 
     [Fact]
-    public async Task DeletingAnEnvironmentWhoseSupabaseProjectIsGone_SaysItWasAlreadyRemoved()
+    public async Task DeletingAnEnvironmentWhoseSupabaseProjectIsGone_SaysItWasAlreadyRemovedAndDeletesTheRest()
     {
         await ConnectAsync();
         await AddEnvironmentAsync("Gone", supabaseProjectRef: "deletedproject0000000");
 
-        var steps = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = ProjectId, EnvironmentName = "Gone", DeleteSupabase = true });
+        var steps = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = ProjectId, EnvironmentName = "Gone", DeleteSupabase = true, DeleteEnvironment = true });
 
         Assert.Equal("Failed", steps.Single(s => s.Description?.Contains("not found") == true).Status);
         Assert.Equal(["Succeeded", "Succeeded"], steps.TakeLast(2).Select(s => s.Status));
         Assert.Contains(steps, s => s.Description == "The Supabase project was already removed.");
+        Assert.DoesNotContain((await app.CloudAsync("ProjectManager", "GetProjectFull", new { ProjectId }))["Environments"]!.AsArray(), e => e!["Name"]!.GetValue<string>() == "Gone");
+    }
+
+    [Fact]
+    public async Task ProvisionEnvironmentAsync_MakesTheResourcesAndKeepsTheDatabasePassword()
+    {
+        await ConnectAsync();
+
+        var steps = await StreamAsync("ProvisionEnvironmentAsync", new ProvisionEnvironmentRequestDto { ProjectId = ProjectId, EnvironmentName = "Qa", DatabasePassword = "pw-Qa-1" });
+
+        Assert.True(steps.Last() is { Completed: true, Success: true }, string.Join(" | ", steps.Last().Steps.Select(s => s.ErrorMessage ?? s.StepName)));
+        var config = await ConfigAsync("Qa");
+        Assert.False(string.IsNullOrEmpty(config.AzureAppServiceName));
+        Assert.Equal("pw-Qa-1", ConfigValue(config, "SupabaseDatabasePassword"));
     }
 
     [Fact]

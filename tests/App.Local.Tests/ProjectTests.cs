@@ -68,6 +68,13 @@ public class ProjectTests(AppFixture app)
 
         var older = await app.Invoke<PrepareLatestMainForLocalRunResponseDto>("LocalProjectManager", "PrepareLatestMainForLocalRun", new ProjectIdDto { ProjectId = SampleProjectId });
         Assert.Equal(("main", true, remoteMain), (older.BranchWeDevelopedNearLatestAndLocallyOn, older.IsOnMainBranch, older.CommitIdAfterCheckoutAndPull));
+
+        // edits left on main are kept on a branch of their own
+        File.WriteAllText(Path.Combine(Local("SampleProject"), "notes.txt"), "not yet committed");
+        Assert.True((await app.Invoke<PrepareLatestMainForLocalRunResponseDto>("LocalProjectManager", "PrepareLatestMainForLocalRunAsync", new ProjectIdDto { ProjectId = SampleProjectId })).Success);
+        using var local = new Repository(Local("SampleProject"));
+        Assert.Equal(remoteMain, local.Head.Tip.Sha);
+        Assert.Contains(local.Branches, b => b.FriendlyName.StartsWith("rIDE-wip-main-") && b.Tip["notes.txt"] != null);
     }
 
     [Fact]
