@@ -73,8 +73,7 @@ public class AzureSdkAccessor
     {
         // Provider registration typically runs early and is prone to transient DNS/TLS handshake
         // glitches on slow or lossy networks; retry with backoff before surfacing to the caller.
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         await ExecuteWithNetworkRetryAsync<bool>(async () =>
         {
             var armClient = await CreateArmClientWithRefreshAsync(tenantId);
@@ -122,8 +121,7 @@ public class AzureSdkAccessor
         string codeVerifier,
         string? tenantId = null)
     {
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         try
         {
             // Extract the authorization code from the callback URL (defensive parsing)
@@ -284,8 +282,7 @@ public class AzureSdkAccessor
         // Exchanging the stored refresh token for a tenant-scoped access token happens on every
         // ARM operation; the token request itself is retried on transient DNS/TLS blips, and
         // failures are returned as an empty token plus message.
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         try
         {
             if (string.IsNullOrWhiteSpace(tenantId))
@@ -394,8 +391,7 @@ public class AzureSdkAccessor
     {
         // The token request uses the same transient-retry policy as the per-tenant variant;
         // failures are returned as an empty token plus message.
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         try
         {
             // Get stored refresh token
@@ -493,8 +489,7 @@ public class AzureSdkAccessor
     public async Task<(bool IsValid, string ErrorMessage)> CheckSubscriptionCrudPermissions(string subscriptionId, string accessToken)
     {
         // Listing permissions is a foundational Azure authz read; wrap it in transient-network retry.
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         if (string.IsNullOrWhiteSpace(subscriptionId))
         {
             return (false, t.T(LocalStringKey.Azure_SubscriptionIdRequired));
@@ -514,7 +509,7 @@ public class AzureSdkAccessor
             string body;
 
             // One client for all attempts; each attempt builds a new request.
-            var armClient = CreateArmHttpClient();
+            var armHttpClient = CreateArmHttpClient();
 
             try
             {
@@ -522,7 +517,7 @@ public class AzureSdkAccessor
                 {
                     var request = new HttpRequestMessage(HttpMethod.Get, url);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, cts.Token);
+                    return await armHttpClient.SendAsync(request, cts.Token);
                 }, maxAttempts: 5, operationName: nameof(CheckSubscriptionCrudPermissions));
             }
             catch (TaskCanceledException)
@@ -577,10 +572,7 @@ public class AzureSdkAccessor
             bool hasDelete = hasWildcard ||
                              actions.Any(a => a.EndsWith("/delete", StringComparison.OrdinalIgnoreCase) ||
                                               string.Equals(a, "*/delete", StringComparison.OrdinalIgnoreCase));
-            bool canCreate = hasWrite;
-            bool canDelete = hasDelete;
-
-            if (canCreate && canDelete)
+            if (hasWrite && hasDelete)
             {
                 return (true, string.Empty);
             }
@@ -631,7 +623,7 @@ public class AzureSdkAccessor
         string accessToken)
     {
         // Usage endpoints are queried for the fixed Central US region.
-        const string editorialRegion = "Central US";
+        const string usageRegion = "Central US";
         if (string.IsNullOrWhiteSpace(subscriptionId))
         {
             return (new Dictionary<string, bool>(), "Azure subscription id is required.");
@@ -652,10 +644,10 @@ public class AzureSdkAccessor
             // One HTTP client is shared by both usage queries; each attempt builds a new request
             // (HttpRequestMessage cannot be resent after the first SendAsync).
             // 60s CancellationTokenSource per web call (two calls in sequence).
-            var armClient = CreateArmHttpClient();
+            var armHttpClient = CreateArmHttpClient();
 
             // Query both Web (region usages) and Compute (location usages) endpoints for broader coverage
-            var webUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Web/locations/{Uri.EscapeDataString(editorialRegion)}/usages?api-version=2022-03-01";
+            var webUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Web/locations/{Uri.EscapeDataString(usageRegion)}/usages?api-version=2022-03-01";
 
             // Query App Service (web) quotas with local-only timeout and transient retry.
             HttpResponseMessage webResponse;
@@ -667,7 +659,7 @@ public class AzureSdkAccessor
                 {
                     var request = new HttpRequestMessage(HttpMethod.Get, webUrl);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, webCts.Token);
+                    return await armHttpClient.SendAsync(request, webCts.Token);
                 }, operationName: nameof(CheckSubscriptionQuotaAvailability));
             }
             catch (TaskCanceledException)
@@ -695,7 +687,7 @@ public class AzureSdkAccessor
             }
 
             // Query Compute (core) quotas with local-only timeout and transient retry.
-            var computeUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Compute/locations/{Uri.EscapeDataString(editorialRegion)}/usages?api-version=2022-03-01";
+            var computeUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Compute/locations/{Uri.EscapeDataString(usageRegion)}/usages?api-version=2022-03-01";
             HttpResponseMessage computeResponse;
             string computeBody;
             try
@@ -705,7 +697,7 @@ public class AzureSdkAccessor
                 {
                     var request = new HttpRequestMessage(HttpMethod.Get, computeUrl);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, computeCts.Token);
+                    return await armHttpClient.SendAsync(request, computeCts.Token);
                 }, operationName: nameof(CheckSubscriptionQuotaAvailability));
             }
             catch (TaskCanceledException)
@@ -784,8 +776,7 @@ public class AzureSdkAccessor
     /// <returns>Tenant list.</returns>
     public async Task<List<AzureTenantDto>> GetTenantsAsync(string accessToken)
     {
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         // Tenant enumeration is a foundational read for every ARM flow (login, reauth, multi-tenant
         // selection). The request is wrapped in transient-network retry like other reads.
 
@@ -797,7 +788,7 @@ public class AzureSdkAccessor
 
         try
         {
-            var armClient = CreateArmHttpClient();
+            var armHttpClient = CreateArmHttpClient();
             const string url = "https://management.azure.com/tenants?api-version=2022-12-01";
             HttpResponseMessage httpResponse;
             try
@@ -807,7 +798,7 @@ public class AzureSdkAccessor
                 {
                     var request = new HttpRequestMessage(HttpMethod.Get, url);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, cts.Token);
+                    return await armHttpClient.SendAsync(request, cts.Token);
                 }, operationName: nameof(GetTenantsAsync));
             }
             catch (TaskCanceledException)
@@ -925,8 +916,7 @@ public class AzureSdkAccessor
     {
         var staticWebAppInfoDto = await ExecuteWithNetworkRetryAsync(async () =>
         {
-            var localizer = await _localizerFactory.CreateAsync();
-            var t = localizer;
+            var t = await _localizerFactory.CreateAsync();
             var armClient = await CreateArmClientWithRefreshAsync(tenantId);
 
             var subscription = armClient.GetSubscriptionResource(SubscriptionResource.CreateResourceIdentifier(subscriptionId));
@@ -1002,8 +992,7 @@ public class AzureSdkAccessor
     /// <returns>App Service information including publish profile</returns>
     public async Task<AppServiceInfoDto> GetAppServiceInfoAsync(string subscriptionId, string resourceGroupName, string appServiceName, string? slotName = null, string? tenantId = null)
     {
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         var appServiceInfoDto = await ExecuteWithNetworkRetryAsync(async () =>
         {
             var appServiceOrSlotResource = await GetAppServiceOrSlotResourceAsync(subscriptionId, resourceGroupName, appServiceName, slotName, tenantId);
@@ -1123,8 +1112,7 @@ public class AzureSdkAccessor
         // Create a Static Web App with the specified name in the resource group and location
         // Try Free SKU first, fallback to Standard if limit is reached
 
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         var skuToTry = new[] { "Free", "Standard" };
         Exception? lastException = null;
 
@@ -1197,8 +1185,7 @@ public class AzureSdkAccessor
                     continue;
                 }
             }
-            var localizer = await _localizerFactory.CreateAsync();
-            var t = localizer;
+            var t = await _localizerFactory.CreateAsync();
             throw new Exception(string.Format(t.T(LocalStringKey.Azure_CreateLinuxAppServicePlanFailed), lastEx?.Message));
         }, operationName: nameof(CreateLinuxAppServicePlanAsync));
 
@@ -1262,8 +1249,7 @@ public class AzureSdkAccessor
     public async Task UpdateAppServicePlanSkuAsync(string subscriptionId, string resourceGroupName, string servicePlanName, string skuBucket, string? tenantId = null)
     {
         // Map internal SKU bucket to Azure SKU names and tiers
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
         var (name, tier) = skuBucket switch
         {
             "Free F1" => ("F1", "Free"),
@@ -1456,8 +1442,7 @@ public class AzureSdkAccessor
 
     private async Task<object> GetAppServiceOrSlotResourceAsync(string subscriptionId, string resourceGroupName, string appServiceName, string? slotName = null, string? tenantId = null)
     {
-        var localizer = await _localizerFactory.CreateAsync();
-        var t = localizer;
+        var t = await _localizerFactory.CreateAsync();
 
         var armClient = await CreateArmClientWithRefreshAsync(tenantId);
 
@@ -1489,8 +1474,7 @@ public class AzureSdkAccessor
         using var reader = new StreamReader(publishProfile.Value);
         var publishProfileXml = await reader.ReadToEndAsync();
 
-        var rawAppServicePlanId = (string)webSiteResource.Data.AppServicePlanId;
-        var appServicePlanId = rawAppServicePlanId;
+        var appServicePlanId = (string)webSiteResource.Data.AppServicePlanId;
         var appServicePlanName = string.Empty;
         var appServicePlanSku = string.Empty;
 
@@ -1528,8 +1512,7 @@ public class AzureSdkAccessor
         using var reader = new StreamReader(publishProfile.Value);
         var publishProfileXml = await reader.ReadToEndAsync();
 
-        var rawAppServicePlanId = (string)slotResource.Data.AppServicePlanId;
-        var appServicePlanId = rawAppServicePlanId;
+        var appServicePlanId = (string)slotResource.Data.AppServicePlanId;
         var appServicePlanName = string.Empty;
         var appServicePlanSku = string.Empty;
 
@@ -1721,8 +1704,7 @@ public class AzureSdkAccessor
             accessToken = token;
             if (!string.IsNullOrWhiteSpace(errorMessage) || string.IsNullOrWhiteSpace(accessToken))
             {
-                var localizer = await _localizerFactory.CreateAsync();
-                var t = localizer;
+                var t = await _localizerFactory.CreateAsync();
                 throw new InvalidOperationException(string.Format(t.T(LocalStringKey.Azure_MintAccessTokenFailed), errorMessage));
             }
         }

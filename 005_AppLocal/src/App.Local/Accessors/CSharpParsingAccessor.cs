@@ -281,7 +281,7 @@ namespace App.Local.Accessors
         {
             var ctor = classNode.Members.OfType<ConstructorDeclarationSyntax>().FirstOrDefault();
             var ctorParams = ctor?.ParameterList ?? classNode.ParameterList; // or the primary constructor's
-            var depInitializers = ctorParams != null
+            var dependencyTypes = ctorParams != null
                 ? ctorParams.Parameters.Select(p => p.Type?.ToString() ?? "").Where(x => !string.IsNullOrEmpty(x)).ToList()
                 : new List<string>();
             return new SemanticManager
@@ -289,7 +289,7 @@ namespace App.Local.Accessors
                 Name = classNode.Identifier.Text,
                 Description = ExtractSummaryFromClass(classNode),
                 FilePath = filePath,
-                Dependencies = depInitializers,
+                Dependencies = dependencyTypes,
                 Properties = classNode.Members.OfType<PropertyDeclarationSyntax>().Select(p => p.Identifier.Text).ToList(),
                 Methods = classNode.Members.OfType<MethodDeclarationSyntax>()
                     .Select(m => ParseSemanticMethod(m, classNode, filePath, semanticModel, contractTypeNames))
@@ -506,12 +506,12 @@ namespace App.Local.Accessors
                     ownerName = ownerClass.Identifier.Text;
                     ownerType = "Unknown";
                 }
-                var declTypes = new[] {
+                var ignoredFrameworkMethodNames = new[] {
                     "ToString", "Equals", "GetHashCode", "ToList", "ToArray", "Select", "Where", "FirstOrDefault",
                     "Any", "All", "OrderBy", "OrderByDescending", "ThenBy", "ThenByDescending",
                     "Count", "Sum", "Min", "Max", "Empty", "TryGetValue", "FromObject", "Join"
                 };
-                if (declTypes.Contains(methodName) &&
+                if (ignoredFrameworkMethodNames.Contains(methodName) &&
                     (ms == null || (ms.ContainingNamespace != null && (ms.ContainingNamespace.ToString().StartsWith("System") ||
                                     ms.ContainingNamespace.ToString().StartsWith("Microsoft") ||
                                     ms.ContainingNamespace.ToString().StartsWith("Newtonsoft")))))

@@ -30,9 +30,7 @@ public partial class CSharpSolutionAccessor
         var solutionPath = global::App.Local.Utilities.Helpers.ProjectPathHelper.GetSolutionFilePath(projectName, solutionFileName);
         
         _workspace = MSBuildWorkspace.Create();
-        var openned = await _workspace.OpenSolutionAsync(solutionPath);
-
-        _solution = openned;
+        _solution = await _workspace.OpenSolutionAsync(solutionPath);
         SolutionPath = solutionPath;
 
     }

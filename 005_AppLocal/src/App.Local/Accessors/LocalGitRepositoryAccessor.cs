@@ -299,7 +299,7 @@ namespace App.Local.Accessors
                         new GitFailureInfoDto
                         {
                             Kind = GitFailureKind.GitMergeConflicts,
-                            Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), "GIT_MERGE_CONFLICTS", FormatConflictDetail(markerPaths)),
+                            Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), GitFailureCodes.MergeConflicts, FormatConflictDetail(markerPaths)),
                             DiagnosticDetails = $"operation={operation}; mergeFinalizeBlockedByMarkers=true; branch={state.CurrentBranch}",
                         });
                 }
@@ -783,8 +783,8 @@ namespace App.Local.Accessors
                 catch (InvalidOperationException ex)
                 {
                     var msg = ex.Message ?? string.Empty;
-                    if (msg.Contains("GIT_MAIN_MERGE_CONFLICTS", StringComparison.OrdinalIgnoreCase)
-                        || msg.Contains("GIT_MERGE_CONFLICTS", StringComparison.OrdinalIgnoreCase))
+                    if (msg.Contains(GitFailureCodes.MainMergeConflicts, StringComparison.OrdinalIgnoreCase)
+                        || msg.Contains(GitFailureCodes.MergeConflicts, StringComparison.OrdinalIgnoreCase))
                     {
                         var report = BuildConflictReport(
                             request.RepoPath,
@@ -863,7 +863,7 @@ namespace App.Local.Accessors
             if (modifiedPathsWithMarkers.Count > 0)
             {
                 throw CreateGitFailure(
-                    "GIT_MERGE_CONFLICTS",
+                    GitFailureCodes.MergeConflicts,
                     FormatConflictDetail(modifiedPathsWithMarkers));
             }
 
@@ -967,7 +967,7 @@ namespace App.Local.Accessors
                     Failure = new GitFailureInfoDto
                     {
                         Kind = GitFailureKind.GitMergeConflicts,
-                        Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), "GIT_MERGE_CONFLICTS", FormatConflictDetail(modifiedPathsWithMarkers)),
+                        Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), GitFailureCodes.MergeConflicts, FormatConflictDetail(modifiedPathsWithMarkers)),
                         DiagnosticDetails = "operation=OpenBranch; conflictMarkers=true",
                     },
                 };
@@ -1022,7 +1022,7 @@ namespace App.Local.Accessors
                     Failure = new GitFailureInfoDto
                     {
                         Kind = GitFailureKind.GitMergeConflicts,
-                        Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), "GIT_MERGE_CONFLICTS", FormatConflictDetail(conflicted)),
+                        Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), GitFailureCodes.MergeConflicts, FormatConflictDetail(conflicted)),
                         DiagnosticDetails = $"operation=OpenBranch; branch={branchName}",
                     },
                 };
@@ -1070,7 +1070,7 @@ namespace App.Local.Accessors
                             Failure = new GitFailureInfoDto
                             {
                                 Kind = GitFailureKind.GitMergeConflicts,
-                                Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), "GIT_CONFLICT_AFTER_STASH_APPLY", FormatConflictDetail(markerPathsAfterLegacyApply)),
+                                Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), GitFailureCodes.ConflictAfterStashApply, FormatConflictDetail(markerPathsAfterLegacyApply)),
                                 DiagnosticDetails = $"operation=OpenBranch; legacyStash={stashMessage}; conflictMarkers=true",
                             },
                         };
@@ -1097,7 +1097,7 @@ namespace App.Local.Accessors
                         Failure = new GitFailureInfoDto
                         {
                             Kind = GitFailureKind.GitMergeConflicts,
-                            Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), "GIT_CONFLICT_AFTER_STASH_APPLY", FormatConflictDetail(conflicted)),
+                            Message = string.Format(t.T(LocalStringKey.Git_FailureCodeWithDetails), GitFailureCodes.ConflictAfterStashApply, FormatConflictDetail(conflicted)),
                             DiagnosticDetails = $"operation=OpenBranch; legacyStash={stashMessage}",
                         },
                     };
@@ -1189,17 +1189,17 @@ namespace App.Local.Accessors
             string finalizeCommitMessage,
             Signature sig)
         {
-            var hadUnmergedPaths = GetUnmergedPathsFromGitStatus(repoPath);
+            var unmergedPaths = GetUnmergedPathsFromGitStatus(repoPath);
 
             var isMergeInProgress = repo.Info.CurrentOperation.HasFlag(CurrentOperation.Merge)
                                     || repo.Index.Conflicts.Any()
-                                    || hadUnmergedPaths.Count > 0;
+                                    || unmergedPaths.Count > 0;
             if (!isMergeInProgress)
             {
                 return new MergeFinalizeResult(false, false, null);
             }
 
-            TryStageResolvedUnmergedPaths(repo, repoPath, hadUnmergedPaths);
+            TryStageResolvedUnmergedPaths(repo, repoPath, unmergedPaths);
             Commands.Stage(repo, "*");
             repo.Index.Write();
             var remainingPaths = GetUnmergedPathsFromGitStatus(repoPath);
@@ -1216,11 +1216,11 @@ namespace App.Local.Accessors
                     sig,
                     sig,
                     new CommitOptions { AllowEmptyCommit = true });
-                return new MergeFinalizeResult(true, hadUnmergedPaths.Count > 0, mergeCommit?.Sha);
+                return new MergeFinalizeResult(true, unmergedPaths.Count > 0, mergeCommit?.Sha);
             }
 
             // Conflicts were cleared but no merge is in progress, so there is nothing to commit.
-            return new MergeFinalizeResult(true, hadUnmergedPaths.Count > 0, null);
+            return new MergeFinalizeResult(true, unmergedPaths.Count > 0, null);
         }
 
         private static List<string> GetUnmergedPathsFromGitStatus(string repoPath)
@@ -1456,7 +1456,7 @@ namespace App.Local.Accessors
             var finalizeResult = FinalizeExistingMergeIfResolved(
                 repo,
                 repoPath,
-                "GIT_MAIN_MERGE_CONFLICTS",
+                GitFailureCodes.MainMergeConflicts,
                 $"Finalize merge (merge main into feature)",
                 sig);
             if (!string.IsNullOrWhiteSpace(finalizeResult.CommitSha))
@@ -1480,7 +1480,7 @@ namespace App.Local.Accessors
             if (mergeResult.Status == MergeStatus.Conflicts || repo.Index.Conflicts.Any())
             {
                 var conflicted = GetUnmergedPathsFromGitStatus(repoPath);
-                throw CreateGitFailure("GIT_MAIN_MERGE_CONFLICTS", FormatConflictDetail(conflicted));
+                throw CreateGitFailure(GitFailureCodes.MainMergeConflicts, FormatConflictDetail(conflicted));
             }
 
             var mergedIntoModifiedPaths = GetModifiedPathsFromGitStatus(repoPath);
@@ -1489,7 +1489,7 @@ namespace App.Local.Accessors
             {
                 var note =
                     $"Conflict markers detected in path(s): {string.Join(", ", pathsWithMarkers)}";
-                throw CreateGitFailure("GIT_MAIN_MERGE_CONFLICTS", note);
+                throw CreateGitFailure(GitFailureCodes.MainMergeConflicts, note);
             }
 
             if (mergeResult.Status == MergeStatus.UpToDate)

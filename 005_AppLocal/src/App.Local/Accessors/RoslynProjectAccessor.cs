@@ -53,8 +53,7 @@ public partial class RoslynProjectAccessor : IDisposable
 
             try
             {
-                var sol = await _workspace.OpenSolutionAsync(solutionPath).ConfigureAwait(false);
-                _solution = sol;
+                _solution = await _workspace.OpenSolutionAsync(solutionPath).ConfigureAwait(false);
             }
             catch
             {
@@ -207,17 +206,17 @@ public partial class RoslynProjectAccessor : IDisposable
                 foreach (var param in md.ParameterList.Parameters)
                 {
                     var paramSymbol = model.GetDeclaredSymbol(param);
-                    var csTypeName = "any";
+                    var tsTypeName = "any";
                     if (paramSymbol != null)
                     {
                         var rawType = paramSymbol.Type.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat);
-                        csTypeName = Utilities.TypeScriptTypeMapper.MapCSharpTypeToTsType(rawType);
+                        tsTypeName = Utilities.TypeScriptTypeMapper.MapCSharpTypeToTsType(rawType);
                     }
 
                     csMethod.Parameters.Add(new CSharpParameter
                     {
                         Name = param.Identifier.Text,
-                        Type = csTypeName,
+                        Type = tsTypeName,
                         HasDefaultValue = param.Default != null,
                         DefaultValue = param.Default?.Value?.ToString() ?? ""
                     });

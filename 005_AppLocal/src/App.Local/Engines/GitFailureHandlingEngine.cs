@@ -186,7 +186,7 @@ public class GitFailureHandlingEngine
 
         var failure = CreateResumeFailure(ex, conflictedCsv);
 
-        if ((ex.Message ?? string.Empty).Contains("GIT_CONFLICT_AFTER_STASH_APPLY", StringComparison.OrdinalIgnoreCase))
+        if ((ex.Message ?? string.Empty).Contains(GitFailureCodes.ConflictAfterStashApply, StringComparison.OrdinalIgnoreCase))
         {
             await TryAppendSystemMessageAsync(threadId, $"Resume Task: auto-stash pull produced conflicts\nException: {ex.Message}\nAgent instructions:\n- Open the conflicted files listed above and resolve inline conflict markers.\n- After resolving, ensure no conflict markers remain.");
         }
@@ -294,12 +294,12 @@ public class GitFailureHandlingEngine
             _ => "Git operation failed. Resolve the git state and try again."
         };
 
-        if (message.Contains("GIT_MERGE_CONFLICTS", StringComparison.OrdinalIgnoreCase))
+        if (message.Contains(GitFailureCodes.MergeConflicts, StringComparison.OrdinalIgnoreCase))
         {
             userGuidance = "Git has merge conflicts. Resolve the conflicts in the files (<<<<<<< markers), then try Mark as Done again.";
         }
 
-        if (message.Contains("GIT_MAIN_MERGE_CONFLICTS", StringComparison.OrdinalIgnoreCase))
+        if (message.Contains(GitFailureCodes.MainMergeConflicts, StringComparison.OrdinalIgnoreCase))
         {
             userGuidance = "Git has merge conflicts between your work and the latest main branch. Resolve the conflicts in the files (<<<<<<< markers), then try Mark as Done again.";
         }
