@@ -980,8 +980,8 @@ public class AppRunManager : IManagerService, IAsyncDisposable
 
         if (diagnostics.Count == 0)
         {
-            var hasFrontendRuntimeError = _problems.Any(p => p.Target == ProblemTarget.Frontend && p.Kind == ProblemKind.BuildError);
-            if (!hasFrontendRuntimeError)
+            var hasFrontendBuildError = _problems.Any(p => p.Target == ProblemTarget.Frontend && p.Kind == ProblemKind.BuildError);
+            if (!hasFrontendBuildError)
                 SetFrontendRunning(_frontendUrl, _fe.RestartCount);
 
             RecomputeNextStep();
@@ -1207,10 +1207,9 @@ public class AppRunManager : IManagerService, IAsyncDisposable
     {
         if (string.IsNullOrWhiteSpace(message)) return;
         buffer.Add(message);
-        const int limit = LogTailLimit;
-        if (buffer.Count > limit)
+        if (buffer.Count > LogTailLimit)
         {
-            var drop = buffer.Count - limit;
+            var drop = buffer.Count - LogTailLimit;
             buffer.RemoveRange(0, drop);
         }
     }
@@ -1302,15 +1301,15 @@ public class AppRunManager : IManagerService, IAsyncDisposable
 
     private static string FormatDiag(string? file, int? line, int? col, string? code, string message)
     {
-        var loc = (file ?? "").Trim();
-        if (!string.IsNullOrEmpty(loc) && line is > 0)
+        var location = (file ?? "").Trim();
+        if (!string.IsNullOrEmpty(location) && line is > 0)
         {
-            loc += $"({line}";
-            if (col is > 0) loc += $",{col}";
-            loc += ")";
+            location += $"({line}";
+            if (col is > 0) location += $",{col}";
+            location += ")";
         }
         var codePart = string.IsNullOrWhiteSpace(code) ? "" : " " + code;
-        return loc + (string.IsNullOrWhiteSpace(loc) ? "" : ": ") + message + codePart;
+        return location + (string.IsNullOrWhiteSpace(location) ? "" : ": ") + message + codePart;
     }
 
     /// <summary>Shallow equality for status snapshots (for stream coalescing). Covers nested subsystem fields and list contents.</summary>

@@ -286,11 +286,11 @@ namespace App.Local.Managers
                 }
             }
 
-            return await Task.FromResult(new OperationResultDto
+            return new OperationResultDto
             {
                 Success = true,
                 Message = t.T(LocalStringKey.Coding_ConfigUpdated)
-            });
+            };
         }
 
         #endregion Config Management
@@ -322,9 +322,7 @@ namespace App.Local.Managers
                         UserId = _userContext.UserId.ToString()
                     });
 
-                string? password = null;
-                var fetchedPassword = await _sourceControlEngine.GetUserGitPassword(_userContext.UserId.Value);
-                password = fetchedPassword;
+                var password = await _sourceControlEngine.GetUserGitPassword(_userContext.UserId.Value);
 
                 _gitAccessor.StageAll(basePath);
                 _gitAccessor.Commit(basePath, request.CommitMessage, request.AuthorName, request.AuthorEmail);
@@ -536,7 +534,7 @@ namespace App.Local.Managers
             var response = _gitAccessor.GetDiff(basePath);
             response.FileDiffs = response.FileDiffs.Where(d => !IsGeneratedConfigFileDiff(d.RelativePath)).ToList();
             response.ConfigDiffs = await TryGetTaskConfigDiffsAsync(request.ProjectId, request.TaskId);
-            return await Task.FromResult(response);
+            return response;
         }
 
         [RequireAuthenticated]
@@ -559,7 +557,7 @@ namespace App.Local.Managers
             };
 
             response.ConfigDiffs = await TryGetTaskConfigDiffsAsync(request.ProjectId, request.TaskId);
-            return await Task.FromResult(response);
+            return response;
         }
 
         [RequireAuthenticated]
@@ -705,7 +703,7 @@ namespace App.Local.Managers
             request.FilePaths = request.FilePaths.Where(p => !IsGeneratedConfigFileDiff(p)).ToList();
             var diffs = _gitAccessor.GetUnifiedDiffsForFiles(basePath, request.FilePaths);
             diffs.ConfigDiffs = await TryGetTaskConfigDiffsAsync(request.ProjectId, request.TaskId);
-            return await Task.FromResult(diffs);
+            return diffs;
         }
 
         private List<string> GetSearchableFiles(string projectRoot)
@@ -2783,7 +2781,7 @@ namespace App.Local.Managers
 
             return fileName == "enums.ts"
                    || fileName == "appdtos.ts"
-                   || fileName.ToLower().Contains("manager");   // generated Manager TS files
+                   || fileName.Contains("manager");   // generated Manager TS files
         }
 
         private string GetGeneratedFileMessage(ILocalizer t, string relativePath)

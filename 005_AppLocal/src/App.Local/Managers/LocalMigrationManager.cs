@@ -670,8 +670,8 @@ public class LocalMigrationManager : IManagerService
 
 			// Re-load the File to verify Watch entries persisted
 			var checkDoc = XDocument.Load(apiCsproj);
-			bool hasApp = ApplyBackfillAzureTenantAndTokensMigrationV5Local_HasWatchEntry(checkDoc, "appsettings.json");
-			bool hasDev = ApplyBackfillAzureTenantAndTokensMigrationV5Local_HasWatchEntry(checkDoc, "appsettings.Development.json");
+			bool hasApp = HasWatchEntry(checkDoc, "appsettings.json");
+			bool hasDev = HasWatchEntry(checkDoc, "appsettings.Development.json");
 			if (!hasApp || !hasDev)
 			{
 				throw new Exception(t.T(LocalStringKey.Migration_AppApiWatchEntriesFailed));
@@ -762,7 +762,7 @@ public class LocalMigrationManager : IManagerService
 	/// <summary>
 	/// Helper for checking if a specific Watch entry exists in the XDocument.
 	/// </summary>
-	internal static bool ApplyBackfillAzureTenantAndTokensMigrationV5Local_HasWatchEntry(XDocument doc, string target)
+	internal static bool HasWatchEntry(XDocument doc, string target)
 	{
 		var root = doc.Root;
 		if (root == null) return false;
@@ -978,7 +978,7 @@ public class LocalMigrationManager : IManagerService
 			Guid? publishProfileSecretId = null;
 			if (!string.IsNullOrWhiteSpace(publishProfileXml))
 			{
-				var ProjSecre = await _cloudServiceAccessor.InvokeCloudMethodAsync<StoreProjectSecretResponseDto>(
+				var storedPublishProfileResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<StoreProjectSecretResponseDto>(
 					"ProjectManager",
 					"StoreProjectSecret",
 					new StoreProjectSecretRequestDto
@@ -988,9 +988,9 @@ public class LocalMigrationManager : IManagerService
 						Name = $"{environment.AzureAppServiceName} Publish Profile",
 						Description = $"App Service Publish Profile XML for {environment.AzureAppServiceName} in {project.AzureResourceGroupName}."
 					});
-				if (ProjSecre is not null && ProjSecre.Success)
+				if (storedPublishProfileResult is not null && storedPublishProfileResult.Success)
 				{
-					publishProfileSecretId = ProjSecre.SecretId;
+					publishProfileSecretId = storedPublishProfileResult.SecretId;
 					environment.AzureAppServicePublishProfileId = publishProfileSecretId.Value;
 				}
 			}

@@ -16,7 +16,7 @@ namespace App.Local.Managers
         {
             var localizer = await _localizerFactory.CreateAsync();
             var userId = _userContextService.UserId!.Value;
-            var githubToken = SecureLocalStorage.GetSupabaseToken(userId.ToString())?.Pat;
+            var supabasePat = SecureLocalStorage.GetSupabaseToken(userId.ToString())?.Pat;
             var envprogress = new EnvironmentOperationProgressDto
             {
                 Steps = new List<EnvironmentOperationStepDto>()
@@ -53,7 +53,7 @@ namespace App.Local.Managers
                 yield break;
             }
 
-            var supabasePatValidationTask = _supabaseEngine.IsPatValidAsync(githubToken);
+            var supabasePatValidationTask = _supabaseEngine.IsPatValidAsync(supabasePat);
             var supabasePatTimeoutTask = Task.Delay(TimeSpan.FromSeconds(20));
             var supabasePatValidationWaitResult = await Task.WhenAny(supabasePatValidationTask, supabasePatTimeoutTask);
             var supabasePatValidationCompleted = !ReferenceEquals(supabasePatValidationWaitResult, supabasePatTimeoutTask);
@@ -68,7 +68,7 @@ namespace App.Local.Managers
                 supabasePatValid = await supabasePatValidationTask;
             }
 
-            if (string.IsNullOrWhiteSpace(githubToken) || !supabasePatValid)
+            if (string.IsNullOrWhiteSpace(supabasePat) || !supabasePatValid)
             {
                 envprogress.SupabaseTokenExpired = true;
                 envprogress.ErrorMessage = string.IsNullOrWhiteSpace(envprogress.ErrorMessage)
@@ -197,8 +197,7 @@ namespace App.Local.Managers
                 && string.IsNullOrWhiteSpace(targetEnvironment.AzureAppServiceName)
                 && string.IsNullOrWhiteSpace(targetEnvironment.AzureStaticWebAppName))
             {
-                var removeSecretUserId = _userContextService.UserId!.Value;
-                SecureLocalStorage.RemoveProjectEnvironmentSecret(removeSecretUserId.ToString(), targetProject.Id, request.EnvironmentName);
+                SecureLocalStorage.RemoveProjectEnvironmentSecret(userId.ToString(), targetProject.Id, request.EnvironmentName);
                 targetProject.Environments.Remove(targetEnvironment);
 
                 try

@@ -848,7 +848,7 @@ namespace App.Local.Managers
                             );
                         }
 
-                        bool supabaseJwtKey =
+                        bool supabaseJwtKeyExists =
                             (
                                 environment.ConfigValues?.Any(
                                     c => string.Equals(c.Name, "SupabaseJwtKey", StringComparison.OrdinalIgnoreCase) && c.Type == ConfigType.Server
@@ -861,7 +861,7 @@ namespace App.Local.Managers
                                 ) ?? false
                             );
 
-                        if (supabaseJwtKey)
+                        if (supabaseJwtKeyExists)
                         {
                             await environment.SetConfigValueAsync(
                                 configName: "SupabaseJwtKey",

@@ -419,7 +419,7 @@ public partial class LocalProjectManager : IManagerService
 
 		const string remoteBranch = "origin/main";
 		const string main = "main";
-		const string iCommittedLocally = "localcommit";
+		const string localCommitBranch = "localcommit";
 
 		// 1) Get the current local commit
 		var gitCommitDetails = _localGitAccessor.ExecuteProjectGitCommitDetails(project.Name);
@@ -490,14 +490,14 @@ public partial class LocalProjectManager : IManagerService
 		var remoteMainSha = _localGitAccessor.ResolveRemoteBranchHead(project.Name, remoteBranch);
 		Debug.WriteLine($"[PrepareLatestMainForLocalRun] Remote main sha: {remoteMainSha}");
 
-		_localGitAccessor.Checkout(project.Name, iCommittedLocally);
-		Debug.WriteLine($"[PrepareLatestMainForLocalRun] Checkout {iCommittedLocally} completed");
+		_localGitAccessor.Checkout(project.Name, localCommitBranch);
+		Debug.WriteLine($"[PrepareLatestMainForLocalRun] Checkout {localCommitBranch} completed");
 
 		var mergeSuccess = _localGitAccessor.Merge(project.Name, remoteMainSha);
 		if (!mergeSuccess)
 		{
 			Debug.WriteLine("[PrepareLatestMainForLocalRun] Merge failed");
-			gitSyncIssue = $"Git merge failed when trying to merge {remoteMainSha} into local {iCommittedLocally}; local code may be out of date on local branch '{iCommittedLocally}'.";
+			gitSyncIssue = $"Git merge failed when trying to merge {remoteMainSha} into local {localCommitBranch}; local code may be out of date on local branch '{localCommitBranch}'.";
 		}
 
 		var finalCommit = _localGitAccessor.ExecuteProjectGitCommitDetails(project.Name);
@@ -688,7 +688,7 @@ public partial class LocalProjectManager : IManagerService
             throw new Exception(string.Format(t.T(LocalStringKey.Project_EnvironmentNotFound), dto.EnvironmentName));
 
         // 3) Build the FullEnvironmentInfoDto
-        var doto = new FullEnvironmentInfoDto
+        var environmentInfo = new FullEnvironmentInfoDto
         {
             // Project-level props
             ProjectName = projLocal.Name,
@@ -729,7 +729,7 @@ public partial class LocalProjectManager : IManagerService
 				   c.Description)
 			   ).ToList() ?? []
         };
-        return doto;
+        return environmentInfo;
     }
 
     [RequireAuthenticatedAttribute]
