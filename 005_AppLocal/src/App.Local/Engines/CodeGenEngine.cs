@@ -48,7 +48,7 @@ public class CodeGenEngine
     {
         var sb = new StringBuilder();
 
-        const string enumsImportVarName = "Enums";
+        const string enumsModuleName = "Enums";
 
         if (knownEnumNames.Any())
         {
@@ -57,7 +57,7 @@ public class CodeGenEngine
                 .OrderBy(n => n, StringComparer.Ordinal)
                 .ToList();
 
-            sb.AppendLine($"import {{ {string.Join(", ", namesArray)} }} from \"./{enumsImportVarName}\";");
+            sb.AppendLine($"import {{ {string.Join(", ", namesArray)} }} from \"./{enumsModuleName}\";");
             sb.AppendLine();
         }
 
@@ -165,8 +165,6 @@ public class CodeGenEngine
     /// </summary>
     private string ConvertManagerToTs(string serviceName, CSharpClass cls)
     {
-        var methodsCode = new StringBuilder();
-
         var dtoImports = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var methodDefs = new List<(string methodName, string paramType, string returnType, bool isStreaming)>();
 
@@ -208,7 +206,7 @@ public class CodeGenEngine
         importBlock.AppendLine("import ApiClient, { ApiClientRequestOptions } from \"./ApiClient\";");
         importBlock.AppendLine();
 
-        var methodsSummary = new StringBuilder();
+        var methodsCode = new StringBuilder();
         var methodExports = new List<string>();
 
         foreach (var (methodName, paramType, returnType, isStreaming) in methodDefs)
@@ -217,20 +215,20 @@ public class CodeGenEngine
 
             if (isStreaming)
             {
-                methodsSummary.AppendLine(
+                methodsCode.AppendLine(
                     $"const {methodName} = (request: {paramType}, onData: (chunk: {returnType}) => void, options?: ApiClientRequestOptions) =>");
-                methodsSummary.AppendLine(
+                methodsCode.AppendLine(
                     $"  ApiClient.streamMethod(\"{serviceName}\", \"{cls.Name}\", \"{methodName}\", request, onData, options);");
             }
             else
             {
-                methodsSummary.AppendLine(
+                methodsCode.AppendLine(
                     $"const {methodName} = (request: {paramType}, options?: ApiClientRequestOptions): Promise<{returnType}> =>");
-                methodsSummary.AppendLine(
+                methodsCode.AppendLine(
                     $"  ApiClient.invokeMethod<{returnType}>(\"{serviceName}\", \"{cls.Name}\", \"{methodName}\", request, options);");
             }
 
-            methodsSummary.AppendLine();
+            methodsCode.AppendLine();
         }
 
         var exportBlock = new StringBuilder();
@@ -240,7 +238,7 @@ public class CodeGenEngine
 
         var finalSb = new StringBuilder();
         finalSb.Append(importBlock);
-        finalSb.Append(methodsSummary);
+        finalSb.Append(methodsCode);
         finalSb.Append(exportBlock);
 
         return finalSb.ToString();

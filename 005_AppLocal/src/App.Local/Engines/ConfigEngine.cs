@@ -43,7 +43,7 @@ namespace App.Local.Engines
 
         public void SetConfigValueInFiles(string projectRoot, ConfigValue config, string? value)
         {
-            var local = _localizerFactory.Create();
+            var localizer = _localizerFactory.Create();
 
             switch (config.Type)
             {
@@ -60,7 +60,7 @@ namespace App.Local.Engines
                         break;
                     }
                 default:
-                    throw new NotSupportedException(string.Format(local.T(LocalStringKey.Config_UnsupportedType), config.Type));
+                    throw new NotSupportedException(string.Format(localizer.T(LocalStringKey.Config_UnsupportedType), config.Type));
             }
         }
 

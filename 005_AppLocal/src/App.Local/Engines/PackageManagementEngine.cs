@@ -451,9 +451,9 @@ namespace App.Local.Engines
 
          debugLogs.Add("[Debug] package.json updated; invoking dependency install via accessor");
          var installResult = _nodeProcessAccessor.InstallDependencies(cwd);
-         var installRun = installResult.Success;
-         var updatedOut = installResult.Stdout;
-         var updatedErr = installResult.Stderr;
+         var installSucceeded = installResult.Success;
+         var installStdout = installResult.Stdout;
+         var installStderr = installResult.Stderr;
 
         var afterLockPath = Path.Combine(cwd, "package-lock.json");
         var finalPkg = File.Exists(packageJsonPath) ? File.ReadAllText(packageJsonPath) : string.Empty;
@@ -462,7 +462,7 @@ namespace App.Local.Engines
         debugLogs.Add($"[Debug] finalLock length: {finalLock.Length}");
         
         var pkgChanged = beforePkg != finalPkg;
-        var success = installRun && pkgChanged;
+        var success = installSucceeded && pkgChanged;
 
 		var message = success
 			? (willAddTypes && !string.IsNullOrWhiteSpace(typesPkg)
@@ -470,11 +470,11 @@ namespace App.Local.Engines
 				: string.Format(localizer.T(LocalStringKey.Package_NpmInstalled), spec))
 			: !pkgChanged
 				? string.Format(localizer.T(LocalStringKey.Package_NpmFailedToUpdatePackageJson), spec)
-				: !string.IsNullOrWhiteSpace(updatedErr)
-					? updatedErr.Trim()
+				: !string.IsNullOrWhiteSpace(installStderr)
+					? installStderr.Trim()
 					: string.Format(localizer.T(LocalStringKey.Package_NpmFailedToInstall), request.PackageName);
 
-        var logSegments = new[] { updatedOut, updatedErr }
+        var logSegments = new[] { installStdout, installStderr }
             .Where(s => !string.IsNullOrWhiteSpace(s))
             .Select(s => s.Trim());
         var installLog = string.Join("\n", logSegments);

@@ -48,10 +48,10 @@ public class SolutionEngine
         var workingDir = Path.GetFullPath(projectRootPath);
         var projectPath = Path.Combine(workingDir, "Services", "App.Api", "App.Api.csproj");
 
-        var csprojSdk = GetBackendTargetFrameworkFromCsproj(projectPath);
+        var targetFramework = GetBackendTargetFrameworkFromCsproj(projectPath);
         string? requiredMajorMinor = null;
-        if (!string.IsNullOrEmpty(csprojSdk))
-            requiredMajorMinor = ExtractDotNetMajorMinorVersion(csprojSdk);
+        if (!string.IsNullOrEmpty(targetFramework))
+            requiredMajorMinor = ExtractDotNetMajorMinorVersion(targetFramework);
 
         if (string.IsNullOrEmpty(requiredMajorMinor))
             requiredMajorMinor = GetBackendExpectedSdkVersion(workingDir);
@@ -151,10 +151,10 @@ public class SolutionEngine
         var xml = XDocument.Load(csprojPath);
         var ns = xml.Root?.Name.Namespace ?? XNamespace.None;
 
-        var throwValue = xml.Descendants(ns + "TargetFramework")
+        var targetFramework = xml.Descendants(ns + "TargetFramework")
             .Select(e => e.Value.Trim())
             .FirstOrDefault();
-        if (!string.IsNullOrEmpty(throwValue)) return throwValue;
+        if (!string.IsNullOrEmpty(targetFramework)) return targetFramework;
 
         var multipleValues = xml.Descendants(ns + "TargetFrameworks")
             .SelectMany(e => e.Value.Split(';').Select(f => f.Trim()));

@@ -31,7 +31,7 @@ public class TokenEngine
         // Try to validate the token by making a simple API call
         try
         {
-            var subscriptions = await _azureSdkAccessor.GetSubscriptionsAsync(null);
+            await _azureSdkAccessor.GetSubscriptionsAsync(null);
             return true; // Token is valid if API call succeeds
         }
         catch

@@ -14,9 +14,7 @@ namespace App.Local.Engines
             var output = new TypeScriptParseArtifacts();
 
             var srcPath = Path.Combine(rootPath, "react-app", "src");
-            var repoPath = rootPath;
-
-            var frontend = await TypeScriptAnalysisInvoker.RunFrontendAnalysisAsync(srcPath, repoPath);
+            var frontend = await TypeScriptAnalysisInvoker.RunFrontendAnalysisAsync(srcPath, rootPath);
 
             foreach (var file in frontend.files)
             {

@@ -411,7 +411,7 @@ namespace App.Local.Engines
                     filtered.RemoveAt(filtered.Count - 1);
                }
 
-               bool? newFileEndsWithNewline = seenAddition ? newFileHasTrailingNewLineOverride : (bool?)null;
+               bool? newFileEndsWithNewline = seenAddition ? newFileHasTrailingNewLineOverride : null;
 
                return new DiffParseResult(filtered, newFileEndsWithNewline);
           }
@@ -437,12 +437,12 @@ namespace App.Local.Engines
                if (lines.Count == 0) return string.Empty;
                var start = Math.Max(0, index - radius);
                var end = Math.Min(lines.Count - 1, index + radius);
-               var sb = new List<string>();
+               var numberedLines = new List<string>();
                for (int i = start; i <= end; i++)
                {
-                    sb.Add($"{i + 1,5}: {lines[i]}");
+                    numberedLines.Add($"{i + 1,5}: {lines[i]}");
                }
-               return string.Join("\n", sb);
+               return string.Join("\n", numberedLines);
           }
 
           private static string FormatNearbyDiffLines(List<string> lines, int index, int radius = 3)
@@ -450,13 +450,13 @@ namespace App.Local.Engines
                if (lines.Count == 0) return string.Empty;
                var start = Math.Max(0, index - radius);
                var end = Math.Min(lines.Count - 1, index + radius);
-               var sb = new List<string>();
+               var numberedLines = new List<string>();
                for (int i = start; i <= end; i++)
                {
                     var prefix = i == index ? ">" : " ";
-                    sb.Add($"{prefix}{i + 1,5}: {lines[i]}");
+                    numberedLines.Add($"{prefix}{i + 1,5}: {lines[i]}");
                }
-               return string.Join("\n", sb);
+               return string.Join("\n", numberedLines);
           }
 
           private static string NormalizeNewLines(string content, out bool hadTrailingNewLine, out string newline)

@@ -105,9 +105,9 @@ namespace Services.App.Local.Utilities
 
                 if (targetArtifact != null)
                 {
-                    var targetMethod = targetArtifact.Methods as IEnumerable<SemanticMethod>;
+                    var targetMethods = targetArtifact.Methods as IEnumerable<SemanticMethod>;
 
-                    var calledMethod = targetMethod?.FirstOrDefault(m => m.Name == call.MethodName);
+                    var calledMethod = targetMethods?.FirstOrDefault(m => m.Name == call.MethodName);
                     if (calledMethod != null)
                     {
                         // Recursive step: build child frames
