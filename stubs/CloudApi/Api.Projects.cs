@@ -10,7 +10,7 @@ public static partial class Api
     const int LatestVersion = 25;                              // LocalMigrationManager.GetLatestMigrationVersion
     const string DeployYmlPath = ".github/workflows/deploy.yml";
     static readonly string[] ProjectInternals = ["Secrets", "Version", "SystemContext", "Migrations"];
-    static readonly string[] FrontendConfigTypes = ["EnvSettings", "Client", "Variable", "EnvStr"];
+    static readonly string[] FrontendConfigTypes = ["EnvSettings", "Client", "Variable"];
 
     static JsonObject Proj(JsonObject p) => Store.Project(p.G("ProjectId"));
     static JsonObject? Env(JsonObject project, string name) => project.A("Environments").OfType<JsonObject>()

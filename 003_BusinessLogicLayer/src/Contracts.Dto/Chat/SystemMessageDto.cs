@@ -14,13 +14,13 @@ namespace Contracts.Dto
         [JsonConstructor]
         public SystemMessageDto(string content)
         {
-            Type = "SystemMessageDto";
+            Type = nameof(SystemMessageDto);
             Content = content;
         }
 
         public SystemMessageDto(SystemMessage message)
         {
-            Type = "SystemMessageDto";
+            Type = nameof(SystemMessageDto);
             Content = message.Content;
         }
     }

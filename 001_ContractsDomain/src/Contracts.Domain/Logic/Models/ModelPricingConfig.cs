@@ -3,8 +3,6 @@ using System.Collections.Generic;
 namespace Contracts.Domain.Logic;
 
 /// <summary>
-/// SR-R08 - Configu_Pricing_Par_Modele_LLM_Avec_Marge
-///
 /// This class holds per-LLM-model pricing configuration, including:
 /// - Token-based pricing definitions (input, output, and cached tokens).
 /// - Per-model margin configuration to apply to base token costs.
