@@ -83,7 +83,7 @@ namespace App.ServiceInvoker
                 var returned = metadata.Method.Invoke(manager, arguments);
                 if (streaming)
                 {
-                    await StreamAsync(context, AsObjects(returned!));
+                    await StreamAsync(context, AsObjects(returned!, metadata.StreamItemType!));
                     if (logged) Log(services, managerType, metadata, stopwatch, null);
                     return Results.Empty;
                 }
@@ -139,11 +139,9 @@ namespace App.ServiceInvoker
             }
         }
 
-        private static IAsyncEnumerable<object?> AsObjects(object returned)
+        private static IAsyncEnumerable<object?> AsObjects(object returned, Type itemType)
         {
             if (returned is IAsyncEnumerable<object?> items) return items;
-            var itemType = returned.GetType().GetInterfaces()
-                .First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IAsyncEnumerable<>)).GetGenericArguments()[0];
             return (IAsyncEnumerable<object?>)typeof(ServiceInvokerEndpoints).GetMethod(nameof(BoxItems), BindingFlags.NonPublic | BindingFlags.Static)!
                 .MakeGenericMethod(itemType).Invoke(null, new object[] { returned, CancellationToken.None })!;
         }
