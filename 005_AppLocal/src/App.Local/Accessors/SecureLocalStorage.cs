@@ -490,7 +490,7 @@ public static class SecureLocalStorage
 
         public string?Get(string userId, string key)
         {
-            var output = RunSecurity("find-generic-password", "-a", key, "-s", BuildServiceName(userId), "-w").output;
+            var output = RunSecurity(null, "find-generic-password", "-a", key, "-s", BuildServiceName(userId), "-w").output;
             if (string.IsNullOrWhiteSpace(output))
             {
                 return null;
@@ -501,12 +501,10 @@ public static class SecureLocalStorage
 
         public void Set(string userId, string key, string value)
         {
+            // The secret goes on stdin to security's interactive mode, as hex (-X), so that no command line shows it.
             var (exitCode, _, stderr) = RunSecurity(
-                "add-generic-password",
-                "-a", key,
-                "-s", BuildServiceName(userId),
-                "-w", value,
-                "-U");
+                standardInput: $"add-generic-password -a {key} -s {BuildServiceName(userId)} -X {Convert.ToHexStringLower(Encoding.UTF8.GetBytes(value))} -U\n",
+                "-i");
 
             if (exitCode != 0)
             {
@@ -517,6 +515,7 @@ public static class SecureLocalStorage
         public bool Remove(string userId, string key)
         {
             var (exitCode, _, _) = RunSecurity(
+                null,
                 "delete-generic-password",
                 "-a", key,
                 "-s", BuildServiceName(userId));
@@ -529,11 +528,12 @@ public static class SecureLocalStorage
             return $"{ServicePrefix}:{userId}";
         }
 
-        private static (int exitCode, string output, string error) RunSecurity(params string[] args)
+        private static (int exitCode, string output, string error) RunSecurity(string? standardInput, params string[] args)
         {
             var startInfo = new ProcessStartInfo
             {
                 FileName = SecurityBinary,
+                RedirectStandardInput = standardInput != null,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -549,6 +549,12 @@ public static class SecureLocalStorage
             if (process == null)
             {
                 throw new InvalidOperationException("Failed to invoke security command.");
+            }
+
+            if (standardInput != null)
+            {
+                process.StandardInput.Write(standardInput);
+                process.StandardInput.Close();
             }
 
             var output = process.StandardOutput.ReadToEnd();
